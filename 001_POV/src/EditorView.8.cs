@@ -16,9 +16,7 @@ using System.Windows.Shapes;
 using Path = System.IO.Path;
 using Point = System.Windows.Point;
 using Rectangle = System.Windows.Shapes.Rectangle;
-using POV.Interface;
 using POV.Playback;
-using POV.Theme;
 
 namespace POV;
 

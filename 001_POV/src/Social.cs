@@ -1,4 +1,3 @@
-using POV.Core;
 using System.Net.Http;
 using System.Text.Json;
 using System.Windows;

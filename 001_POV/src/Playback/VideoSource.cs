@@ -280,7 +280,7 @@ namespace POV.Playback
         unsafe void Close()
         {
             if (scaler != null)
-                fixed (SwsContext** scaling = &scaler) ffmpeg.sws_free_context(scaling);
+                { ffmpeg.sws_freeContext(scaler); scaler = null; }
             fixed (AVFrame** decoded = &frame) ffmpeg.av_frame_free(decoded);
             fixed (AVFrame** copied = &software) ffmpeg.av_frame_free(copied);
             fixed (AVFrame** converted = &scaled) ffmpeg.av_frame_free(converted);
