@@ -143,7 +143,7 @@ public sealed class EditSegment
 
     /// <summary>Speed pieces over the source range, in order: (from, to, speed, smooth, mute).
     /// Gaps between speed ranges play at speed 1; pieces shorter than 0.05 s are dropped.</summary>
-    public List<(double, double, double, bool, bool)> Pieces()
+    public List<(double Start, double End, double Speed, bool Smooth, bool Silenced)> Pieces()
     {
         // Pieces stay contiguous from In to Out. With In 0, Out 10 and 0.5x over 2..4, the pieces
         // are (0,2,1), (2,4,0.5) and (4,10,1), and OutputLength is 2 + 4 + 6 = 12.
