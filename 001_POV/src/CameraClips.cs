@@ -143,13 +143,13 @@ public static class CameraClips
             // odd 1081 is trimmed to 1080.
             int height = Math.Max(2, source.Height / 2 * 2);
             int width = Math.Max(2, (int)Math.Round(height * 9.0 / 16 / 2) * 2); // tall 9:16
-            video = CameraComposite.Vertical(chains, Tmp, "0:v:0", "0:v:1", width, height, settings.CameraSplit, raised: false, cameraFps: (int)Math.Round(source.Fps));
+            video = CameraComposite.Vertical(chains, Tmp, "0:v:0", "0:v:1", width, height, settings.CameraSplit, mirror: false, fps: (int)Math.Round(source.Fps));
         }
         else
         {
             bool round = settings.CameraShape == "round";
             var rect = CameraMath.Corner(source.Width, source.Height, source.CameraAspect, settings.CameraX, settings.CameraY, settings.CameraSize, round);
-            video = CameraComposite.Corner(chains, Tmp, "0:v:0", "0:v:1", rect, round, raised: false, cameraFps: (int)Math.Round(source.Fps));
+            video = CameraComposite.Corner(chains, Tmp, "0:v:0", "0:v:1", rect, round, mirror: false, fps: (int)Math.Round(source.Fps));
         }
         string final = Tmp();
         // The final pad is forced to yuv420p so the encoders get a pixel format they accept.

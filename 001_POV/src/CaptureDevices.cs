@@ -5,7 +5,7 @@ namespace POV;
 /// <summary>Talks to ffmpeg about the machine's capture cards: which ones exist,
 /// what resolutions and framerates each offers, and which recording device
 /// carries a card's audio.</summary>
-public static class CaptureDevices
+public static partial class CaptureDevices
 {
     /// <summary>Lists the capture devices dshow reports ("xxx (video)" lines).</summary>
     public static async Task<List<string>> ListAsync(string ffmpeg)

@@ -37,7 +37,7 @@ public static partial class EditRender
     ];
 
     /// <summary>The ffmpeg filter of a look at full strength; null for none or an unknown key.</summary>
-    static string? LookFilter(string? key) => key switch
+    internal static string? LookFilter(string? key) => key switch
     {
         "vivid" => "eq=saturation=1.6:contrast=1.08",
         "warm" => "colorbalance=rs=0.12:gs=0.02:bs=-0.12:rm=0.08:bm=-0.08,eq=saturation=1.1",

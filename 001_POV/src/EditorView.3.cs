@@ -762,7 +762,7 @@ public sealed partial class EditorView : UserControl
 
         if (d.Kind != "seek" && dragMoved)
         {
-            Changed(rebuild: true, save: true, refresh: true);
+            Changed(true, true, true);
             BuildPanel();
         }
         else if (d.Kind != "seek")
@@ -792,7 +792,7 @@ public sealed partial class EditorView : UserControl
         // Times are rounded to quarter seconds so nearby hovers share a cache key. For example,
         // 3.62 becomes 3.5.
         hoverWanted = (project.Segments[index].Path, Math.Round(local * 4) / 4);
-        string key = $"{hoverWanted.Value.path}|{hoverWanted.Value.time}";
+        string key = $"{hoverWanted.Value.path}|{hoverWanted.Value.seconds}";
         if (hoverCache.TryGetValue(key, out ImageSource? cached))
         {
             hoverImage.Source = cached;

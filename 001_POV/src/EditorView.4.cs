@@ -57,7 +57,7 @@ public sealed partial class EditorView : UserControl
 
     /// <summary>Selection decides which tab gets shown: a speed segment's tab is about speed segments, and an
     /// overlay's tab is about overlays, so picking either at once takes you to the place that edits it.</summary>
-    void Select(string kind, int seg, int item)
+    void Select(string kind, int seg = -1, int item = -1)
     {
         selKind = kind;
         // A negative seg (music) leaves the selected clip unchanged.

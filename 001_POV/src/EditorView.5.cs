@@ -238,11 +238,11 @@ public sealed partial class EditorView : UserControl
       var at = clips.Select(c => Math.Min(c.In + c.Duration * rng.NextDouble(), c.Out - 0.05)).ToList();
       foreach (var (key, _) in EditRender.Looks)
       {
-        var cell = new EditSegment("") { In = at[0], Out = at[0] + 0.1, Look = key, LookStrength = project.LookStrength };
+        var cell = new EditSegment { In = at[0], Out = at[0] + 0.1, Look = key, LookStrength = project.LookStrength };
         string[] one = [clips[0].Path];
         // Each tile is drawn from a throwaway one-cell project with the real output size, so the
         // real project is never touched.
-        var fake = new EditProject(0, project.Width, project.Height, null, null, null);
+        var fake = new EditProject { Width = project.Width, Height = project.Height };
         fake.Segments.Add(cell);
         cell.Path = "img" + cell.GetHashCode();
         // A look that fails to render gets no tile and keeps a blank image.

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Globalization;
+using System.Net.Http;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;

@@ -411,7 +411,7 @@ public sealed partial class EditorView : UserControl
                 ? new EditOverlay { Kind = "text", Text = Loc.T("editor.your.text"), X = x, Y = y, Start = start, End = end, Color = lastColor ?? "#FFFFFF" }
                 : new EditOverlay { Kind = "sticker", Emoji = "🔥", X = x, Y = y,
                     W = height, H = width, Start = start, End = end };
-            AddOverlay(o, reload: false);
+            AddOverlay(o);
             SetTool("select");
             if (o.Kind == "text") FocusTextBox();
             gesture = Gesture.None;

@@ -523,9 +523,9 @@ public sealed partial class EditorView : UserControl
     void BuildPictureColour()
     {
         Heading(Loc.T("editor.colour"), false);
-        SliderRow(Loc.T("editor.brightness"), -0.3, 0.3, project.Brightness, v => $"{v * 100:+0;-0;0}", v => { project.Brightness = Math.Round(v, 3); Changed(timeline: false, rendered: true, redraw: true); }, 0.01);
-        SliderRow(Loc.T("editor.contrast"), 0.5, 1.5, project.Contrast, Pct, v => { project.Contrast = Math.Round(v, 3); Changed(timeline: false, rendered: true, redraw: true); }, 0.01);
-        SliderRow(Loc.T("editor.saturation"), 0, 2, project.Saturation, Pct, v => { project.Saturation = Math.Round(v, 3); Changed(timeline: false, rendered: true, redraw: true); }, 0.01);
+        SliderRow(Loc.T("editor.brightness"), -0.3, 0.3, project.Brightness, v => $"{v * 100:+0;-0;0}", v => { project.Brightness = Math.Round(v, 3); Changed(false, true, true); }, 0.01);
+        SliderRow(Loc.T("editor.contrast"), 0.5, 1.5, project.Contrast, Pct, v => { project.Contrast = Math.Round(v, 3); Changed(false, true, true); }, 0.01);
+        SliderRow(Loc.T("editor.saturation"), 0, 2, project.Saturation, Pct, v => { project.Saturation = Math.Round(v, 3); Changed(false, true, true); }, 0.01);
 
         Heading(Loc.T("editor.crop"), false);
         Note(Loc.T("editor.use.the.crop.tool.above.the"));
@@ -708,11 +708,11 @@ public sealed partial class EditorView : UserControl
     }
 
     /// <summary>A finished gesture: one undo point, the draft on disk, and the preview brought in line.</summary>
-    void CommitNow(bool timeline = true)
+    void CommitNow(bool timeline = true, bool redraw = true)
     {
         // The debounce is stopped and the commit made at once, so one gesture makes exactly one
         // undo point.
-        Changed(timeline, rendered: true, redraw: true);
+        Changed(timeline, true, redraw);
         commitTimer.Stop();
         Commit();
     }

@@ -55,7 +55,7 @@ public sealed partial class EditorView : UserControl
     /// </summary>
     private ClipPlayer standby = new()
     { Stretch = Stretch.Fill, CloseWhenUnloaded = false, Visibility = Visibility.Hidden, IsMuted = true, Background = true };
-    private (int Source, string Path, double End)? standbyFor;        // what `standby` is open on
+    private (int Segment, string Path, double In)? standbyFor;        // what `standby` is open on
     private readonly ClipPlayer camPlayer = new()
     {
         CameraStream = true, Stretch = Stretch.UniformToFill,
@@ -134,7 +134,7 @@ public sealed partial class EditorView : UserControl
     private bool exporting;
     private double exportProgress;
     private string exportStatus = "";
-    private (string Path, long Bytes, bool Replaced)? lastExport;
+    private (string path, long bytes, bool gif)? lastExport;
     private ProgressBar? exportBar;
     private TextBlock? exportText;
 
@@ -198,7 +198,7 @@ public sealed partial class EditorView : UserControl
     private string? handle;
     private string? before;
     private EditOverlay? drawing;
-    private readonly List<(double, double)> stroke = [];
+    private readonly List<(double X, double Y)> stroke = [];
 
     private EditOverlay? clipboardItem;
 

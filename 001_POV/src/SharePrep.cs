@@ -4,7 +4,7 @@ namespace POV;
 
 // Turns a clip into one the platforms will take: the right container, the right codec, the right
 // frame rate and, if asked, the right shape. One export, shared by every destination.
-public static class SharePrep
+public static partial class SharePrep
 {
   // Where prepared copies live. Under the local companion folder when the recording folder is synced,
   // because a 430 MB upload copy written into OneDrive would immediately upload itself.

@@ -5,7 +5,7 @@ namespace POV;
 
 // One picture in the corner of every clip, sized against the video itself so it looks
 // the same at any resolution.
-public static class Watermark
+public static partial class Watermark
 {
     /// <summary>
     /// 2 &lt;&lt; 20 is 2,097,152 bytes, or 2 MiB.
