@@ -170,7 +170,7 @@ public static partial class SelfCheck
             "-map", "0:v", "-map", "1:v", "-map", "2:a",
             "-c:v", "libx264", "-preset", "ultrafast", "-pix_fmt", "yuv420p",
             "-c:a", "aac", "-metadata:s:v:1", "title=Camera", "-metadata:s:v:1", "handler_name=Camera", "-y", clip);
-        run.Check(made.Exit == 0, "made a clip with a camera stream");
+        run.Check(made.Code == 0, "made a clip with a camera stream");
 
         await OnSta(run, () => _ = EditorCameraWorkAsync(run, settings, ffmpeg, clip));
     }
@@ -199,7 +199,7 @@ public static partial class SelfCheck
         var clip = Path.Combine(run.Folder, "clip.mp4");
         if ((await CaptureAsync(ffmpeg, "-v", "error", "-f", "lavfi", "-i", "testsrc2=size=1280x720:rate=30:duration=8",
             "-f", "lavfi", "-i", "sine=frequency=440:duration=8", "-c:v", "libx264", "-preset", "ultrafast",
-            "-pix_fmt", "yuv420p", "-c:a", "aac", "-y", clip)).Exit != 0) { run.Fail("couldn't make the test clip"); return; }
+            "-pix_fmt", "yuv420p", "-c:a", "aac", "-y", clip)).Code != 0) { run.Fail("couldn't make the test clip"); return; }
 
         await OnSta(run, () => _ = EditorWorkAsync(run, settings, ffmpeg, clip));
     }
@@ -283,7 +283,7 @@ public static partial class SelfCheck
         var ffmpeg = Ffmpeg.Locate(settings);
         var shot = Path.Combine(run.Folder, "Screenshot.png");
         if ((await CaptureAsync(ffmpeg, "-v", "error", "-f", "lavfi", "-i", "testsrc2=size=1280x720:rate=1",
-            "-frames:v", "1", "-pix_fmt", "rgb24", "-y", shot)).Exit != 0) { run.Fail("couldn't make the test screenshot"); return; }
+            "-frames:v", "1", "-pix_fmt", "rgb24", "-y", shot)).Code != 0) { run.Fail("couldn't make the test screenshot"); return; }
 
         await OnSta(run, () => _ = PictureWorkAsync(run, settings, shot));
     }

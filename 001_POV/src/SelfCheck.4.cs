@@ -57,13 +57,14 @@ public static partial class SelfCheck
             // is returned.
             return ok == null ? Fail(run, name, ok) : file;
         }
+        Task<byte[]> Frame(string file, int w, int h) => FrameAt(ffmpeg!, file, w, h);
 
         // Round: the circle at the bottom right, green inside it and the game's red around it.
         var round = await Export("round.mp4", p =>
             p.Camera = new EditCamera { Shape = "round", X = 1, Y = 1, Size = 0.25 });
         if (round != null)
         {
-            var rect = CameraMath.Corner(1280, 720, 16.0 / 9, 1, 1, 0.25);
+            var rect = ((int X, int Y, int W, int H))CameraMath.Corner(1280, 720, 16.0 / 9, 1, 1, 0.25, true);
             var rgb = await Frame(round, 1280, 720);
             var center = At(rgb, 1280, rect.X + rect.W / 2, rect.Y + rect.H / 2);
             // This point is six pixels into the camera's box but outside the circle, so it must
@@ -190,7 +191,7 @@ public static partial class SelfCheck
                     folder.Scan();
                     // The clip was just written, so it's expected to be found. If making it
                     // failed, this is null and the crash is reported below.
-                    var entry = folder.Entries.FirstOrDefault(e => e.File.Name == "Tracks.mp4")!;
+                    var entry = folder.Entries.FirstOrDefault(e => Path.GetFileName(e.FilePath) == "Tracks.mp4")!;
                     var viewer = new ClipViewer(entry, new EntryList<ClipEntry>(entry), ffmpeg,
                         () => { }, _ => { }, _ => false);
                     // The window is placed off screen and isn't activated, so it never takes focus

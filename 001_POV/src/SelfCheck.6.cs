@@ -82,13 +82,13 @@ public static partial class SelfCheck
         var samples = new List<float>();
         var channels = record.WaveFormat.Channels;
         var rate = record.WaveFormat.SampleRate;
-        // Each 4 bytes are read as one float; a partial float at the end of a buffer is dropped.
-        record.DataAvailable += (_, d) => { lock (samples) for (var i = 0; i + 4 <= d.BytesRecorded; i += 4) samples.Add(BitConverter.ToSingle(d.Buffer, i)); };
+        // Only each frame's first channel is kept, so the tail below is one channel at `rate`.
+        record.DataAvailable += FirstChannelInto(samples, channels);
         // This loopback hears everything, POV included, so it shows whether the PC played both
         // tones at all.
         var control = AudioPump.SystemLoopback();
         var all = new List<float>();
-        control.DataAvailable += (_, d) => { lock (all) for (var i = 0; i + 4 <= d.BytesRecorded; i += 4) all.Add(BitConverter.ToSingle(d.Buffer, i)); };
+        control.DataAvailable += FirstChannelOf(control, all);
         control.StartRecording();
         record.StartRecording();
 
