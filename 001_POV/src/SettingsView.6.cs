@@ -9,9 +9,6 @@ namespace POV;
 
 public sealed partial class SettingsView : UserControl
 {
-    private Settings draft = Settings.Load();
-    private string section = "Recording";
-
     /// <summary>
     /// Builds the auto-clipping page into the given panel. Every control writes straight into the
     /// draft, and the gunfight rows that are shown depend on GunshotMode as it was when the page

@@ -4,15 +4,6 @@ namespace POV;
 
 public sealed partial class SettingsView : UserControl
 {
-    // Where every setting lives, in four groups.
-    internal static readonly (string, string[])[] Sections =
-    [
-        ("RECORDING", new[] { "Capture Hotkeys", "Recorder Settings", "Quality", "Audio", "Video Overlays", "Camera", "Screen Recording", "Console", "Custom Game Settings", "Auto Clipping", "PC Storage" }),
-        ("STREAMING", new[] { "POV: Live" }),
-        ("USER SETTINGS", new[] { "My Account", "Connected Accounts", "POV Discord Bot", "Privacy & Security" }),
-        ("APP SETTINGS", new[] { "Themes", "Video Editor", "Sound Alerts", "Overlay", "Startup", "About" })
-    ];
-
     /// <summary>
     /// Values are seconds, so "2 minutes" is 120.
     /// </summary>
