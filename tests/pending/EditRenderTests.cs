@@ -77,4 +77,57 @@ public class EditRenderTests
         }
         finally { Directory.Delete(folder, true); }
     }
+
+    [Theory]
+    // A lone track is the clip's sound; a split recording plays its parts and leaves its Mix out.
+    [InlineData(new[] { "" }, new[] { EditRender.Role.Game })]
+    [InlineData(new[] { "Mix", "Game", "Microphone" }, new[] { EditRender.Role.Mix, EditRender.Role.Game, EditRender.Role.Mic })]
+    [InlineData(new[] { "Mix", "Music" }, new[] { EditRender.Role.Game, EditRender.Role.Extra })]
+    [InlineData(new[] { "Game", "Voice chat", "" }, new[] { EditRender.Role.Game, EditRender.Role.Voice, EditRender.Role.Silent })]
+    public void Tracks_get_their_roles_from_their_titles(string[] titles, EditRender.Role[] roles) =>
+        Assert.Equal(roles, EditRender.Roles(new SourceInfo(1280, 720, 30, 4, titles)));
+
+    [Fact]
+    public void Track_gains_follow_the_project_levels_and_leave_music_out()
+    {
+        var project = new EditProject { GameVolume = 0.5, MicVolume = 2 };
+        var segment = new EditSegment { TrackVolumes = { ["Microphone"] = 0.5 } };
+        var gains = EditRender.TrackGains(["Mix", "Game", "Microphone", "Music"], project, 0.8, segment);
+        Assert.Equal(new[] { 0f, 0.4f, 0.8f, 0f }, gains.Select(g => MathF.Round(g, 4)));
+        project.TrackVolumes["Music"] = 1;
+        Assert.Equal(0.8f, EditRender.TrackGains(["Mix", "Game", "Music"], project, 0.8, segment)[2], 4);
+    }
+
+    [Theory]
+    [InlineData(0, "original", 1280, 720)]
+    [InlineData(9.0 / 16, "1080", 1080, 1920)]
+    [InlineData(1, "720", 720, 720)]
+    [InlineData(0, "size", 1280, 720)]
+    public void The_frame_follows_the_shape_and_the_quality(double aspect, string quality, int width, int height)
+    {
+        var project = new EditProject { Aspect = aspect, Export = { Quality = quality } };
+        var (w, h, fps) = EditRender.Canvas(project, new SourceInfo(1280, 720, 59.94, 4, []));
+        Assert.Equal((width, height, 60), (w, h, fps));
+    }
+
+    [Theory]
+    [InlineData(256, 128, true)]
+    [InlineData(16, 64, false)]        // a side under 32 px
+    [InlineData(2000, 500, false)]     // a side over 1024 px
+    public void A_watermark_picture_is_taken_only_within_its_sizes(int width, int height, bool taken)
+    {
+        var file = Path.Combine(Path.GetTempPath(), $"pov-mark-{Guid.NewGuid():N}.png");
+        // Only the header is read: the PNG signature and the IHDR chunk's width and height.
+        var png = new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13, 0x49, 0x48, 0x44, 0x52 }
+            .Concat(BitConverter.GetBytes(width).Reverse()).Concat(BitConverter.GetBytes(height).Reverse()).Concat(new byte[16]).ToArray();
+        File.WriteAllBytes(file, png);
+        try
+        {
+            var name = Watermark.Import(file, out var error);
+            Assert.Equal(taken, name != null);
+            Assert.Equal(name == null, error != null);
+            if (name != null) File.Delete(Watermark.PathOf(name));
+        }
+        finally { File.Delete(file); }
+    }
 }
