@@ -193,9 +193,10 @@ public static partial class EditRender
         finally { Drop(work); }
     }
 
-    /// <summary>A picture (<see cref="EditProject.Image"/>) with its crop, look, colour and overlays,
-    /// written to <paramref name="output"/>: at its own size, or <paramref name="width"/> wide when
-    /// that is smaller. <paramref name="final"/> keeps the best quality the format allows.</summary>
+    /// <summary>A picture (<see cref="EditProject.Image"/>) with its look, colour and blurs,
+    /// written to <paramref name="output"/> at its own size, or <paramref name="width"/> wide when
+    /// that is smaller. The <paramref name="final"/> file also gets the drawn overlays and the crop;
+    /// the preview doesn't, because the editor draws those over the whole picture itself.</summary>
     public static async Task<bool> RenderPictureAsync(string ffmpeg, EditProject project, string output, int width,
         bool final, CancellationToken cancel)
     {
@@ -205,23 +206,26 @@ public static partial class EditRender
         int w = info.Width, h = info.Height;
         var g = new Graph();
         var input = g.Input("-i", image);
-        var v = $"{input}:v:0";
-        if (project.CropW > 0.01 && project.CropH > 0.01)
-        {
-            int cw = Math.Max(2, (int)Math.Round(project.CropW * w)), ch = Math.Max(2, (int)Math.Round(project.CropH * h));
-            int cx = Math.Clamp((int)Math.Round(project.CropX * w), 0, w - cw), cy = Math.Clamp((int)Math.Round(project.CropY * h), 0, h - ch);
-            v = g.Add(v, $"crop={cw}:{ch}:{cx}:{cy}");
-            (w, h) = (cw, ch);
-        }
-        if (LookFilter(project.Look) is { } look) v = Look(g, g.Add(v, "format=yuv444p"), look, project.LookStrength);
+        var v = g.Add($"{input}:v:0", "format=yuv444p");
+        if (LookFilter(project.Look) is { } look) v = Look(g, v, look, project.LookStrength);
         if (ColorFilter(project) is { } colour) v = g.Add(v, colour);
-        // Overlays of a picture span its whole (one-second) timeline.
+        // Overlays of a picture span its whole (one-second) timeline, in the whole picture's frame.
         var canvas = (w, h, 1);
         v = HidingOverlays(g, project, v, canvas);
         var work = WorkFolder();
         try
         {
-            v = await PictureOverlaysAsync(g, project, v, canvas, 1, work);
+            if (final)
+            {
+                v = await PictureOverlaysAsync(g, project, v, canvas, 1, work);
+                if (project.CropW > 0.01 && project.CropH > 0.01)
+                {
+                    int cw = Math.Clamp((int)Math.Round(project.CropW * w), 2, w), ch = Math.Clamp((int)Math.Round(project.CropH * h), 2, h);
+                    int cx = Math.Clamp((int)Math.Round(project.CropX * w), 0, w - cw), cy = Math.Clamp((int)Math.Round(project.CropY * h), 0, h - ch);
+                    v = g.Add(v, $"crop={cw}:{ch}:{cx}:{cy}");
+                    w = cw;
+                }
+            }
             if (width > 0 && width < w) v = g.Add(v, $"scale={width}:-2");
             var jpeg = Path.GetExtension(output).ToLowerInvariant() is ".jpg" or ".jpeg";
             v = g.Add(v, jpeg ? "format=yuvj444p" : "format=rgb24");
