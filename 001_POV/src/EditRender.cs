@@ -174,7 +174,7 @@ public static partial class EditRender
             for (var i = 0; i < roles.Length; i++)
                 if (roles[i] == Role.Mix) roles[i] = Role.Game;
         // Untitled tracks alone (an imported file) are the clip's sound too.
-        if (roles.All(r => r == Role.Silent)) roles[0] = Role.Game;
+        if (roles.Length > 0 && roles.All(r => r == Role.Silent)) roles[0] = Role.Game;
         return roles;
     }
 

@@ -80,6 +80,7 @@ public class EditRenderTests
 
     [Theory]
     // A lone track is the clip's sound; a split recording plays its parts and leaves its Mix out.
+    [InlineData(new string[0], new EditRender.Role[0])]
     [InlineData(new[] { "" }, new[] { EditRender.Role.Game })]
     [InlineData(new[] { "Mix", "Game", "Microphone" }, new[] { EditRender.Role.Mix, EditRender.Role.Game, EditRender.Role.Mic })]
     [InlineData(new[] { "Mix", "Music" }, new[] { EditRender.Role.Game, EditRender.Role.Extra })]
