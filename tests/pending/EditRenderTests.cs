@@ -60,6 +60,60 @@ public class EditRenderTests
         finally { Directory.Delete(folder, true); }
     }
 
+    static async Task<byte[]> FrameAsync(string ffmpeg, string file, double at)
+    {
+        var psi = new ProcessStartInfo(ffmpeg) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+        foreach (var a in new[] { "-v", "error", "-ss", at.ToString(System.Globalization.CultureInfo.InvariantCulture), "-i", file,
+                     "-frames:v", "1", "-f", "rawvideo", "-pix_fmt", "rgb24", "-" })
+            psi.ArgumentList.Add(a);
+        using var p = Process.Start(psi)!;
+        var bytes = new MemoryStream();
+        var copy = p.StandardOutput.BaseStream.CopyToAsync(bytes);
+        await p.StandardError.ReadToEndAsync();
+        await copy;
+        await p.WaitForExitAsync();
+        return bytes.ToArray();
+    }
+
+    [Fact]
+    public async Task A_drawn_overlay_shows_only_in_its_time_and_fades_in()
+    {
+        var ffmpeg = Ffmpeg();
+        var folder = Directory.CreateTempSubdirectory("pov-render-").FullName;
+        var painter = EditRender.Painter;
+        try
+        {
+            var clip = await TestClipAsync(ffmpeg, folder);
+            // The painter is WPF's in the app; here a white 40x40 PNG stands for what it draws.
+            var white = Path.Combine(folder, "white.png");
+            using (var p = Process.Start(new ProcessStartInfo(ffmpeg, ["-v", "error", "-f", "lavfi", "-i", "color=white:s=40x40", "-frames:v", "1", "-y", white]))!)
+                await p.WaitForExitAsync();
+            EditRender.Painter = (overlays, _, _, _) => Task.FromResult(overlays
+                .Select(o => new EditRender.OverlayImage(white, 0, 0, o.Start, o.End, o.FadeIn, o.FadeOut)).ToList());
+            var project = new EditProject { Segments = { new EditSegment { Path = clip, In = 0, Out = 4, Duration = 4 } } };
+            project.Overlays.Add(new EditOverlay { Kind = "rect", Start = 1, End = 3, FadeIn = 1, FadeOut = 0 });
+            var output = Path.Combine(folder, "overlay.mp4");
+            var result = await EditRender.ExportAsync(ffmpeg, project, output, (_, _) => { }, CancellationToken.None);
+            Assert.True(result.Ok, result.Message);
+
+            // The top-left pixel of the 320-wide frame: white while fully in, mid-way through the
+            // fade, and the test picture before and after.
+            int Grey(byte[] rgb) => (rgb[0] + rgb[1] + rgb[2]) / 3;
+            var before = Grey(await FrameAsync(ffmpeg, output, 0.5));
+            var half = Grey(await FrameAsync(ffmpeg, output, 1.5));
+            var full = Grey(await FrameAsync(ffmpeg, output, 2.5));
+            var after = Grey(await FrameAsync(ffmpeg, output, 3.5));
+            Assert.True(full > 240, $"full {full}");
+            Assert.InRange(half, before + 40, full - 40);
+            Assert.True(after < 200 && before < 200, $"before {before}, after {after}");
+        }
+        finally
+        {
+            EditRender.Painter = painter;
+            Directory.Delete(folder, true);
+        }
+    }
+
     [Fact]
     public async Task A_clip_that_cant_be_read_fails_the_export_without_a_file()
     {
