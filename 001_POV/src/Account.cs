@@ -59,7 +59,7 @@ public static class Account
         // browser page shows.
         showCode?.Invoke(SignInCode(state));
 
-        Process.Start(new ProcessStartInfo($"https://clips.example/auth/start?state={state}") { UseShellExecute = true });
+        Process.Start(new ProcessStartInfo($"{ShareClient.Base}/auth/start?state={state}") { UseShellExecute = true });
 
         // At one poll every two seconds, five minutes allows roughly 150 polls. The delay comes
         // first, so the server is never asked before the browser has had a moment.

@@ -158,9 +158,12 @@ public static class PhoneRemote
             lock (gate) socket = ws;
             try
             {
+                // The server knows whose PC this is by the account's token.
+                Account.Authorize(ws.Options);
                 await ws.ConnectAsync(ShareClient.ToWebSocket(ShareClient.Base + "/ws/pc"), cancel);
                 // Backoff resets only after a connect succeeds.
                 backoff = 1;
+                SetConnected(true);
                 await ReceiveAsync(ws, cancel);          // returns when the server lets go of us
             }
             catch (OperationCanceledException) { break; }

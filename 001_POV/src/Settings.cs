@@ -225,6 +225,20 @@ public sealed class Settings
         return platform == LivePlatform ? LiveChannel : "";
     }
 
+    /// <summary>
+    /// Stores a platform's channel name. With no name, a channel address stands in with its last
+    /// part ("https://twitch.tv/name" gives "name"). An empty result also clears the legacy
+    /// LiveChannel for that platform, so ChannelFor doesn't bring the old one back.
+    /// </summary>
+    public void SetChannel(string platform, string name, string? url = null)
+    {
+        name = name.Trim();
+        if (name.Length == 0 && Uri.TryCreate(url, UriKind.Absolute, out var address))
+            name = address.AbsolutePath.Trim('/').Split('/').Last().TrimStart('@');
+        LiveChannels[platform] = name;
+        if (name.Length == 0 && platform == LivePlatform) LiveChannel = "";
+    }
+
     public string LiveQuality { get; set; }
     public int LiveMonitor { get; set; }
     public bool LiveGameAudio { get; set; }

@@ -201,7 +201,7 @@ public sealed partial class SettingsView : UserControl
         string? url = null;
 
         // Until the first Fill finishes, url is null and this copies an empty string.
-        var copy = Outline(Loc.T("settings.copy.link"), () => { Clipboards.SetText(url ?? ""); status.Text = Loc.T("settings.copied"); });
+        var copy = Outline(Loc.T("settings.copy.link"), () => { FileShareOut.CopyText(url ?? ""); status.Text = Loc.T("settings.copied"); });
         var renew = Outline(Loc.T("settings.new.link"), () => _ = Fill(forever: true));
         renew.Margin = new System.Windows.Thickness(8, 0, 0, 0);
         var hint = Ui.Text(Loc.T("settings.then.add.the.page.to.your"), 13.5, "TextSecondary", wrap: true);
@@ -251,7 +251,7 @@ public sealed partial class SettingsView : UserControl
             link.TextDecorations = System.Windows.TextDecorations.Underline;
             link.Cursor = System.Windows.Input.Cursors.Hand;
             link.Foreground = Res<System.Windows.Media.Brush>("Accent");
-            link.MouseLeftButtonUp += (_, _) => Clipboards.SetText(result.Url);
+            link.MouseLeftButtonUp += (_, _) => FileShareOut.CopyText(result.Url);
             status.Text = result.Running
          ? Loc.F("settings.both.computers.on.the.same", forever
         ? Loc.T("settings.longer.tabs.won.t.expire")

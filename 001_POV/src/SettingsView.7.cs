@@ -553,6 +553,7 @@ namespace POV
                     {
                         shown.Text = text;
                     }
+                    LiveKey.Set(platform.Id, text.Trim());
                     _ = Live.FillChannelFromKeyAsync(platform, this, (name, channelUrl) =>
                     {
                         draft.SetChannel(platform.Id, name ?? "", channelUrl);
