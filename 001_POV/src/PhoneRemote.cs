@@ -13,7 +13,7 @@ namespace POV;
 /// The phone remote's side on this PC: a WebSocket to the server, through which a phone
 /// sends button presses to the recorder and sees its state.
 /// </summary>
-public static class PhoneRemote
+public static partial class PhoneRemote
 {
     // --- Running it ---------------------------------------------------------
 
@@ -118,7 +118,7 @@ public static class PhoneRemote
     public static async Task<string> LinkAsync(bool reset = false)
     {
         using var request = new HttpRequestMessage(HttpMethod.Post, "/api/remote/link")
-            { Content = JsonContent.Create(new { reset }) };
+            { Content = JsonContent.Create(new { reset, lifetime = Lifetime, minutes = SessionMinutes }) };
         Account.Authorize(request);
         using var response = await ShareClient.Http.SendAsync(request);
         // A 401 becomes a message telling the user to sign in, not a bare HTTP error.
@@ -252,6 +252,7 @@ public static class PhoneRemote
 
     static async Task HandleAsync(string text)
     {
+        if (Heard(text)) return;   // news about the phones, not a press
         Press? press;
         try { press = JsonSerializer.Deserialize<Press>(text, JsonOptions); }
         catch (JsonException) { return; }
