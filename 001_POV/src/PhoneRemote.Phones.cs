@@ -71,7 +71,8 @@ public static partial class PhoneRemote
     /// <summary>The phones seen lately, newest first, with what was sent to each.</summary>
     public static IReadOnlyList<Phone> Recent()
     {
-        lock (gate) return recent.ToList();
+        // Copies, so the page reads lists that the connection isn't adding to.
+        lock (gate) return recent.Select(p => p with { Messages = [.. p.Messages] }).ToList();
     }
 
     /// <summary>The names of the phones on the page now; kind ("discord") keeps only those.</summary>

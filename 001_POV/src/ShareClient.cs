@@ -74,6 +74,7 @@ public static partial class ShareClient
 
     // --- Links made here ----------------------------------------------------------------------
 
+    // In the app's data folder (Settings.AppDataDir), named here so the client stands on its own.
     static readonly string StorePath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "POV", "shares.json");
     static List<Made>? made;

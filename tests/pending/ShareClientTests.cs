@@ -177,6 +177,27 @@ public class ShareClientTests
         if (shown) Assert.True(Banner.Current!.Critical);
     }
 
+    [Theory]
+    [InlineData(200, true)]
+    [InlineData(401, false)]
+    public async Task The_phone_remote_asks_for_a_link_with_the_chosen_lifetime(int status, bool running)
+    {
+        using var service = new Service(r => r.Path == "/api/remote/link"
+            ? (status, """{"url":"https://clips.example/r/xyz"}""") : (404, ""));
+        PhoneRemote.Lifetime = PhoneRemote.Forever;
+        try
+        {
+            var started = await PhoneRemote.Start();
+            Assert.Equal(running, started.Running);
+            Assert.Equal(running ? "https://clips.example/r/xyz" : Loc.T("phoneremote.sign.in.to.pov.first.settings"), started.Url);
+            // A lasting link is a new one.
+            var asked = Encoding.UTF8.GetString(service.Requests.First(r => r.Path == "/api/remote/link").Body);
+            Assert.Contains("\"reset\":true", asked);
+            Assert.Contains("\"lifetime\":\"forever\"", asked);
+        }
+        finally { PhoneRemote.Apply(false); PhoneRemote.Lifetime = PhoneRemote.Session; }
+    }
+
     sealed class SyncProgress(Action<double> report) : IProgress<double>
     {
         public void Report(double value) { lock (this) report(value); }
