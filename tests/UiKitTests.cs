@@ -66,4 +66,26 @@ public class UiKitTests
     {
         Assert.Null(ThemeColor.Parse(text));
     }
+
+    [Fact]
+    public void A_mixer_channel_as_the_default_output_is_named_unless_audio_is_split()
+    {
+        (string, string, bool)[] outputs = [("a", "Speakers (Realtek Audio)", false), ("b", "System (TC-Helicon GoXLR)", true)];
+        Assert.Equal(("System (TC-Helicon GoXLR)", "GoXLR"), MixerDevices.SystemModeOnPart("system", outputs));
+        Assert.Null(MixerDevices.SystemModeOnPart("split", outputs));
+        Assert.Null(MixerDevices.SystemModeOnPart("system", [("a", "Speakers (Realtek Audio)", true), ("b", "System (TC-Helicon GoXLR)", false)]));
+    }
+
+    [Fact]
+    public void A_mixers_whole_mix_as_the_microphone_is_named_with_its_plain_mic_to_use()
+    {
+        (string, string)[] mics = [("1", "Broadcast Stream Mix (TC-Helicon GoXLR)"), ("2", "Chat Mic (TC-Helicon GoXLR)")];
+        Assert.Equal(("Broadcast Stream Mix (TC-Helicon GoXLR)", "GoXLR", "2", "Chat Mic (TC-Helicon GoXLR)"),
+            MixerDevices.MicIsWholeMix("1", mics));
+        Assert.Null(MixerDevices.MicIsWholeMix("2", mics));
+        Assert.Null(MixerDevices.MicIsWholeMix(null, mics));
+        // No plain mic of the mixer among the inputs: still named, with nothing to offer.
+        Assert.Equal(("Stream Mix (Elgato Virtual Audio)", "Elgato Wave Link", null, null),
+            MixerDevices.MicIsWholeMix("s", [("s", "Stream Mix (Elgato Virtual Audio)"), ("r", "Microphone (Realtek Audio)")]));
+    }
 }

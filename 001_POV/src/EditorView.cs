@@ -66,7 +66,7 @@ public sealed partial class EditorView : UserControl
     private readonly Image picture = new() { Stretch = Stretch.Fill };
     private readonly Image still = new() { Stretch = Stretch.Fill, Visibility = Visibility.Collapsed, IsHitTestVisible = false };
     private readonly Canvas overlay = new() { Background = Brushes.Transparent };
-    private readonly TextBlock stageMessage = Ui.Text("", 13, "TextSecondary", isWrapping: true);
+    private readonly TextBlock stageMessage = Ui.Text("", 13, "TextSecondary", wrap: true);
     private readonly TextBlock playIcon = Ui.Icon("\uE768", 14);
     private readonly TextBlock timeText = Ui.Text("0:00.0 / 0:00.0", 13, "TextSecondary");
     private readonly TextBlock rateText = Ui.Text("1×", 12.5, "TextSecondary");
@@ -98,7 +98,7 @@ public sealed partial class EditorView : UserControl
     private readonly Popup hoverPopup = new()
     { AllowsTransparency = true, Placement = System.Windows.Controls.Primitives.PlacementMode.Relative, IsHitTestVisible = false };
     private readonly Image hoverImage = new() { Width = 200, Stretch = Stretch.Uniform };
-    private readonly TextBlock hoverTime = Ui.Text("", 11.5, "Text", isWrapping: false);
+    private readonly TextBlock hoverTime = Ui.Text("", 11.5, "Text", wrap: false);
     private readonly TextBlock titleText = Ui.Text("", 20, "Text", FontWeights.SemiBold);
     private readonly TextBox titleBox = new()
     {

@@ -181,8 +181,8 @@ public sealed class MainWindow : Window
         statusDot.SetResourceReference(Shape.FillProperty, recording ? "Record" : "TextMuted");
         statusText.Text = !recording ? what ?? Loc.T("main.not.recording")
             : session ? Loc.F("main.long.recording.0", what ?? "") : Loc.F("main.recording.0", what ?? "");
-        ((TextBlock)recordButton.Content).Text = recording ? Loc.T("main.pause.recording") : Loc.T("main.start.recording");
-        ((TextBlock)sessionButton.Content).Text = session ? Loc.T("main.stop.long.recording") : Loc.T("main.start.long.recording");
+        recordButton.Content = recording ? Loc.T("main.pause.recording") : Loc.T("main.start.recording");
+        sessionButton.Content = session ? Loc.T("main.stop.long.recording") : Loc.T("main.start.long.recording");
     }
 
     public void ShowLibrary() => Show("home");

@@ -17,7 +17,7 @@ public sealed class AlbumsPage : UserControl {
         this.clips = clips;
         this.openAlbum = openAlbum;
         var root = new StackPanel { Margin = new Thickness(16, 24, 16, 24) };
-        root.Children.Add(Ui.Text(Loc.T("pages.albums"), 24, FontWeight: FontWeights.Bold));
+        root.Children.Add(Ui.Text(Loc.T("pages.albums"), 24, fontWeight: FontWeights.Bold));
 
         // Smart collections have no album behind them — they ask the library
         // a question. Albums below hold clips you chose yourself.
@@ -40,7 +40,7 @@ public sealed class AlbumsPage : UserControl {
                     Loc.T("pages." + string.Join(".", System.Text.RegularExpressions.Regex
                             .Matches(name.ToLowerInvariant(), "[a-z0-9]+")
                             .Select(m => m.Value).Take(6))),
-                    15, FontWeight: FontWeights.SemiBold)),
+                    15, fontWeight: FontWeights.SemiBold)),
             };
             tile.MouseEnter += (_, _) => tile.Background = Ui.Res("SurfaceHover");
             tile.MouseLeave += (_, _) => tile.Background = Ui.Res("Elevated");
@@ -54,7 +54,7 @@ public sealed class AlbumsPage : UserControl {
         var create = Ui.Button(Loc.T("pages.create.album"), "\uE710", "GhostButton", CreateAlbum);
         DockPanel.SetDock(create, Dock.Right);
         albumsHeader.Children.Add(create);
-        albumsHeader.Children.Add(Ui.Text(Loc.T("pages.my.albums"), 16, FontWeight: FontWeights.Bold));
+        albumsHeader.Children.Add(Ui.Text(Loc.T("pages.my.albums"), 16, fontWeight: FontWeights.Bold));
         root.Children.Add(albumsHeader);
         // The negative top margin pulls the one-pixel rule up so it overlaps the header's bottom
         // edge instead of adding a gap.
@@ -122,7 +122,7 @@ public sealed class AlbumsPage : UserControl {
         var frame = new AspectBox {
             Child = new Border { CornerRadius = new CornerRadius(8), ClipToBounds = true, Child = tile },
         };
-        var title = Ui.Text(name, 15.5, FontWeight: FontWeights.SemiBold);
+        var title = Ui.Text(name, 15.5, fontWeight: FontWeights.SemiBold);
         title.Margin = new Thickness(0, 10, 0, 2);
         // The count reads "1 item" for exactly one member and "items" for anything else, including
         // 0.
@@ -177,11 +177,11 @@ public sealed class AlbumsPage : UserControl {
         var folder = Ui.Icon(FolderGlyph, 72, "TextMuted");
         folder.HorizontalAlignment = HorizontalAlignment.Center;
         panel.Children.Add(folder);
-        var title = Ui.Text(heading, 20, FontWeight: FontWeights.Bold);
+        var title = Ui.Text(heading, 20, fontWeight: FontWeights.Bold);
         title.HorizontalAlignment = HorizontalAlignment.Center;
         title.Margin = new Thickness(0, 22, 0, 10);
         panel.Children.Add(title);
-        var body = Ui.Text(message, 14.5, "TextSecondary", Wrap: true);
+        var body = Ui.Text(message, 14.5, "TextSecondary", wrap: true);
         body.TextAlignment = TextAlignment.Center;
         body.MaxWidth = 460;
         panel.Children.Add(body);
@@ -213,7 +213,7 @@ public sealed class GamesPage : UserControl {
                 Loc.T("pages.games.you.record.with.pov.appear")));
             return;
         }
-        root.Children.Add(Ui.Text(Loc.T("pages.your.games"), 26, FontWeight: FontWeights.SemiBold));
+        root.Children.Add(Ui.Text(Loc.T("pages.your.games"), 26, fontWeight: FontWeights.SemiBold));
 
         // The game with the newest clip leads, then every game follows
         // as uniform cards.
@@ -237,7 +237,7 @@ public sealed class GamesPage : UserControl {
         var gameTile = Ui.GameTile(featured.Key, 96, 40);
         gameTile.HorizontalAlignment = HorizontalAlignment.Left;
         info.Children.Add(gameTile);
-        var gameName = Ui.Text(featured.Key, 24, FontWeight: FontWeights.Bold);
+        var gameName = Ui.Text(featured.Key, 24, fontWeight: FontWeights.Bold);
         gameName.Margin = new Thickness(0, 18, 0, 6);
         info.Children.Add(gameName);
         // The date shown belongs to the newest video clip of the featured game.
@@ -250,7 +250,7 @@ public sealed class GamesPage : UserControl {
         grid.Children.Add(info);
         root.Children.Add(grid);
 
-        root.Children.Add(Ui.Text(Loc.T("pages.recently.played"), 22, FontWeight: FontWeights.SemiBold));
+        root.Children.Add(Ui.Text(Loc.T("pages.recently.played"), 22, fontWeight: FontWeights.SemiBold));
         var gamesLine = new UniformWrapPanel {
             MinItemWidth = 170, Gap = 14, Margin = new Thickness(0, 16, 0, 0),
         };
@@ -269,7 +269,7 @@ public sealed class GamesPage : UserControl {
                     },
                 },
             };
-            var title = Ui.Text(g.Key, 14.5, FontWeight: FontWeights.SemiBold);
+            var title = Ui.Text(g.Key, 14.5, fontWeight: FontWeights.SemiBold);
             title.Margin = new Thickness(0, 8, 0, 2);
             var card = new StackPanel {
                 Cursor = Cursors.Hand, Background = Brushes.Transparent,

@@ -360,7 +360,7 @@ public sealed partial class SettingsView : UserControl
                         if (items.Count == 0)
                         {
                             Dialogs.Show(Window.GetWindow(this), Loc.T("settings.every.xbox.capture.in.onedrive.is"),
-                Loc.T("settings.import.xbox.captures"), image: MessageBoxImage.Information);
+                Loc.T("settings.import.xbox.captures"), icon: MessageBoxImage.Information);
                             return;
                         }
                         App.ImportConsoleAsync(items, "Xbox");
@@ -397,7 +397,7 @@ public sealed partial class SettingsView : UserControl
            if (ps5.Count == 0)
            {   // Say which drive was checked.
                Dialogs.Show(Window.GetWindow(this), Loc.F("settings.no.new.ps5.captures.in.0", root),
-            Loc.T("settings.import.ps5.captures"), image: MessageBoxImage.Information);
+            Loc.T("settings.import.ps5.captures"), icon: MessageBoxImage.Information);
                return;
            }
            // Only OK starts the import. The count also picks the singular or plural wording.

@@ -162,7 +162,7 @@ namespace POV
                 caption.Children.Add(tick);
             }
             caption.Children.Add(Ui.Text(theme.Name, 14.5, "Text",
-                weight: FontWeights.SemiBold));
+                fontWeight: FontWeights.SemiBold));
 
             Border button = new()
             {
@@ -211,7 +211,7 @@ namespace POV
                     VerticalAlignment = VerticalAlignment.Center,
                     Children =
                     {
-                        Ui.Text(me.Name, 20, "Text", weight: FontWeights.Bold),
+                        Ui.Text(me.Name, 20, "Text", fontWeight: FontWeights.Bold),
                         Ui.Text("@" + me.Username, 14, "TextSecondary"),
                     }
                 };

@@ -43,7 +43,7 @@ public sealed partial class SettingsView : UserControl
         foreach (var platform in LivePlatform.All.Where(p => ticked.Contains(p.Id)))
         {
             var keyRow = new StackPanel { Margin = new Thickness(22, 4, 0, 8) };
-            keyRow.Children.Add(Ui.Text(Loc.T("settings.sign.in.with.the.app.s.account"), false, "BodyText"));
+            keyRow.Children.Add(Ui.Text(Loc.T("settings.sign.in.with.the.app.s.account"), 12, "BodyText"));
             keyRow.Children.Add(Ui.Hyperlink(Loc.T("settings.create.a.key.here"), () => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Live.KeyPage(platform.Id)) { UseShellExecute = true })));
             var inputRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 4) };
             var hidden = new PasswordBox { Width = 300, Height = 34 };
