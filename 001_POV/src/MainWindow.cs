@@ -65,7 +65,6 @@ public sealed class MainWindow : Window
         if (Application.Current?.TryFindResource("UiFont") is FontFamily font) FontFamily = font;
         liveDot.SetResourceReference(Shape.FillProperty, "Record");
         friendsBadge.SetResourceReference(Border.BackgroundProperty, "Accent");
-        bannerHost.SetResourceReference(Border.BackgroundProperty, "Accent");
         updateHost.SetResourceReference(Border.BackgroundProperty, "Elevated");
 
         // ---- the side list
@@ -166,7 +165,9 @@ public sealed class MainWindow : Window
         var current = settings();
         clips = await Task.Run(() => ClipLibrary.Scan(current).ToList());
         scanned = true;
-        if (place is not ("viewer" or "editor" or "settings" or "admin")) Show(place);
+        // Only the pages built from the library are redrawn.
+        if (place is "home" or "games" or "albums" or "liked" or "tagged" || place.StartsWith("game:") || place.StartsWith("album:"))
+            Show(place);
     }
 
     /// <summary>A Refresh a moment from now, so a burst of changes reads the library once.</summary>
@@ -202,7 +203,7 @@ public sealed class MainWindow : Window
             bannerHost.Visibility = Visibility.Collapsed;
             return;
         }
-        bannerHost.SetResourceReference(Border.BackgroundProperty, banner.Critical ? "Record" : "Accent");
+        bannerHost.Background = Ui.Res(banner.Critical ? "Record" : "Accent");
         bannerHost.Child = Banner.Build(banner, bannerHost.Background, () => ((App)Application.Current).RestartToUpdate());
         bannerHost.Visibility = Visibility.Visible;
     }

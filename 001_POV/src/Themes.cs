@@ -83,9 +83,9 @@ public static class Themes
             await FetchImagesAsync();
             Select(Current.Id);
         }
-        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException)
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException or IOException or UnauthorizedAccessException)
         {
-            // Offline: the remembered list stands until the next refresh.
+            // Offline (or the picture couldn't be kept): the remembered list stands until the next refresh.
         }
     }
 
@@ -112,7 +112,7 @@ public static class Themes
             Select(theme.Id);
             return Result.Unlocked;
         }
-        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException)
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException or IOException or UnauthorizedAccessException)
         {
             return Result.Offline;
         }
@@ -140,8 +140,9 @@ public static class Themes
         }
     }
 
+    // Kept by theme id, with the picture's own extension (jpg or png).
     static string? ImageFile(ThemeInfo theme) =>
-        theme.Image.Length == 0 ? null : Path.Combine(ImageFolder, theme.Id + Path.GetExtension(new Uri(theme.Image).AbsolutePath));
+        theme.Image.Length == 0 ? null : Path.Combine(ImageFolder, theme.Id + Path.GetExtension(theme.Image.Split('?')[0]));
 
     static async Task FetchImagesAsync()
     {
@@ -158,8 +159,15 @@ public static class Themes
 
     static void Save()
     {
-        Directory.CreateDirectory(Settings.AppDataDir);
-        File.WriteAllText(FilePath, JsonSerializer.Serialize(new Saved(Current.Id, unlocked), JsonOptions));
+        try
+        {
+            Directory.CreateDirectory(Settings.AppDataDir);
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(new Saved(Current.Id, unlocked), JsonOptions));
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            // Not remembered: the theme is on for this run, and the server still has the list.
+        }
     }
 
     /// <summary>The theme's colour becomes the accent everywhere (resource references follow it), and its picture the background.</summary>
