@@ -12,7 +12,7 @@ public static class Dialogs
 {
     public static MessageBoxResult Show(string text, string title, MessageBoxButton buttons = MessageBoxButton.OK,
         MessageBoxImage icon = MessageBoxImage.None, string? okText = null)
-        => Show(Application.Current?.MainWindow is { IsVisible: true } main ? main : null, text, title, buttons, icon, okText);
+        => Show((Window?)null, text, title, buttons, icon, okText);
 
     public static MessageBoxResult Show(Window? owner, string text, string title,
         MessageBoxButton buttons = MessageBoxButton.OK, MessageBoxImage icon = MessageBoxImage.None, string? okText = null)
@@ -72,7 +72,8 @@ public static class Dialogs
     /// <summary>A fixed, content-sized dialog window in the theme's colours, centred on its owner.</summary>
     internal static Window Frame(string title, UIElement content, Window? owner = null)
     {
-        owner ??= Application.Current?.MainWindow is { IsVisible: true } main ? main : null;
+        // Only a window on screen can own another (WPF refuses one never shown).
+        owner = owner is { IsVisible: true } ? owner : Application.Current?.MainWindow is { IsVisible: true } main ? main : null;
         var window = new Window
         {
             Title = title,
@@ -83,7 +84,7 @@ public static class Dialogs
             WindowStartupLocation = owner == null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner,
             MinWidth = 360,
         };
-        if (owner != null && owner != window) window.Owner = owner;
+        if (owner != null) window.Owner = owner;
         window.SetResourceReference(Control.BackgroundProperty, "Elevated");
         window.SetResourceReference(Control.ForegroundProperty, "Text");
         return window;
