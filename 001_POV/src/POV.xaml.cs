@@ -644,6 +644,15 @@ public partial class App
         tray.NotifyWithAction(Loc.T("app.pov.closed.unexpectedly"), Loc.F("app.it.was.holding.0.of.gameplay", length), SaveRecovered);
     }
 
+    /// <summary>How long a recovered replay runs, as shown ("1:05"); "a few seconds" when it can't be read.</summary>
+    async Task<string> RecoveredLengthAsync(string file)
+    {
+        // Called at startup, possibly before ffmpegPath is set.
+        var ff = ffmpegPath ?? Ffmpeg.Locate(settings);
+        var seconds = ff == null ? null : await ClipLibrary.ProbeSecondsAsync(ff, file);
+        return seconds is double s && s > 0 ? ClipLibrary.FormatTime(s) : Loc.T("app.a.few.seconds");
+    }
+
     void SaveRecovered()
     {
         foreach (var file in ReplayRecovery.Pending())

@@ -134,6 +134,19 @@ public sealed class ReplayJournal : IDisposable
         }
     }
 
+    /// <summary>Marks every open journal clean: this run is leaving on purpose (logging off, an
+    /// update), so the next start must not take it for a crash.</summary>
+    public static void MarkAllClean()
+    {
+        ReplayJournal[] all;
+        lock (open) all = [.. open];
+        foreach (var journal in all)
+        {
+            try { journal.MarkClean(); }
+            catch (Exception ex) when (ex is IOException or ObjectDisposedException) { }
+        }
+    }
+
     /// <summary>Clean shutdown: the next start won't offer recovery.</summary>
     public void Dispose()
     {
