@@ -229,6 +229,11 @@ public sealed class ReplayDiskFile : IDisposable
         }
         writer.Join(5000);
         foreach (var chunk in dropped) chunk.Release();
+        // Nothing may read from the file once it is closed: a chunk held only here is lost, one
+        // still in memory forgets its place here, so it keeps its memory.
+        List<(BlockBuffer Chunk, long Pos, long Length)> written;
+        lock (gate) written = [.. placed];
+        foreach (var p in written) p.Chunk.TryEvict();
         // A clean close: the next start doesn't offer to recover this replay.
         Journal?.Dispose();
         file.Dispose();
