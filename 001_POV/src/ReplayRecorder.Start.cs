@@ -155,7 +155,9 @@ public sealed partial class ReplayRecorder
 
         // The ring: a run joins the ones before it only when a clip can be cut across them.
         IReplayRing next = fragmentedMp4 ? mp4Ring : tsRing;
-        string shape = string.Join("|", video.Name, video.Codec, Target.Label, Target.ViaScreen, Target.IsDevice, settings.Resolution, settings.Fps, string.Join(",", trackTitles));
+        // What is recorded, not what it is called: a console that reports another game is the same card.
+        string what = Target.Device?.Name ?? Target.Game?.ExePath ?? "monitor " + Target.MonitorIndex;
+        string shape = string.Join("|", video.Name, video.Codec, what, Target.ViaScreen, settings.Resolution, settings.Fps, string.Join(",", trackTitles));
         bool keepPrevious = ReferenceEquals(next, ring) && shape == lastRunShape;
         lock (sessionGate)
         {
