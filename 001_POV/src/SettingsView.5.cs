@@ -201,7 +201,7 @@ public sealed partial class SettingsView : UserControl
         string? url = null;
 
         // Until the first Fill finishes, url is null and this copies an empty string.
-        var copy = Outline(Loc.T("settings.copy.link"), () => { Clipboards.SetText(url ?? ""); status.Text = Loc.T("settings.copied"); });
+        var copy = Outline(Loc.T("settings.copy.link"), () => { FileShareOut.CopyText(url ?? ""); status.Text = Loc.T("settings.copied"); });
         var renew = Outline(Loc.T("settings.new.link"), () => _ = Fill(forever: true));
         renew.Margin = new System.Windows.Thickness(8, 0, 0, 0);
         var hint = Ui.Text(Loc.T("settings.then.add.the.page.to.your"), 13.5, "TextSecondary", wrap: true);
@@ -251,7 +251,7 @@ public sealed partial class SettingsView : UserControl
             link.TextDecorations = System.Windows.TextDecorations.Underline;
             link.Cursor = System.Windows.Input.Cursors.Hand;
             link.Foreground = Res<System.Windows.Media.Brush>("Accent");
-            link.MouseLeftButtonUp += (_, _) => Clipboards.SetText(result.Url);
+            link.MouseLeftButtonUp += (_, _) => FileShareOut.CopyText(result.Url);
             status.Text = result.Running
          ? Loc.F("settings.both.computers.on.the.same", forever
         ? Loc.T("settings.longer.tabs.won.t.expire")
@@ -360,7 +360,7 @@ public sealed partial class SettingsView : UserControl
                         if (items.Count == 0)
                         {
                             Dialogs.Show(Window.GetWindow(this), Loc.T("settings.every.xbox.capture.in.onedrive.is"),
-                Loc.T("settings.import.xbox.captures"), image: MessageBoxImage.Information);
+                Loc.T("settings.import.xbox.captures"), icon: MessageBoxImage.Information);
                             return;
                         }
                         App.ImportConsoleAsync(items, "Xbox");
@@ -397,7 +397,7 @@ public sealed partial class SettingsView : UserControl
            if (ps5.Count == 0)
            {   // Say which drive was checked.
                Dialogs.Show(Window.GetWindow(this), Loc.F("settings.no.new.ps5.captures.in.0", root),
-            Loc.T("settings.import.ps5.captures"), image: MessageBoxImage.Information);
+            Loc.T("settings.import.ps5.captures"), icon: MessageBoxImage.Information);
                return;
            }
            // Only OK starts the import. The count also picks the singular or plural wording.
