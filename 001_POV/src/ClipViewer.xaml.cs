@@ -22,6 +22,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using POV.Playback;
+using LineBreak = System.Windows.Documents.LineBreak;
 
 namespace POV;
 
