@@ -7,7 +7,7 @@ public static partial class EditRender
     /// encoder, else the CPU one), so a converted clip matches the clips recorded here.</summary>
     public static async Task<string[]> MasterEncoderAsync(string ffmpeg)
     {
-        var settings = Settings.Load();
+        var settings = App.CurrentSettings;
         var profile = await Encoders.SelectAsync(ffmpeg, settings, _ => { });
         return (profile ?? Encoders.Build("cpu", "h264", settings)).CodecArgs;
     }

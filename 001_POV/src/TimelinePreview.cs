@@ -9,8 +9,8 @@ namespace POV;
 /// colour, and any overlay pictures laid over it.</summary>
 public static class TimelinePreview
 {
-    // Found once: the panels call this off the UI thread many times in a row.
-    static readonly Lazy<string?> ffmpeg = new(() => Ffmpeg.Locate(Settings.Load()));
+    // Found once (and looked for again while it isn't there): the panels call this many times in a row.
+    static string? ffmpeg;
 
     static string Folder => Path.Combine(Path.GetTempPath(), "POV-edit", "previews");
 
@@ -23,7 +23,8 @@ public static class TimelinePreview
     public static string Compose(IReadOnlyList<string> sources, EditProject project, IReadOnlyList<EditRender.OverlayImage> overlays,
         double at, int segment, int width, int height)
     {
-        var ff = ffmpeg.Value ?? throw new InvalidOperationException(Loc.T("editor.ffmpeg.wasn.t.found.so.clips"));
+        var ff = ffmpeg ??= Ffmpeg.Locate(App.CurrentSettings);
+        if (ff is null) throw new InvalidOperationException(Loc.T("editor.ffmpeg.wasn.t.found.so.clips"));
         if (segment < 0 || segment >= project.Segments.Count || segment >= sources.Count)
             throw new InvalidOperationException("no such segment");
         var seg = project.Segments[segment];
