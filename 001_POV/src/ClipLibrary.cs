@@ -232,3 +232,10 @@ public static class Favorites
         }
     }
 }
+
+public static partial class ClipLibrary
+{
+    /// <summary>Every clip and screenshot in the library as the entries the pages show, newest first.</summary>
+    public static List<ClipEntry> Scan(Settings settings) =>
+        Files(settings).Select(f => new ClipEntry(f.File, f.Game, f.Kind, f.Tag)).ToList();
+}

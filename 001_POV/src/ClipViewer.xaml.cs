@@ -986,7 +986,7 @@ public partial class ClipViewer : UserControl
             foreach (var ext in new[] { ".jpg", ".strip.jpg", ".wave.png" })
             {
                 var old = Path.ChangeExtension(Thumbnails.PathFor(entry.FilePath), ext);
-                if (File.Exists(old)) FileRetry.Move(old, Path.ChangeExtension(Thumbnails.PathFor(target), ext), replaceExisting: true);
+                if (File.Exists(old)) FileRetry.Move(old, Path.ChangeExtension(Thumbnails.PathFor(target), ext), overwrite: true);
             }
             // The entry learns the new path only after the file and its side files have moved.
             entry.Renamed(target);

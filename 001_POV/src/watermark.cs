@@ -25,7 +25,7 @@ public static class Watermark
         if (!settings.WatermarkEnabled || !File.Exists(picture)) return null;
         // The size comes from the first video stream in ffmpeg's probe output. With no match,
         // nothing is re-encoded.
-        var size = Regex.Match((await Ffmpeg.RunAsync(ffmpeg, ["-hide_banner", "-i", clip], TimeSpan.FromSeconds(20))).Log,
+        var size = Regex.Match((await Ffmpeg.RunAsync(ffmpeg, ["-hide_banner", "-i", clip], TimeSpan.FromSeconds(20))).Output,
             @"Video:.*?, (\d{2,5})x(\d{2,5})");
         if (!size.Success) return "couldn't read the video's size";
         var width = int.Parse(size.Groups[1].Value);
