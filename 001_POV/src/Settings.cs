@@ -12,11 +12,11 @@ public sealed class Settings
     // Set when Load finds no saved file.
     [JsonIgnore]
     private bool freshInstall;
-    public string CaptureMode { get; set; }
+    public string CaptureMode { get; set; } = "game";
     public bool RecordOnlyGames { get; set; }
-    public string RecordWindow { get; set; }
-    public string RecordWindowName { get; set; }
-    public List<PickedApp> MoreRecordWindows { get; set; }
+    public string RecordWindow { get; set; } = "";
+    public string RecordWindowName { get; set; } = "";
+    public List<PickedApp> MoreRecordWindows { get; set; } = [];
 
     // The apps it records. The legacy single RecordWindow is the head, so
     // settings from before this reach as one app.
@@ -26,17 +26,17 @@ public sealed class Settings
         : [RecordWindow, .. MoreRecordWindows.Select(a => a.Exe)];
     public int MonitorIndex { get; set; }
     // pc | card | auto — where the picture comes from.
-    public string CaptureSource { get; set; }
-    public string CaptureDevice { get; set; }
-    public string CaptureDeviceMode { get; set; }
-    public string CaptureAudioDeviceId { get; set; }
-    public string ConsoleGame { get; set; }
-    public List<string> ConsoleGames { get; set; }
+    public string CaptureSource { get; set; } = "pc";
+    public string CaptureDevice { get; set; } = "";
+    public string CaptureDeviceMode { get; set; } = "";
+    public string CaptureAudioDeviceId { get; set; } = "";
+    public string ConsoleGame { get; set; } = "";
+    public List<string> ConsoleGames { get; set; } = [];
 
     public bool PhoneRemote { get; set; }
     public bool XboxImport { get; set; }
     public bool Ps5Import { get; set; }
-    public string CaptureHdr { get; set; }
+    public string CaptureHdr { get; set; } = "auto";
     /// <summary>
     /// These read CaptureDevice.Length, so they need the non-null value Normalize guarantees. An
     /// unplugged device name left empty means the PC is used.
@@ -49,20 +49,20 @@ public sealed class Settings
     public bool UsesCard => RecordsCard || AutoSwitch;
     // auto, low, standard, high, or custom.
     public string QualityPreset { get; set; }
-    public string Resolution { get; set; }
+    public string Resolution { get; set; } = "1080p";
     // bitrate | quality — an average rate, or a quality level that lets the
     // bitrate run where the video asks for it.
-    public string RateControl { get; set; }
+    public string RateControl { get; set; } = "bitrate";
     // The NVENC quality dial (CQ) — lower is sharper.
-    public int ConstantQuality { get; set; }
+    public int ConstantQuality { get; set; } = 23;
     // The ceiling when the rate varies.
     public int MaxBitrateMbps { get; set; }
     // How hard the encoder works on each frame.
-    public int EncoderSpeed { get; set; }
-    public int Fps { get; set; }
-    public int BitrateMbps { get; set; }
-    public string Codec { get; set; }
-    public string Encoder { get; set; }
+    public int EncoderSpeed { get; set; } = 4;
+    public int Fps { get; set; } = 60;
+    public int BitrateMbps { get; set; } = 30;
+    public string Codec { get; set; } = "h264";
+    public string Encoder { get; set; } = "auto";
     /// <summary>
     /// FFmpeg is asked for 60% of BitrateMbps, rounded, and never below 2. So 50 gives 30 and 3
     /// gives 2.
@@ -73,110 +73,110 @@ public sealed class Settings
     public int EffectiveBitrateMbps => PerformanceMode
         ? Math.Max(2, (int)Math.Round(BitrateMbps * 0.6))
         : BitrateMbps;
-    public int BufferSeconds { get; set; }
+    public int BufferSeconds { get; set; } = 30;
     public bool ShowCursor { get; set; }
     public bool InMemoryBuffer { get; set; }
     // Where the replay buffer lives — auto, ram or disk.
     public string ReplayStorage { get; set; }
-    public string ReplayDrive { get; set; }
-    public List<string> ScreenCaptureGames { get; set; }
+    public string ReplayDrive { get; set; } = "";
+    public List<string> ScreenCaptureGames { get; set; } = [];
     public bool CaptionsConsented { get; set; }
     // base, small or turbo.
-    public string CaptionsModel { get; set; }
-    public string CaptionsLanguage { get; set; }
+    public string CaptionsModel { get; set; } = "base";
+    public string CaptionsLanguage { get; set; } = "auto";
     public bool CaptionsTranslate { get; set; }
     public bool CaptionsUseGpu { get; set; }
-    public string CaptionsVoices { get; set; }
+    public string CaptionsVoices { get; set; } = "mic";
     public bool CaptionsCensor { get; set; }
     // The in-app preview — the app's own renderer (pov) or the OS's
     // (windows) — and how it decodes.
-    public string Player { get; set; }
-    public string PlayerDecode { get; set; }
+    public string Player { get; set; } = "pov";
+    public string PlayerDecode { get; set; } = "auto";
     public bool QuietMode { get; set; }
     public bool ShowRecorderDetails { get; set; }
-    public bool CheckForUpdates { get; set; }
+    public bool CheckForUpdates { get; set; } = true;
     public bool CopyScreenshots { get; set; }
-    public bool AutoLowerQuality { get; set; }
+    public bool AutoLowerQuality { get; set; } = true;
     public bool FreshAfterSave { get; set; }
     public bool FreshAfterAutoClips { get; set; }
     // manual | session | off
-    public string RecordingMode { get; set; }
-    public bool ScreenshotsEnabled { get; set; }
-    public List<AudioRow> AudioRows { get; set; }
-    public int AudioBitrateKbps { get; set; }
+    public string RecordingMode { get; set; } = "manual";
+    public bool ScreenshotsEnabled { get; set; } = true;
+    public List<AudioRow> AudioRows { get; set; } = [];
+    public int AudioBitrateKbps { get; set; } = 192;
     public bool MixerNoteShown { get; set; }
-    public bool CaptureSystemAudio { get; set; }
-    public string AudioMode { get; set; }
+    public bool CaptureSystemAudio { get; set; } = true;
+    public string AudioMode { get; set; } = "system";
     public bool CaptureMicrophone { get; set; }
-    public string MicrophoneDeviceId { get; set; }
+    public string MicrophoneDeviceId { get; set; } = "";
     public bool MicNoiseSuppression { get; set; }
     public bool MicNoiseGate { get; set; }
-    public int MicNoiseGateDb { get; set; }
+    public int MicNoiseGateDb { get; set; } = -50;
     public int MicGainDb { get; set; }
     public bool MicAutoLevel { get; set; }
     public bool MonoMicrophone { get; set; }
     public bool PushToTalk { get; set; }
-    public string PushToTalkKey { get; set; }
+    public string PushToTalkKey { get; set; } = "V";
     public bool SeparateAudioTracks { get; set; }
-    public string Hotkey { get; set; }
-    public string ScreenshotHotkey { get; set; }
-    public string SessionHotkey { get; set; }
-    public string SessionPauseHotkey { get; set; }
-    public string SwitchGameHotkey { get; set; }
-    public string BookmarkHotkey { get; set; }
-    public string ToggleRecordingHotkey { get; set; }
+    public string Hotkey { get; set; } = "Alt+F10";
+    public string ScreenshotHotkey { get; set; } = "Alt+F12";
+    public string SessionHotkey { get; set; } = "Alt+F9";
+    public string SessionPauseHotkey { get; set; } = "";
+    public string SwitchGameHotkey { get; set; } = "";
+    public string BookmarkHotkey { get; set; } = "Alt+F8";
+    public string ToggleRecordingHotkey { get; set; } = "";
     /// <summary>
     /// KeepSeconds makes the buffer as long as the longest of these and BufferSeconds. With 30 and
     /// hotkeys of 60 and 120 it is 120. An empty list skips Max, which would throw on an empty
     /// sequence.
     /// </summary>
-    public List<ClipHotkey> ExtraClipHotkeys { get; set; }
+    public List<ClipHotkey> ExtraClipHotkeys { get; set; } = [];
 
     // How much the buffer has to hold — the longest of the clip hotkeys.
     [JsonIgnore]
     public int KeepSeconds => ExtraClipHotkeys.Count == 0
         ? BufferSeconds
         : Math.Max(BufferSeconds, ExtraClipHotkeys.Max(h => h.Seconds));
-    public string ClipsFolder { get; set; }
-    public bool PlaySounds { get; set; }
-    public int SoundVolume { get; set; }
+    public string ClipsFolder { get; set; } = DefaultClipsFolder;
+    public bool PlaySounds { get; set; } = true;
+    public int SoundVolume { get; set; } = 50;
     public bool AutoClipSounds { get; set; }
     public bool DiscordRichPresence { get; set; }
     public bool ShowSharesOnProfile { get; set; }
     public bool AnonymousUsageCount { get; set; }
-    public string ClipSoundPath { get; set; }
+    public string ClipSoundPath { get; set; } = "";
     public bool WatermarkEnabled { get; set; }
-    public string Language { get; set; }
+    public string Language { get; set; } = "";
     public bool? FirstRunDone { get; set; }
     public bool HotkeysPassThrough { get; set; }
     public bool CloudFreeLocalCopies { get; set; }
     public DateTime NewSince { get; set; }
-    public string ShareTags { get; set; }
-    public List<string> ShareVerticalFor { get; set; }
-    public double ShareCropPosition { get; set; }
-    public string ShareFill { get; set; }
-    public int DiscordMb { get; set; }
-    public List<string> ShareLastTargets { get; set; }
-    public int KeepSharedDays { get; set; }
+    public string ShareTags { get; set; } = "";
+    public List<string> ShareVerticalFor { get; set; } = [];
+    public double ShareCropPosition { get; set; } = 0.5;
+    public string ShareFill { get; set; } = "crop";
+    public int DiscordMb { get; set; } = 10;
+    public List<string> ShareLastTargets { get; set; } = [];
+    public int KeepSharedDays { get; set; } = 14;
     public bool ShareApiPosting { get; set; }
     public bool CameraEnabled { get; set; }
-    public string CameraDevice { get; set; }
-    public string CameraMode { get; set; }
+    public string CameraDevice { get; set; } = "";
+    public string CameraMode { get; set; } = "";
     public int CameraRotation { get; set; }
     public bool CameraMirror { get; set; }
-    public string CameraLayout { get; set; }
-    public string CameraShape { get; set; }
+    public string CameraLayout { get; set; } = "corner";
+    public string CameraShape { get; set; } = "square";
     public double CameraX { get; set; }
     public double CameraY { get; set; }
-    public double CameraSize { get; set; }
-    public double CameraSplit { get; set; }
+    public double CameraSize { get; set; } = 0.25;
+    public double CameraSplit { get; set; } = 0.35;
     public bool CameraBurnIn { get; set; }
     public int CameraDelayMs { get; set; }
-    public string WatermarkPosition { get; set; }
-    public string WatermarkFile { get; set; }
+    public string WatermarkPosition { get; set; } = "br";
+    public string WatermarkFile { get; set; } = "";
     public bool ShowOverlay { get; set; }
     public bool ShowStatsOverlay { get; set; }
-    public string StatsOverlayCorner { get; set; }
+    public string StatsOverlayCorner { get; set; } = "top-right";
     public bool StartWithWindows { get; set; }
     public bool StartMinimized { get; set; }
     public int StorageLimitGb { get; set; }
@@ -184,29 +184,29 @@ public sealed class Settings
     // limit.
     public bool AutoDeleteOldest { get; set; }
     public bool OldClipsFoldersMerged { get; set; }
-    public List<string> ExtraLibraryFolders { get; set; }
-    public string FfmpegPath { get; set; }
+    public List<string> ExtraLibraryFolders { get; set; } = [];
+    public string FfmpegPath { get; set; } = "";
     public bool AutoClipEnabled { get; set; }
-    public int AutoClipSeconds { get; set; }
+    public int AutoClipSeconds { get; set; } = 20;
     public bool AutoClipCs2 { get; set; }
     public bool AutoClipDota2 { get; set; }
     public bool AutoClipLeague { get; set; }
     public bool AutoClipMinecraft { get; set; }
     public bool AutoClipDeaths { get; set; }
     // off | picked | all
-    public string GunshotMode { get; set; }
-    public List<string> GunshotGames { get; set; }
-    public string GunshotSensitivity { get; set; }
+    public string GunshotMode { get; set; } = "off";
+    public List<string> GunshotGames { get; set; } = [];
+    public string GunshotSensitivity { get; set; } = "medium";
     public bool VoiceClipping { get; set; }
     public bool LiveEnabled { get; set; }
-    public string LivePlatform { get; set; }
+    public string LivePlatform { get; set; } = "twitch";
     // Streams to more than one platform at once. Empty means the single
     // platform above — settings from before the list existed.
-    public List<string> LivePlatforms { get; set; }
-    public string LiveChannel { get; set; }
+    public List<string> LivePlatforms { get; set; } = [];
+    public string LiveChannel { get; set; } = "";
     // A platform's target name is private to it, so each keeps its own —
     // switching platform must not take the other one's.
-    public Dictionary<string, string> LiveChannels { get; set; }
+    public Dictionary<string, string> LiveChannels { get; set; } = new();
 
     /// <summary>
     /// An empty list means the single LivePlatform.
@@ -225,15 +225,15 @@ public sealed class Settings
         return platform == LivePlatform ? LiveChannel : "";
     }
 
-    public string LiveQuality { get; set; }
-    public int LiveMonitor { get; set; }
-    public bool LiveGameAudio { get; set; }
+    public string LiveQuality { get; set; } = "720p30";
+    public int LiveMonitor { get; set; } = -1;
+    public bool LiveGameAudio { get; set; } = true;
     public bool LiveVoiceChat { get; set; }
     public bool LiveMicrophone { get; set; }
-    public string LiveHotkey { get; set; }
+    public string LiveHotkey { get; set; } = "";
     public bool LiveConfirmed { get; set; }
-    public List<string> GameExecutables { get; set; }
-    public List<string> IgnoredExecutables { get; set; }
+    public List<string> GameExecutables { get; set; } = [];
+    public List<string> IgnoredExecutables { get; set; } = [];
     public static string LoadError { get; private set; }
 
     // Loads the settings, writing out any fields newer than the file.

@@ -16,7 +16,7 @@ public sealed partial class SettingsView : UserControl
     /// <summary>
     /// Values are seconds, so "2 minutes" is 120.
     /// </summary>
-    static readonly (string, int)[] ClipLengths =
+    static readonly (string Label, int Value)[] ClipLengths =
     [
         ("15 seconds", 15),
         ("30 seconds", 30),

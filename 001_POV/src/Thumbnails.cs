@@ -57,7 +57,13 @@ public static class Thumbnails
     }
 
     static bool Fresh(string poster, string clip) =>
-        File.Exists(poster) && (!File.Exists(clip) || File.GetLastWriteTimeUtc(poster) >= File.GetLastWriteTimeUtc(clip));
+        File.Exists(poster) && (!File.Exists(clip) || NewerThan(poster, clip));
+
+    /// <summary>Whether the cached file was made after the clip last changed. Drives keep times
+    /// to different steps (FAT to two seconds, rounded up), so two seconds' difference counts as
+    /// the same moment.</summary>
+    internal static bool NewerThan(string cached, string clip) =>
+        File.GetLastWriteTimeUtc(cached) >= File.GetLastWriteTimeUtc(clip) - TimeSpan.FromSeconds(2);
 
     static async Task MakeAsync(string ffmpeg, string clip, string poster)
     {
@@ -74,7 +80,6 @@ public static class Thumbnails
                 if (code == 0 && File.Exists(temp) && new FileInfo(temp).Length > 0)
                 {
                     FileRetry.Move(temp, poster, overwrite: true);
-                    ThumbnailCache.Forget(clip);
                     return;
                 }
             }
@@ -124,6 +129,5 @@ public static class Thumbnails
             try { File.Delete(Path.ChangeExtension(poster, ext)); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         }
-        ThumbnailCache.Forget(clip);
     }
 }
