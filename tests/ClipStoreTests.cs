@@ -20,6 +20,9 @@ public class ClipStoreTests
         // Unix gives these folders only once they exist.
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(root, "data")).FullName);
+        // Videos, where the clips go when the clips folder can't be used.
+        var videos = Directory.CreateDirectory(Path.Combine(root, "videos")).FullName;
+        File.WriteAllText(Path.Combine(root, "config", "user-dirs.dirs"), $"XDG_VIDEOS_DIR=\"{videos}\"\n");
     }
 
     const string Ffmpeg = "/usr/bin/ffmpeg";
@@ -208,6 +211,31 @@ public class ClipStoreTests
 
         reread.Removed(renamed);
         Assert.False(new SavedClips(list).Contains(renamed));
+    }
+
+    [Fact]
+    public void Startup_moves_the_old_clips_folder_in_once_and_gives_up_an_unusable_folder()
+    {
+        lock (SettingsFile.Gate)
+        {
+            var old = Touch(Path.Combine(Settings.FallbackClipsFolder, "Apex", "Apex 2026-01-02 10-11-12.mp4"));
+            var clips = NewFolder();
+            Touch(Path.Combine(clips, "Apex", "Apex 2026-01-02 10-11-12.mp4"));
+            var s = new Settings { ClipsFolder = clips };
+            var log = new List<string>();
+
+            Assert.True(Migration.PrepareClipsFolder(s, log.Add));
+            Assert.True(s.OldClipsFoldersMerged);
+            Assert.False(File.Exists(old));
+            // The name was taken, so the moved clip is numbered.
+            Assert.True(File.Exists(Path.Combine(clips, "Apex", "Apex 2026-01-02 10-11-12 (2).mp4")));
+            Assert.False(Migration.PrepareClipsFolder(s, log.Add));
+
+            // A folder that can't be made (here: under a file) gives way to Videos.
+            s.ClipsFolder = Path.Combine(Touch(Path.Combine(NewFolder(), "a file")), "clips");
+            Assert.True(Migration.PrepareClipsFolder(s, log.Add));
+            Assert.Equal(Settings.FallbackClipsFolder, s.ClipsFolder);
+        }
     }
 
     // ---------------------------------------------------------------- files

@@ -48,7 +48,8 @@ public static class Migration
         }
         if (!settings.OldClipsFoldersMerged)
         {
-            if (!SameFolder(settings.ClipsFolder, Settings.FallbackClipsFolder) && Directory.Exists(Settings.FallbackClipsFolder))
+            // A clips folder inside the old one (or around it) would be moved into itself.
+            if (!Nested(settings.ClipsFolder, Settings.FallbackClipsFolder) && Directory.Exists(Settings.FallbackClipsFolder))
                 Merge(Settings.FallbackClipsFolder, settings.ClipsFolder, log);
             settings.OldClipsFoldersMerged = true;
             changed = true;
@@ -103,6 +104,17 @@ public static class Migration
             }
         }
         if (moved > 0) log($"moved {moved} files from the old clips folder {from} into {to}");
+    }
+
+    static bool Nested(string a, string b)
+    {
+        try
+        {
+            var x = Path.TrimEndingDirectorySeparator(Path.GetFullPath(a)) + Path.DirectorySeparatorChar;
+            var y = Path.TrimEndingDirectorySeparator(Path.GetFullPath(b)) + Path.DirectorySeparatorChar;
+            return x.StartsWith(y, StringComparison.OrdinalIgnoreCase) || y.StartsWith(x, StringComparison.OrdinalIgnoreCase);
+        }
+        catch (Exception ex) when (ex is ArgumentException or NotSupportedException) { return true; }
     }
 
     static bool SameFolder(string a, string b)
