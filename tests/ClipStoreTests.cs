@@ -238,6 +238,23 @@ public class ClipStoreTests
         }
     }
 
+    [Fact]
+    public void The_diagnostics_report_carries_the_log_end_without_the_user_name()
+    {
+        var user = Environment.UserName;
+        Directory.CreateDirectory(Settings.AppDataDir);
+        var lines = Enumerable.Range(1, 200).Select(i => $"line {i}").Append($"saved C:\\Users\\{user}\\clip.mp4");
+        File.WriteAllLines(Path.Combine(Settings.AppDataDir, "pov.log"), lines);
+
+        var report = Diagnostics.Report(new Settings { ClipsFolder = NewFolder() }, null, "1.2.3");
+
+        Assert.StartsWith("POV 1.2.3", report);
+        Assert.Contains("saved C:\\Users\\USER\\clip.mp4", report);
+        Assert.DoesNotContain(user, report, StringComparison.OrdinalIgnoreCase);
+        Assert.Contains("line 200", report);
+        Assert.DoesNotContain("line 100\n", report);   // only the end of a long log
+    }
+
     // ---------------------------------------------------------------- files
 
     [Fact]
