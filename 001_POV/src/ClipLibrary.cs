@@ -32,7 +32,7 @@ public sealed class ClipEntry : INotifyPropertyChanged
     // The file this entry stands for right now: rename and move change it, so nothing caches the path.
     public string FilePath { get; private set; }
 
-    public ClipEntry(FileInfo file, string game, ClipKind kind, string tag = null)
+    public ClipEntry(FileInfo file, string game, ClipKind kind, string? tag = null)
     {
         FilePath = file.FullName;
         fileName = Path.GetFileNameWithoutExtension(file.Name);
