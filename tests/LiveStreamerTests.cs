@@ -29,9 +29,9 @@ public class LiveStreamerTests
             0, 320, 240, 30, 1000, 128, false, "cpu", [false, false, false], ""));
 
         var first = server.Next();
-        Assert.Equal("key", first.Key);
         (byte Type, uint Timestamp, byte[] Body) m;
         do m = first.Take(); while (m.Type != 9 || m.Body[1] != 1);   // a coded frame
+        Assert.Equal("key", first.Key);
         first.Drop();
 
         // The output comes back on its own, sends the stream's headers again, then a keyframe first.
