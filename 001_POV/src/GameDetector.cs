@@ -198,7 +198,7 @@ public sealed class GameDetector : IDisposable
             // a game on another drive, a game mode that letterboxes its window, or an app
             // that isn't a game at all.
             if (!exe.Equals("explorer.exe", StringComparison.OrdinalIgnoreCase))
-                return new GameInfo(pid, path, DisplayName(path), hwnd);
+                return new GameInfo((int)pid, path, DisplayName(path), hwnd);
             return null;
         }
         // The ignore list is checked before Remote Play and GameExecutables, so it beats both.
@@ -207,7 +207,7 @@ public sealed class GameDetector : IDisposable
         // A console game running through a Remote Play client: keep capturing whatever it is. The
         // player - not the window title - names the game.
         if (RemotePlayApps.TryGetValue(exe, out var remoteGame))
-            return new GameInfo(pid, path, s.ConsoleGame.Length > 0 ? s.ConsoleGame : remoteGame, hwnd);
+            return new GameInfo((int)pid, path, s.ConsoleGame.Length > 0 ? s.ConsoleGame : remoteGame, hwnd);
 
         // A listed executable skips NotGames, the tool rules and the library/fullscreen test, but
         // not the ignore list.
@@ -223,7 +223,7 @@ public sealed class GameDetector : IDisposable
         // monitor counts.
         if (!trusted && !inLibrary && !CoversMonitor(hwnd)) return null;
 
-        return new GameInfo(pid, path, DisplayName(path), hwnd);
+        return new GameInfo((int)pid, path, DisplayName(path), hwnd);
     }
 
     /// <summary>Tools and underlying runtime installers that fill the screen exactly and so pass

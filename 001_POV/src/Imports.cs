@@ -177,6 +177,13 @@ public static class ConsoleImport
         return (game, taken);
     }
 
+    /// <summary>The drives a PS5 has exported to: every ready local drive with a PS5\CREATE folder.</summary>
+    public static List<string> Ps5Drives() =>
+        DriveInfo.GetDrives()
+            .Where(d => d.DriveType is DriveType.Removable or DriveType.Fixed && d.IsReady
+                && Directory.Exists(Path.Combine(d.Name, "PS5", "CREATE")))
+            .Select(d => d.Name).ToList();
+
     public static List<ImportItem> FindPs5(string root)
     {
         string create = Directory.Exists(Path.Combine(root, "PS5", "CREATE"))
