@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Xunit;
 
 namespace POV.Tests;
@@ -127,5 +128,190 @@ public class EditorTests
         Assert.Equal(1, project.TrackVolume("Other sounds"));
         project.TrackVolumes["music"] = 0.8;
         Assert.Equal(0.8, project.TrackVolume("Music"));
+    }
+}
+
+
+// A real render with the ffmpeg on the PATH (CI installs Debian's).
+public class EditRenderTests
+{
+    static string Ffmpeg()
+    {
+        var found = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)
+            .Select(d => Path.Combine(d, OperatingSystem.IsWindows() ? "ffmpeg.exe" : "ffmpeg"))
+            .FirstOrDefault(File.Exists);
+        Assert.True(found != null, "ffmpeg isn't on the PATH");
+        return found!;
+    }
+
+    static async Task<string> TestClipAsync(string ffmpeg, string folder)
+    {
+        var clip = Path.Combine(folder, "source.mp4");
+        var psi = new ProcessStartInfo(ffmpeg) { RedirectStandardError = true, UseShellExecute = false };
+        foreach (var a in new[] { "-v", "error", "-f", "lavfi", "-i", "testsrc2=size=320x240:rate=30:duration=4",
+                     "-f", "lavfi", "-i", "sine=frequency=440:duration=4", "-c:v", "libx264", "-preset", "ultrafast",
+                     "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest", "-y", clip })
+            psi.ArgumentList.Add(a);
+        using var p = Process.Start(psi)!;
+        await p.WaitForExitAsync();
+        Assert.Equal(0, p.ExitCode);
+        return clip;
+    }
+
+    [Fact]
+    public async Task A_trimmed_cropped_two_clip_edit_renders_at_its_length_and_shape()
+    {
+        var ffmpeg = Ffmpeg();
+        var folder = Directory.CreateTempSubdirectory("pov-render-").FullName;
+        try
+        {
+            var clip = await TestClipAsync(ffmpeg, folder);
+            var project = new EditProject
+            {
+                Aspect = 1, Fill = "crop",
+                Segments =
+                {
+                    new EditSegment { Path = clip, In = 0.5, Out = 1.5, Duration = 4, CropPosition = 0 },
+                    new EditSegment { Path = clip, In = 2, Out = 3.5, Duration = 4 },
+                },
+            };
+            var output = Path.Combine(folder, "edit.mp4");
+            var result = await EditRender.ExportAsync(ffmpeg, project, output, (_, _) => { }, CancellationToken.None);
+            Assert.True(result.Ok, result.Message);
+
+            var info = await EditRender.ProbeAsync(ffmpeg, output);
+            Assert.NotNull(info);
+            Assert.Equal((240, 240), (info!.Width, info.Height));
+            Assert.Equal(2.5, project.OutputDuration(), 3);
+            Assert.InRange(info.Duration, 2.4, 2.6);
+            Assert.Equal(new FileInfo(output).Length, result.Bytes);
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    static async Task<byte[]> FrameAsync(string ffmpeg, string file, double at)
+    {
+        var psi = new ProcessStartInfo(ffmpeg) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+        foreach (var a in new[] { "-v", "error", "-ss", at.ToString(System.Globalization.CultureInfo.InvariantCulture), "-i", file,
+                     "-frames:v", "1", "-f", "rawvideo", "-pix_fmt", "rgb24", "-" })
+            psi.ArgumentList.Add(a);
+        using var p = Process.Start(psi)!;
+        var bytes = new MemoryStream();
+        var copy = p.StandardOutput.BaseStream.CopyToAsync(bytes);
+        await p.StandardError.ReadToEndAsync();
+        await copy;
+        await p.WaitForExitAsync();
+        return bytes.ToArray();
+    }
+
+    [Fact]
+    public async Task A_drawn_overlay_shows_only_in_its_time_and_fades_in()
+    {
+        var ffmpeg = Ffmpeg();
+        var folder = Directory.CreateTempSubdirectory("pov-render-").FullName;
+        var painter = EditRender.Painter;
+        try
+        {
+            var clip = await TestClipAsync(ffmpeg, folder);
+            // The painter is WPF's in the app; here a white 40x40 PNG stands for what it draws.
+            var white = Path.Combine(folder, "white.png");
+            using (var p = Process.Start(new ProcessStartInfo(ffmpeg, ["-v", "error", "-f", "lavfi", "-i", "color=white:s=40x40", "-frames:v", "1", "-y", white]))!)
+                await p.WaitForExitAsync();
+            EditRender.Painter = (overlays, _, _, _) => Task.FromResult(overlays
+                .Select(o => new EditRender.OverlayImage(white, 0, 0, o.Start, o.End, o.FadeIn, o.FadeOut)).ToList());
+            var project = new EditProject { Segments = { new EditSegment { Path = clip, In = 0, Out = 4, Duration = 4 } } };
+            project.Overlays.Add(new EditOverlay { Kind = "rect", Start = 1, End = 3, FadeIn = 1, FadeOut = 0 });
+            var output = Path.Combine(folder, "overlay.mp4");
+            var result = await EditRender.ExportAsync(ffmpeg, project, output, (_, _) => { }, CancellationToken.None);
+            Assert.True(result.Ok, result.Message);
+
+            // The top-left pixel of the 320-wide frame: white while fully in, mid-way through the
+            // fade, and the test picture before and after.
+            int Grey(byte[] rgb) => (rgb[0] + rgb[1] + rgb[2]) / 3;
+            var before = Grey(await FrameAsync(ffmpeg, output, 0.5));
+            var half = Grey(await FrameAsync(ffmpeg, output, 1.5));
+            var full = Grey(await FrameAsync(ffmpeg, output, 2.5));
+            var after = Grey(await FrameAsync(ffmpeg, output, 3.5));
+            Assert.True(full > 240, $"full {full}");
+            Assert.InRange(half, before + 40, full - 40);
+            Assert.True(after < 200 && before < 200, $"before {before}, after {after}");
+        }
+        finally
+        {
+            EditRender.Painter = painter;
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
+    public async Task A_clip_that_cant_be_read_fails_the_export_without_a_file()
+    {
+        var ffmpeg = Ffmpeg();
+        var folder = Directory.CreateTempSubdirectory("pov-render-").FullName;
+        try
+        {
+            var broken = Path.Combine(folder, "broken.mp4");
+            File.WriteAllText(broken, "not a video");
+            var project = new EditProject { Segments = { new EditSegment { Path = broken, In = 0, Out = 2, Duration = 2 } } };
+            var output = Path.Combine(folder, "edit.mp4");
+            var result = await EditRender.ExportAsync(ffmpeg, project, output, (_, _) => { }, CancellationToken.None);
+            Assert.False(result.Ok);
+            Assert.False(File.Exists(output));
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Theory]
+    // A lone track is the clip's sound; a split recording plays its parts and leaves its Mix out.
+    [InlineData(new string[0], new EditRender.Role[0])]
+    [InlineData(new[] { "" }, new[] { EditRender.Role.Game })]
+    [InlineData(new[] { "Mix", "Game", "Microphone" }, new[] { EditRender.Role.Mix, EditRender.Role.Game, EditRender.Role.Mic })]
+    [InlineData(new[] { "Mix", "Music" }, new[] { EditRender.Role.Game, EditRender.Role.Extra })]
+    [InlineData(new[] { "Game", "Voice chat", "" }, new[] { EditRender.Role.Game, EditRender.Role.Voice, EditRender.Role.Silent })]
+    public void Tracks_get_their_roles_from_their_titles(string[] titles, EditRender.Role[] roles) =>
+        Assert.Equal(roles, EditRender.Roles(new SourceInfo(1280, 720, 30, 4, titles)));
+
+    [Fact]
+    public void Track_gains_follow_the_project_levels_and_leave_music_out()
+    {
+        var project = new EditProject { GameVolume = 0.5, MicVolume = 2 };
+        var segment = new EditSegment { TrackVolumes = { ["Microphone"] = 0.5 } };
+        var gains = EditRender.TrackGains(["Mix", "Game", "Microphone", "Music"], project, 0.8, segment);
+        Assert.Equal(new[] { 0f, 0.4f, 0.8f, 0f }, gains.Select(g => MathF.Round(g, 4)));
+        project.TrackVolumes["Music"] = 1;
+        Assert.Equal(0.8f, EditRender.TrackGains(["Mix", "Game", "Music"], project, 0.8, segment)[2], 4);
+    }
+
+    [Theory]
+    [InlineData(0, "original", 1280, 720)]
+    [InlineData(9.0 / 16, "1080", 1080, 1920)]
+    [InlineData(1, "720", 720, 720)]
+    [InlineData(0, "size", 1280, 720)]
+    public void The_frame_follows_the_shape_and_the_quality(double aspect, string quality, int width, int height)
+    {
+        var project = new EditProject { Aspect = aspect, Export = { Quality = quality } };
+        var (w, h, fps) = EditRender.Canvas(project, new SourceInfo(1280, 720, 59.94, 4, []));
+        Assert.Equal((width, height, 60), (w, h, fps));
+    }
+
+    [Theory]
+    [InlineData(256, 128, true)]
+    [InlineData(16, 64, false)]        // a side under 32 px
+    [InlineData(2000, 500, false)]     // a side over 1024 px
+    public void A_watermark_picture_is_taken_only_within_its_sizes(int width, int height, bool taken)
+    {
+        var file = Path.Combine(Path.GetTempPath(), $"pov-mark-{Guid.NewGuid():N}.png");
+        // Only the header is read: the PNG signature and the IHDR chunk's width and height.
+        var png = new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13, 0x49, 0x48, 0x44, 0x52 }
+            .Concat(BitConverter.GetBytes(width).Reverse()).Concat(BitConverter.GetBytes(height).Reverse()).Concat(new byte[16]).ToArray();
+        File.WriteAllBytes(file, png);
+        try
+        {
+            var name = Watermark.Import(file, out var error);
+            Assert.Equal(taken, name != null);
+            Assert.Equal(name == null, error != null);
+            if (name != null) File.Delete(Watermark.PathOf(name));
+        }
+        finally { File.Delete(file); }
     }
 }

@@ -18,6 +18,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
@@ -987,7 +988,7 @@ public partial class ClipViewer : UserControl
             foreach (var ext in new[] { ".jpg", ".strip.jpg", ".wave.png" })
             {
                 var old = Path.ChangeExtension(Thumbnails.PathFor(entry.FilePath), ext);
-                if (File.Exists(old)) FileRetry.Move(old, Path.ChangeExtension(Thumbnails.PathFor(target), ext), replaceExisting: true);
+                if (File.Exists(old)) FileRetry.Move(old, Path.ChangeExtension(Thumbnails.PathFor(target), ext), overwrite: true);
             }
             // The entry learns the new path only after the file and its side files have moved.
             entry.Renamed(target);
