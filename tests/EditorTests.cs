@@ -244,6 +244,29 @@ public class EditRenderTests
     }
 
     [Fact]
+    public async Task A_cancelled_export_stops_and_leaves_no_file()
+    {
+        var ffmpeg = Ffmpeg();
+        var folder = Directory.CreateTempSubdirectory("pov-render-").FullName;
+        try
+        {
+            var clip = await TestClipAsync(ffmpeg, folder);
+            // Smooth slow motion over the whole clip at 1080p takes far longer than the wait.
+            EditSegment Slow() => new() { Path = clip, In = 0, Out = 4, Duration = 4, Speeds = { new EditSpeed { From = 0, To = 4, Speed = 0.25, Smooth = true } } };
+            var project = new EditProject { Export = { Quality = "1080" }, Segments = { Slow(), Slow(), Slow() } };
+            var output = Path.Combine(folder, "edit.mp4");
+            using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+            var watch = Stopwatch.StartNew();
+            var result = await EditRender.ExportAsync(ffmpeg, project, output, (_, _) => { }, cancel.Token);
+            Assert.False(result.Ok);
+            Assert.False(File.Exists(output));
+            // Left to finish, this takes several times as long.
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(5), $"took {watch.Elapsed.TotalSeconds:0.0} s");
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
     public async Task A_clip_that_cant_be_read_fails_the_export_without_a_file()
     {
         var ffmpeg = Ffmpeg();

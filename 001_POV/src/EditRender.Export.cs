@@ -40,7 +40,8 @@ public static partial class EditRender
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(output))!);
             var (graph, video, audio, total) = await BuildAsync(project, sources, canvas, work, !gif);
             var chains = new List<string>(graph.Chains);
-            var args = new List<string> { "-hide_banner", "-loglevel", "error", "-nostdin" };
+            // No -nostdin here: the export takes its "q" to stop on stdin.
+            var args = new List<string> { "-hide_banner", "-loglevel", "error" };
             args.AddRange(graph.Inputs);
 
             double? kbps = null;
@@ -80,7 +81,7 @@ public static partial class EditRender
 
             var (code, log) = await RunAsync(kbps);
             // A size target that the encoder overshot is tried once more at a lower rate.
-            if (code == 0 && kbps is { } first && File.Exists(output) && new FileInfo(output).Length > export.TargetMB * 1_000_000)
+            if (code == 0 && !cancel.IsCancellationRequested && kbps is { } first && File.Exists(output) && new FileInfo(output).Length > export.TargetMB * 1_000_000)
                 (code, log) = await RunAsync(first * 0.8);
             cancel.ThrowIfCancellationRequested();
             if (code != 0 || !File.Exists(output) || new FileInfo(output).Length == 0)
@@ -114,31 +115,47 @@ public static partial class EditRender
         try { File.Delete(file); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }
 
-    /// <summary>Runs ffmpeg with its progress written to a file, and reads that file while it works.</summary>
+    /// <summary>Runs ffmpeg with its progress written to a file, and reads that file while it
+    /// works. ffmpeg takes its keys on stdin, so a cancel sends it "q" and it stops at once; a
+    /// space, which it ignores, is sent meanwhile so the writing ends when ffmpeg does (the pipe breaks).</summary>
     static async Task<(int Code, string Log)> WithProgressAsync(string ffmpeg, List<string> args, string work,
         double total, Action<double, string> progress, CancellationToken cancel)
     {
         var file = Path.Combine(work, "progress.txt");
         var run = new List<string> { "-progress", file, "-stats_period", "0.5" };
         run.AddRange(args);
-        var task = Ffmpeg.RunAsync(ffmpeg, run, Budget);
         var stage = Loc.T("editor.render.rendering");
-        while (!task.IsCompleted)
+        return await Ffmpeg.RunWithInputAsync(ffmpeg, run, async stdin =>
         {
-            await Task.WhenAny(task, Task.Delay(500, CancellationToken.None));
-            try
+            while (true)
             {
-                if (!File.Exists(file)) continue;
-                string text;
-                using (var s = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                using (var r = new StreamReader(s)) text = r.ReadToEnd();
-                var at = text.LastIndexOf("out_time_us=", StringComparison.Ordinal);
-                if (at >= 0 && long.TryParse(text[(at + 12)..].Split('\n')[0].Trim(), out var us) && total > 0)
-                    progress(Math.Clamp(us / 1e6 / total, 0, 0.99), stage);
+                if (cancel.IsCancellationRequested)
+                {
+                    await stdin.WriteAsync("q"u8.ToArray());
+                    await stdin.FlushAsync();
+                    return;
+                }
+                await stdin.WriteAsync(" "u8.ToArray());
+                await stdin.FlushAsync();
+                Report(file, total, stage, progress);
+                await Task.Delay(250, CancellationToken.None);
             }
-            catch (IOException) { }
+        }, Budget);
+    }
+
+    static void Report(string file, double total, string stage, Action<double, string> progress)
+    {
+        try
+        {
+            if (!File.Exists(file) || total <= 0) return;
+            string text;
+            using (var s = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            using (var r = new StreamReader(s)) text = r.ReadToEnd();
+            var at = text.LastIndexOf("out_time_us=", StringComparison.Ordinal);
+            if (at >= 0 && long.TryParse(text[(at + 12)..].Split('\n')[0].Trim(), out var us))
+                progress(Math.Clamp(us / 1e6 / total, 0, 0.99), stage);
         }
-        return await task;
+        catch (IOException) { }
     }
 
     /// <summary>Renders the edit and says where: the output path, or null when it failed.</summary>
