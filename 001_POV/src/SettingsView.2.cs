@@ -17,7 +17,7 @@ public sealed partial class SettingsView
     private void Quality(StackPanel page)
     {
         Header(page, "\uE734", Loc.T("settings.quality"),
-            Loc.T("settings.manage.your.recording.resolution.frames.per"), first: true);
+            Loc.T("settings.manage.your.recording.resolution.frames.per"), learnMore: true);
 
         var encoding = Card(page, Loc.T("settings.recording.quality"));
         Row(encoding, Loc.T("settings.quality"),
@@ -91,7 +91,7 @@ public sealed partial class SettingsView
             rateControl.Children.Add(Labeled(Loc.T("settings.rate"), Dropdown(new[]
             {
                 (Loc.T("settings.bitrate"), "bitrate"), (Loc.T("settings.constant.quality"), "quality"),
-            }, draft.RateControl, v => draft.RateControl = v, MeterWidth, peer: true)));
+            }, draft.RateControl, v => draft.RateControl = v, MeterWidth, rerender: true)));
             // The quality-level list exists only in constant-quality mode.
             if (draft.RateControl == "quality")
             {

@@ -15,7 +15,7 @@ public sealed partial class SettingsView
     private void RecorderSettings(StackPanel page)
     {
         Header(page, "\uE768", Loc.T("settings.recorder.settings"),
-            Loc.T("settings.determine.how.you.want.pov.to"), first: true);
+            Loc.T("settings.determine.how.you.want.pov.to"), learnMore: true);
 
         var recorder = Card(page, Loc.T("settings.replay.buffer"));
 
@@ -28,7 +28,7 @@ public sealed partial class SettingsView
             : "";
         Row(recorder, Loc.T("settings.clip.length"),
             Loc.F("settings.how.much.your.clip.hotkey.0", draft.Hotkey, newHotkeyReminder),
-            Dropdown(ClipLengths, draft.BufferSeconds, v => draft.BufferSeconds = v, 160, peer: true));
+            Dropdown(ClipLengths, draft.BufferSeconds, v => draft.BufferSeconds = v, 160, rerender: true));
 
         // Multiplier passed to the size estimates: 4 with separate audio tracks, 1 without.
         int perSecond = draft.SeparateAudioTracks ? 4 : 1;
@@ -65,7 +65,7 @@ public sealed partial class SettingsView
                 (Loc.T("settings.automatic.recommended"), "auto"),
                 (Loc.T("settings.memory.ram"), "ram"),
                 (Loc.T("settings.disk"), "disk"),
-            }, draft.ReplayStorage, v => draft.ReplayStorage = v, 200, peer: true));
+            }, draft.ReplayStorage, v => draft.ReplayStorage = v, 200, rerender: true));
 
         // The drive row is hidden only for "ram". It stays for both "auto" and "disk".
         if (draft.ReplayStorage != "ram")
@@ -87,7 +87,7 @@ public sealed partial class SettingsView
                 picked is { Ssd: false }
                 ? Loc.T("settings.a.hard.drive.works.but.a")
                 : Loc.T("settings.where.the.replay.file.goes"),
-                Dropdown(drives, draft.ReplayDrive, v => draft.ReplayDrive = v, 240, peer: true));
+                Dropdown(drives, draft.ReplayDrive, v => draft.ReplayDrive = v, 240, rerender: true));
         }
 
         // This switch re-renders the page so the dependent row below appears or disappears with

@@ -59,7 +59,7 @@ public sealed partial class SettingsView : UserControl
         if (v.Length > 0) draft.CaptureMode = "game";
         else draft.MoreRecordWindows.Clear();
     }, 300,
-        editable: true), null);
+        rerender: true), null);
         // Any further apps to record.
         if (draft.RecordWindow.Length > 0)
         {
@@ -90,7 +90,7 @@ public sealed partial class SettingsView : UserControl
                     if (v.Length == 0) return;
                     draft.MoreRecordWindows.Add(new PickedApp { Exe = v, Name = addable.First(a
            => a.ExeName == v).DisplayName });
-                }, 300, editable: true),
+                }, 300, rerender: true),
                 null);
             }
         }
@@ -106,7 +106,7 @@ public sealed partial class SettingsView : UserControl
         Row(cap, Loc.T("settings.record.from"), Loc.T("settings.pc.games.and.the.desktop.your"), Dropdown([(Loc.T("settings.pc.games"), "pc"),
         (Loc.T("settings.console.capture.card"), "card"),
         (Loc.T("settings.both.automatically"), "auto")
-           ], draft.CaptureSource, v => draft.CaptureSource = v, 240, editable: true),
+           ], draft.CaptureSource, v => draft.CaptureSource = v, 240, rerender: true),
                null);
 
         // The box is plugged in, so list what Windows sees and let you name the console's game.
@@ -184,7 +184,7 @@ public sealed partial class SettingsView : UserControl
             Changed();
             // The rebuild is queued at DataBind priority so this handler returns before the page
             // it belongs to is replaced.
-            _ = Dispatcher.InvokeAsync(() => Render(1), System.Windows.Threading.DispatcherPriority.DataBind);
+            _ = Dispatcher.InvokeAsync(() => Render(), System.Windows.Threading.DispatcherPriority.DataBind);
         });
         Row(card, Loc.T("settings.phone.remote"), Loc.T("settings.big.clip.screenshot.and.long.recording"), on, null);
         // With the remote off, only the switch is shown.
@@ -272,11 +272,11 @@ public sealed partial class SettingsView : UserControl
             // With rebuild null (from the timer or PhoneRemote.Changed) on a screen that
             // MainWindow.ShortScreen reports as under 650, the whole page is rendered again
             // instead of the status line being patched.
-            if (rebuild != false && MainWindow.ShortScreen(PhoneMinHeight)) { Render(1); return; }
+            if (rebuild != false && MainWindow.ShortScreen(PhoneMinHeight)) { Render(); return; }
             string note = Loc.T("settings.copy.the.link.above.and.add");
             // On a short screen with rebuild false, this returns before the status line is set.
             if (MainWindow.ShortScreen(PhoneMinHeight))
-            {   note += UiSounds.ReadMore(() => Render(2), Loc.T("settings.shown.all.of.this.page"));
+            {   note += UiSounds.ReadMore(() => Render(), Loc.T("settings.shown.all.of.this.page"));
                 if (rebuild == false) return;
             }
 
@@ -456,7 +456,7 @@ public sealed partial class SettingsView : UserControl
         // Picking a card moves the source from "pc" to "card". "auto" and "card" stay as they are.
         deviceHost.Content = Dropdown(cards, draft.CaptureDevice, v => { draft.CaptureDevice = v; draft.CaptureDeviceMode = ""; // the old pick is for the *other* card
             if (v.Length > 0 && draft.CaptureSource == "pc") draft.CaptureSource = "card"; },
-   300, editable: true);
+   300, rerender: true);
         if (draft.CaptureDevice.Length > 0 && !devices.Contains(draft.CaptureDevice,
    StringComparer.OrdinalIgnoreCase))
         {   // Nothing to list until the card's plugged back in - say so rather than showing nothing.

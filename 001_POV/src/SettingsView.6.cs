@@ -17,30 +17,30 @@ public sealed partial class SettingsView : UserControl
     private void AutoClipping(StackPanel page)
     {
         Header(page, "\uE945", Loc.T("settings.auto.clipping"),
-            Loc.T("settings.automatically.clip.your.best.moments.in"), restart: true);
+            Loc.T("settings.automatically.clip.your.best.moments.in"), learnMore: true);
 
         var basic = Card(page, Loc.T("settings.auto.clipping"));
         Row(basic, Loc.T("settings.auto.clipping"), Loc.T("settings.save.clips.automatically.when.something.happens"),
-            Switch(draft.AutoClipEnabled, v => draft.AutoClipEnabled = v), restart: true);
+            Switch(draft.AutoClipEnabled, v => draft.AutoClipEnabled = v), enabled: true);
         Row(basic, Loc.T("settings.auto.clip.length"), null, Dropdown(
             [(Loc.T("settings.10.seconds"), 10), (Loc.T("settings.15.seconds"), 15), (Loc.T("settings.20.seconds"), 20), (Loc.T("settings.30.seconds"), 30)],
             draft.AutoClipSeconds, v => draft.AutoClipSeconds = v),
-            restart: true);
+            enabled: true);
         Row(basic, Loc.T("settings.clip.deaths"), Loc.T("settings.also.save.a.clip.when.you"),
-            Switch(draft.AutoClipDeaths, v => draft.AutoClipDeaths = v), restart: true);
+            Switch(draft.AutoClipDeaths, v => draft.AutoClipDeaths = v), enabled: true);
 
         var games = Card(page, Loc.T("settings.games"));
-        Row(games, Loc.T("settings.counter.strike.2"), Loc.T("settings.kills.and.round.mvps"), Switch(draft.AutoClipCs2, v => draft.AutoClipCs2 = v), restart: true);
-        Row(games, Loc.T("settings.dota.2"), Loc.T("settings.kills"), Switch(draft.AutoClipDota2, v => draft.AutoClipDota2 = v), restart: true);
-        Row(games, Loc.T("settings.league.of.legends"), Loc.T("settings.kills.aces.dragons.barons.and.heralds"), Switch(draft.AutoClipLeague, v => draft.AutoClipLeague = v), restart: true);
-        Row(games, Loc.T("settings.minecraft"), Loc.T("settings.advancements"), Switch(draft.AutoClipMinecraft, v => draft.AutoClipMinecraft = v), restart: true);
+        Row(games, Loc.T("settings.counter.strike.2"), Loc.T("settings.kills.and.round.mvps"), Switch(draft.AutoClipCs2, v => draft.AutoClipCs2 = v), enabled: true);
+        Row(games, Loc.T("settings.dota.2"), Loc.T("settings.kills"), Switch(draft.AutoClipDota2, v => draft.AutoClipDota2 = v), enabled: true);
+        Row(games, Loc.T("settings.league.of.legends"), Loc.T("settings.kills.aces.dragons.barons.and.heralds"), Switch(draft.AutoClipLeague, v => draft.AutoClipLeague = v), enabled: true);
+        Row(games, Loc.T("settings.minecraft"), Loc.T("settings.advancements"), Switch(draft.AutoClipMinecraft, v => draft.AutoClipMinecraft = v), enabled: true);
 
         var gunfights = Card(page, Loc.T("settings.gunfights"));
         Row(gunfights, Loc.T("settings.clip.gunfights"),
             Loc.F("settings.gunfights.note", 30, 15, 30) + Loc.T("settings.pick.your.games.in.slower.games"), Dropdown(
             [(Loc.T("settings.off"), "off"), (Loc.T("settings.only.games.i.pick"), "picked"), (Loc.T("settings.all.games"), "all")],
             draft.GunshotMode, v => { draft.GunshotMode = v; Render(); }, 220),
-            restart: true);
+            enabled: true);
         // These mode strings must match the dropdown values "off", "picked" and "all" exactly,
         // because the comparisons are ordinal.
         if (draft.GunshotMode == "all")
@@ -102,7 +102,7 @@ public sealed partial class SettingsView : UserControl
             Row(gunfights, Loc.T("settings.sensitivity"), Loc.T("settings.higher.catches.quieter.or.more.unusual"), Dropdown(
                 [(Loc.T("settings.low"), "low"), (Loc.T("settings.medium"), "medium"), (Loc.T("settings.high"), "high")],
                 draft.GunshotSensitivity, v => draft.GunshotSensitivity = v),
-                restart: true);
+                enabled: true);
         }
         if (draft.GunshotMode != "off" && draft.KeepSeconds < 60)
         {
@@ -113,7 +113,7 @@ public sealed partial class SettingsView : UserControl
 
     private void PcStorage(StackPanel page)
     {
-        Header(page, "\uE7F4", Loc.T("settings.pc.storage"), Loc.T("settings.choose.where.pov.stores.the.gameplay"), restart: true);
+        Header(page, "\uE7F4", Loc.T("settings.pc.storage"), Loc.T("settings.choose.where.pov.stores.the.gameplay"), learnMore: true);
 
         var storage = Card(page, Loc.T("settings.storage.settings"));
         var grid = new Grid { Margin = new Thickness(0, 16, 0, 16) };
@@ -232,12 +232,12 @@ public sealed partial class SettingsView : UserControl
         Row(shared, Loc.T("settings.keep.shared.copies"), Loc.T("settings.the.discord.sized.and.9.16"), Dropdown(
             [(Loc.T("settings.1.week"), 7), (Loc.T("settings.2.weeks"), 14), (Loc.T("settings.1.month"), 30), (Loc.T("settings.forever"), 0)],
             draft.KeepSharedDays, v => draft.KeepSharedDays = v, 160),
-            restart: true);
+            enabled: true);
 
         var cleanup = Card(page, Loc.T("settings.storage.management"));
         Row(cleanup, Loc.T("settings.automatically.delete.oldest.files"),
             Loc.T("settings.when.you.are.over.your.configured"),
-            Switch(draft.AutoDeleteOldest, v => draft.AutoDeleteOldest = v), restart: true);
+            Switch(draft.AutoDeleteOldest, v => draft.AutoDeleteOldest = v), enabled: true);
 
         var captions = Card(page, Loc.T("settings.auto.captions"));
         var model = ModelFiles.Captions(draft.CaptionsModel);
@@ -254,28 +254,28 @@ public sealed partial class SettingsView : UserControl
         Row(captions, Loc.T("settings.accuracy"), Loc.T("settings.better.and.best.are.more.accurate"), Dropdown(
             [(Loc.T("settings.standard.60.mb"), "base"), (Loc.T("settings.better.190.mb"), "small"), (Loc.T("settings.best.574.mb"), "turbo")],
             draft.CaptionsModel, v => draft.CaptionsModel = v, 200, true),
-            restart: true);
+            enabled: true);
         Row(captions, Loc.T("settings.language"), Loc.T("settings.any.language.is.recognised.by.itself"), Dropdown(
             [(Loc.T("settings.any.automatic"), "auto"), (Loc.T("settings.english"), "en"), (Loc.T("settings.spanish"), "es"), (Loc.T("settings.portuguese"), "pt"),
              (Loc.T("settings.german"), "de"), (Loc.T("settings.french"), "fr"), (Loc.T("settings.russian"), "ru"), (Loc.T("settings.italian"), "it"),
              (Loc.T("settings.polish"), "pl"), (Loc.T("settings.turkish"), "tr"), (Loc.T("settings.japanese"), "ja"), (Loc.T("settings.korean"), "ko"),
              (Loc.T("settings.chinese"), "zh"), (Loc.T("settings.arabic"), "ar")],
             draft.CaptionsLanguage, v => draft.CaptionsLanguage = v),
-            restart: true);
+            enabled: true);
         // The translate switch is not shown for the "turbo" model.
         if (draft.CaptionsModel != "turbo")
         {
             Row(captions, Loc.T("settings.write.them.in.english"), Loc.T("settings.translates.speech.in.other.languages.into"),
-                Switch(draft.CaptionsTranslate, v => draft.CaptionsTranslate = v), restart: true);
+                Switch(draft.CaptionsTranslate, v => draft.CaptionsTranslate = v), enabled: true);
         }
         Row(captions, Loc.T("settings.listen.to"), Loc.T("settings.your.microphone.only.or.voice.chat"), Dropdown(
             [(Loc.T("settings.my.microphone"), "mic"), (Loc.T("settings.microphone.and.voice.chat"), "mic+voice")],
             draft.CaptionsVoices, v => draft.CaptionsVoices = v, 220),
-            restart: true);
+            enabled: true);
         Row(captions, Loc.T("settings.use.the.graphics.card"), Loc.T("settings.quicker.while.pov.is.recording.a"),
-            Switch(draft.CaptionsUseGpu, v => draft.CaptionsUseGpu = v), restart: true);
+            Switch(draft.CaptionsUseGpu, v => draft.CaptionsUseGpu = v), enabled: true);
         Row(captions, Loc.T("settings.hide.swear.words"), Loc.T("settings.shows.f.instead.you.can.change"),
-            Switch(draft.CaptionsCensor, v => draft.CaptionsCensor = v), restart: true);
+            Switch(draft.CaptionsCensor, v => draft.CaptionsCensor = v), enabled: true);
     }
 
     // The cloud card stays out of the way unless a cloud app is installed or already holds the clips folder.
@@ -405,17 +405,17 @@ public sealed partial class SettingsView : UserControl
 
         var updates = Card(page, Loc.T("settings.updates"));
         Row(updates, Loc.T("settings.check.for.updates.by.itself"), Loc.T("settings.pov.looks.for.a.new.version"),
-            Switch(draft.CheckForUpdates, v => draft.CheckForUpdates = v), restart: true);
+            Switch(draft.CheckForUpdates, v => draft.CheckForUpdates = v), enabled: true);
 
         var shared = Card(page, Loc.T("settings.profile"));
         Row(shared, Loc.T("settings.show.shared.clips.on.my.profile"), Loc.T("settings.when.on.clips.you.post.are"),
-            Switch(draft.ShowSharesOnProfile, v => draft.ShowSharesOnProfile = v), restart: true);
+            Switch(draft.ShowSharesOnProfile, v => draft.ShowSharesOnProfile = v), enabled: true);
         Row(shared, Loc.T("settings.shared.links"), Loc.T("settings.anyone.with.a.clip.s.link"));
 
         var data = Card(page, Loc.T("settings.user.count"));
         Row(data, Loc.T("settings.anonymous.user.count"), Loc.T("settings.this.is.not.tracking.it.s")
             + Loc.T("settings.once.a.day.pov.sends.a"),
-            Switch(draft.AnonymousUsageCount, v => draft.AnonymousUsageCount = v), restart: true);
+            Switch(draft.AnonymousUsageCount, v => draft.AnonymousUsageCount = v), enabled: true);
 
         var notifications = Card(page, Loc.T("settings.notifications"));
         Row(notifications, Loc.T("settings.clear.notifications"), Loc.T("settings.delete.all.your.tag.and.comment"),

@@ -321,7 +321,7 @@ namespace POV
             Row(card, Loc.T("settings.global.sound.alerts"), Loc.T("settings.turn.every.pov.sound.on.or"),
                 Switch(draft.PlaySounds, delegate(bool value) { draft.PlaySounds = value; }));
 
-            Row(card, Loc.T("settings.volume"), content: SliderRow(0, 100, draft.SoundVolume,
+            Row(card, Loc.T("settings.volume"), control: SliderRow(0, 100, draft.SoundVolume,
                 delegate(double value) { draft.SoundVolume = (int)value; },
                 delegate(double value) { return $"{value:0}%"; }));
 
@@ -377,7 +377,7 @@ namespace POV
                 Loc.T("settings.stats.overlay.what"),
                 Switch(draft.ShowStatsOverlay, delegate(bool value) { draft.ShowStatsOverlay = value; }));
 
-            Row(stats, Loc.T("settings.stats.overlay.corner"), content: Dropdown(new[]
+            Row(stats, Loc.T("settings.stats.overlay.corner"), control: Dropdown(new[]
                 {
                     (Loc.T("settings.top.left"), "top-left"),
                     (Loc.T("settings.top.right"), "top-right"),
@@ -443,15 +443,15 @@ namespace POV
                         {
                             return;   // there has to be at least one to stream to
                         }
-                        draft.LiveTargets = next;
+                        draft.LivePlatforms = next;
                         Render();
                     }));
             }
 
             // With several, says what that costs: each platform is its own
             // upload.
-            double each = (Live.Quality(draft.LiveQuality).VideoBitrate
-                + LiveOptions.Default.AudioBitrate) / 1000.0;
+            double each = (Live.Quality(draft.LiveQuality).Kbps
+                + LiveOptions.Default.Audio) / 1000.0;
             // The figure for each platform is the video bitrate plus the default audio bitrate,
             // divided by 1000. For example, 6000 + 160 gives 6.16. With three platforms ticked,
             // the note is given 18.48 as the total and 27.72 as 1.5 times that total.
@@ -570,7 +570,7 @@ namespace POV
                     Loc.F("settings.from.your.0.dashboard", platform.Name),
                     Ui.Row(new Grid { Children = { hidden, shown } }, show, paste));
 
-                Row(keys, Loc.T("settings.where.s.my.key"), content: Ui.Button(Loc.F("settings.open.0", platform.Name), Ic.Broadcast, "GhostButton", delegate { _ = OpenPage(platform.StreamKeyUrl); }));
+                Row(keys, Loc.T("settings.where.s.my.key"), control: Ui.Button(Loc.F("settings.open.0", platform.Name), Ic.Broadcast, "GhostButton", delegate { OpenUrl(Live.KeyPage(platform.Id)); }));
 
                 TextBox name = new()
                 {
@@ -625,12 +625,12 @@ namespace POV
 
             Row(stream, Loc.T("settings.voice.chat"), Loc.T("settings.discord.and.other.voice.apps.off"),
                 Switch(draft.LiveVoiceChat, delegate(bool value) { draft.LiveVoiceChat = value; }),
-                note: draft.AudioMode == "split");
+                enabled: draft.AudioMode == "split");
 
             StackPanel hotkeys = Card(page, Loc.T("settings.go.live"));
             Row(hotkeys, Loc.T("settings.go.live.hotkey"), Loc.T("settings.starts.or.ends.the.stream.not"),
                 HotkeyControls(
-                    KeyBox(draft.LiveHotkey, delegate(string value) { draft.LiveHotkey = value; }, allowEmpty: true, width: 308),
+                    KeyBox(draft.LiveHotkey, delegate(string value) { draft.LiveHotkey = value; }, allowClear: true, width: 308),
                     Kebab(delegate { draft.LiveHotkey = ""; })));
         }
 

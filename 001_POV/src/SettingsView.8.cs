@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.Windows;
 using POV.Playback;
 
 namespace POV;
@@ -7,7 +9,7 @@ public sealed partial class SettingsView : UserControl
     /// <summary>
     /// Values are seconds, so "2 minutes" is 120.
     /// </summary>
-    static readonly (string, int)[] ClipLengths =
+    static readonly (string Label, int Value)[] ClipLengths =
     [
         ("15 seconds", 15),
         ("30 seconds", 30),
@@ -36,9 +38,9 @@ public sealed partial class SettingsView : UserControl
         Row(app, Loc.T("settings.video.player"),
             ClipPlayer.EngineAvailable || draft.Player == "windows" ? Loc.T("settings.pov.s.own.player.plays.h")
                 : Loc.F("settings.pov.s.own.player.isn.t", Playback.Native.Reason),
-            Dropdown(Locale.Opts((Loc.T("settings.pov.s.player.recommended"), "pov"), (Loc.T("settings.windows.player"), "windows")), draft.Player, v => draft.Player = v));
+            Dropdown(new[] { (Loc.T("settings.pov.s.player.recommended"), "pov"), (Loc.T("settings.windows.player"), "windows") }, draft.Player, v => draft.Player = v));
         Row(app, Loc.T("settings.player.decoding"), Loc.T("settings.how.pov.s.player.decodes.video"),
-            Dropdown(Locale.Opts((Loc.T("settings.automatic"), "auto"), (Loc.T("settings.graphics.card"), "gpu"), (Loc.T("settings.processor"), "cpu")), draft.PlayerDecode, v => draft.PlayerDecode = v));
+            Dropdown(new[] { (Loc.T("settings.automatic"), "auto"), (Loc.T("settings.graphics.card"), "gpu"), (Loc.T("settings.processor"), "cpu") }, draft.PlayerDecode, v => draft.PlayerDecode = v));
         Row(app, Loc.T("settings.log.file"), Path.Combine(Settings.AppDataDir, "pov.log"),
             Outline(Loc.T("settings.open"), () => OpenFile(Path.Combine(Settings.AppDataDir, "pov.log"))));
         Row(app, Loc.T("settings.copy.diagnostics"), Loc.T("settings.something.not.working.this.copies.what") + Loc.T("settings.your.windows.user.name.is.taken"),

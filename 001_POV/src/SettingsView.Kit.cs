@@ -12,6 +12,9 @@ public sealed partial class SettingsView : UserControl
     /// <summary>A resource of the theme by key, as the type it is (a brush, a style).</summary>
     T Res<T>(string key) => (T)FindResource(key);
 
+    /// <summary>A quiet button without a glyph, beside Outline's bordered one.</summary>
+    Button GhostButton(string label, Action onClick) => Ui.Button(label, null, "GhostButton", onClick);
+
     /// <summary>A hotkey box with the menu that clears it, as the hotkeys card lays them out.</summary>
     UIElement HotkeyRow(string value, Action<string> set, Action clear) =>
         HotkeyControls(KeyBox(value, set, width: 308), Kebab(clear));

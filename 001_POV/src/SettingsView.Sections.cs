@@ -252,11 +252,11 @@ public sealed partial class SettingsView : UserControl
 
     // ---------- building blocks ----------
 
-    void Header(StackPanel page, string glyph, string title, string description, bool learnMore = true)
+    void Header(StackPanel page, string glyph, string title, string description, bool learnMore = true, bool titleIcon = true)
     {
         var icon = Ui.Icon(glyph, 52, "TextSecondary");
         icon.HorizontalAlignment = HorizontalAlignment.Center;
-        page.Children.Add(icon);
+        if (titleIcon) page.Children.Add(icon);
         var heading = Ui.Text(title, 21, "Text", FontWeights.Bold);
         heading.HorizontalAlignment = HorizontalAlignment.Center;
         heading.Margin = new Thickness(0, 18, 0, 10);

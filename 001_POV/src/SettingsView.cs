@@ -13,7 +13,7 @@ namespace POV;
 
 public sealed partial class SettingsView : UserControl
 {
-    private void Row(StackPanel rows, string label, string? description, UIElement? control,
+    private void Row(StackPanel rows, string label, string? description = null, UIElement? control = null,
         string? glyph = null, Brush? glyphBrush = null, bool enabled = true)
     {
         // The enabled flag only dims the row. The control inside keeps its own IsEnabled, so a
@@ -59,13 +59,16 @@ public sealed partial class SettingsView : UserControl
         rows.Children.Add(row);
     }
 
-    private CheckBox Switch(bool value, Action<bool> set, bool enabled = true)
+    /// <summary>An on/off switch. peer redraws the page when another control on it shows or depends on this one.</summary>
+    private CheckBox Switch(bool value, Action<bool> set, bool enabled = true, bool peer = false)
     {
         // The handlers are attached after IsChecked is set, so building the switch does not call
         // set or mark the page changed.
         var toggle = new CheckBox { Style = St("Switch"), IsChecked = value, IsEnabled = enabled };
         toggle.Checked += (_, _) => { set(true); Changed(); };
         toggle.Unchecked += (_, _) => { set(false); Changed(); };
+        // Click comes after Checked or Unchecked, and only from the person; the redraw is deferred as in Dropdown.
+        if (peer) toggle.Click += (_, _) => Dispatcher.BeginInvoke(new Action(Render));
         return toggle;
     }
 
