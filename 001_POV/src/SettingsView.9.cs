@@ -75,7 +75,7 @@ public sealed partial class SettingsView : UserControl
             keyRow.Children.Add(Ui.SettingRow(Loc.T("settings.source"), name, Loc.T("settings.pov.fills.it.from.your.bot.s.user.name"))); sp.Children.Add(keyRow);
         }
 
-        sp.Children.Add(Ui.SettingRow(Loc.T("settings.quality"), QualityPicker(draft.LiveQuality, v => draft.LiveQuality = v)));
+        sp.Children.Add(Ui.SettingRow(Loc.T("settings.quality"), Dropdown(new[] { (Loc.T("settings.720p.30.fps.recommended"), "720p30"), (Loc.T("settings.720p.60.fps"), "720p60"), (Loc.T("settings.1080p.60.fps"), "1080p60") }, draft.LiveQuality, v => draft.LiveQuality = v, 230)));
         sp.Children.Add(Ui.SettingRow(Loc.T("settings.monitor"), MonitorPicker(draft.LiveMonitor, v => draft.LiveMonitor = v), Loc.T("settings.run.and.stop.sound.follow.it")));
         sp.Children.Add(Ui.SettingRow(Loc.T("settings.system.sound"), Ui.Toggle(draft.LiveGameAudio, v => draft.LiveGameAudio = v)));
         sp.Children.Add(Ui.SettingRow(Loc.T("settings.microphone"), Ui.Toggle(draft.LiveMicrophone, v => draft.LiveMicrophone = v)));
