@@ -243,6 +243,9 @@ public static partial class Live
         _ => "https://dashboard.twitch.tv/settings/stream"
     };
 
+    /// <summary>Where a new streamer makes an account: the default platform's sign-up.</summary>
+    public static string SignupPage => "https://www.twitch.tv/signup";
+
     /// <summary>Goes live: asks POV's server for the endpoint's address and starts streaming
     /// to it. Returns a message for the viewer, or null when it's underway.</summary>
     public static async Task<string?> GoLiveAsync()

@@ -64,36 +64,8 @@ public sealed partial class SettingsView : UserControl
         if (updates == null) return;
         var status = Ui.Text(updates.Status, 14, "TextSecondary");
         var holder = new ContentControl();
-        // Shows the found update with its install action, or a check button when nothing is
-        // available.
-        void Fill()
-        {
-            holder.Content = updates.Available is { } found
-                ? UpdateRow(found, () =>
-                {
-                    status.Text = Loc.T("settings.downloading.the.update");
-                    Task.Run(async () =>
-                    {
-                        await updates.InstallAsync(found);
-                        // The continuation runs on a pool thread, so the WPF controls are updated
-                        // through the Dispatcher. Fill runs again so the row matches whatever
-                        // Available now reports.
-                        Dispatcher.Invoke(() => { status.Text = updates.Status; Fill(); });
-                    });
-                }, null)
-                : GhostButton(Loc.T("settings.check.for.updates"), () =>
-                {
-                    status.Text = Loc.T("settings.checking.github");
-                    Task.Run(async () =>
-                    {
-                        await updates.CheckAsync();
-                        // The check can finish after the page is gone, so the row is rebuilt only
-                        // while the view is still loaded.
-                        Dispatcher.Invoke(() => { status.Text = updates.Status; if (IsLoaded) Fill(); });
-                    });
-                });
-        };
-        Fill();
+        // The check, and the restart once a downloaded version is ready (SettingsView.update.cs).
+        Proof(holder, updates);
         Row(rows, Loc.T("settings.updates"), Loc.T("settings.pov.updates.itself.automatically.new.versions"), holder);
         // Relies on Row having just appended a Grid whose first child is the text StackPanel, so
         // the status line sits under the description; any other layout leaves the status unshown.

@@ -72,6 +72,6 @@ public static class Watermark
         return error ?? "ffmpeg failed";
     }
 
-    public static readonly (string, string)[] Positions =
+    public static readonly (string Name, string Id)[] Positions =
         [("Top left", "tl"), ("Top right", "tr"), ("Center", "center"), ("Bottom left", "bl"), ("Bottom right", "br")];
 }
