@@ -140,7 +140,7 @@ public static partial class SelfCheck
         var s = TestSettings(run);
         // A burn-in takes its place and shape from settings, not from an EditCamera.
         s.CameraShape = "square"; s.CameraX = 0; s.CameraY = 0; s.CameraSize = 0.25;
-        var burnProblem = await CameraClips.BurnInAsync(ffmpeg, burned, s);
+        var burnProblem = await CameraClips.BurnInAsync(ffmpeg, burned, s, null);
         var framed2 = await Frame(burned, 1280, 720);
         var kept = await ProbeAsync(ffmpeg, burned);
         run.Check(burnProblem == null && Green(At(framed2, 1280, 6, 6))

@@ -307,7 +307,7 @@ public static partial class SelfCheck
             {
                 var item = new ClipEntry(new FileInfo(clip), "Apex Legends", ClipKind.Clip) { Seconds = 4 };
                 var view = new ClipViewer(item, new ClipEntry?[] { item }, ffmpeg,
-                    back: () => { }, playingNext: _ => { }, isGone: _ => false);
+                    () => { }, _ => { }, _ => false);
                 var window = new Window
                 {
                     Width = 1600, Height = 1000, Left = -4000, Top = 0,

@@ -75,7 +75,7 @@ public static partial class SelfCheck
                 project.Camera.Shape = "round";
                 project.Camera.OffsetMs = 300;
                 var view = EditorView.ForProject(project, () => settings, ffmpeg,
-                    lengthChanged: () => { }, playing: () => { });
+                    () => { }, () => { });
                 // Left = -4000 keeps the window off every screen. It is still shown, so layout,
                 // ActualWidth and rendering all work.
                 var window = new Window
@@ -170,7 +170,7 @@ public static partial class SelfCheck
                 // How it would play for somebody right now, unless this is overridden.
                 ClipPlayer.Decode = Environment.GetEnvironmentVariable("POV_TEST_DECODE") ?? "auto";
                 var view = EditorView.ForProject(project, () => settings, ffmpeg,
-                    lengthChanged: () => { }, playing: () => { });
+                    () => { }, () => { });
                 var window = new Window
                 {
                     Width = 1500, Height = 950, Left = -4000, Top = 0,
@@ -254,7 +254,7 @@ public static partial class SelfCheck
                     Segments = { new EditSegment { Path = clip, In = 0, Out = 8, Duration = 8 } },
                 };
                 var view = EditorView.ForProject(project, () => settings, ffmpeg,
-                    lengthChanged: () => { }, playing: () => { });
+                    () => { }, () => { });
                 var window = new Window
                 {
                     Width = 1500, Height = 950, Left = -4000, Top = 0,
