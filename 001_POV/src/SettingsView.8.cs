@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.Windows;
 using POV.Playback;
 
 namespace POV;
@@ -36,9 +38,9 @@ public sealed partial class SettingsView : UserControl
         Row(app, Loc.T("settings.video.player"),
             ClipPlayer.EngineAvailable || draft.Player == "windows" ? Loc.T("settings.pov.s.own.player.plays.h")
                 : Loc.F("settings.pov.s.own.player.isn.t", Playback.Native.Reason),
-            Dropdown(Locale.Opts((Loc.T("settings.pov.s.player.recommended"), "pov"), (Loc.T("settings.windows.player"), "windows")), draft.Player, v => draft.Player = v));
+            Dropdown(new[] { (Loc.T("settings.pov.s.player.recommended"), "pov"), (Loc.T("settings.windows.player"), "windows") }, draft.Player, v => draft.Player = v));
         Row(app, Loc.T("settings.player.decoding"), Loc.T("settings.how.pov.s.player.decodes.video"),
-            Dropdown(Locale.Opts((Loc.T("settings.automatic"), "auto"), (Loc.T("settings.graphics.card"), "gpu"), (Loc.T("settings.processor"), "cpu")), draft.PlayerDecode, v => draft.PlayerDecode = v));
+            Dropdown(new[] { (Loc.T("settings.automatic"), "auto"), (Loc.T("settings.graphics.card"), "gpu"), (Loc.T("settings.processor"), "cpu") }, draft.PlayerDecode, v => draft.PlayerDecode = v));
         Row(app, Loc.T("settings.log.file"), Path.Combine(Settings.AppDataDir, "pov.log"),
             Outline(Loc.T("settings.open"), () => OpenFile(Path.Combine(Settings.AppDataDir, "pov.log"))));
         Row(app, Loc.T("settings.copy.diagnostics"), Loc.T("settings.something.not.working.this.copies.what") + Loc.T("settings.your.windows.user.name.is.taken"),
@@ -62,36 +64,8 @@ public sealed partial class SettingsView : UserControl
         if (updates == null) return;
         var status = Ui.Text(updates.Status, 14, "TextSecondary");
         var holder = new ContentControl();
-        // Shows the found update with its install action, or a check button when nothing is
-        // available.
-        void Fill()
-        {
-            holder.Content = updates.Available is { } found
-                ? UpdateRow(found, () =>
-                {
-                    status.Text = Loc.T("settings.downloading.the.update");
-                    Task.Run(async () =>
-                    {
-                        await updates.InstallAsync(found);
-                        // The continuation runs on a pool thread, so the WPF controls are updated
-                        // through the Dispatcher. Fill runs again so the row matches whatever
-                        // Available now reports.
-                        Dispatcher.Invoke(() => { status.Text = updates.Status; Fill(); });
-                    });
-                }, null)
-                : GhostButton(Loc.T("settings.check.for.updates"), () =>
-                {
-                    status.Text = Loc.T("settings.checking.github");
-                    Task.Run(async () =>
-                    {
-                        await updates.CheckAsync();
-                        // The check can finish after the page is gone, so the row is rebuilt only
-                        // while the view is still loaded.
-                        Dispatcher.Invoke(() => { status.Text = updates.Status; if (IsLoaded) Fill(); });
-                    });
-                });
-        };
-        Fill();
+        // The check, and the restart once a downloaded version is ready (SettingsView.update.cs).
+        Proof(holder, updates);
         Row(rows, Loc.T("settings.updates"), Loc.T("settings.pov.updates.itself.automatically.new.versions"), holder);
         // Relies on Row having just appended a Grid whose first child is the text StackPanel, so
         // the status line sits under the description; any other layout leaves the status unshown.
