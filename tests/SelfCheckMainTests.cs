@@ -29,12 +29,19 @@ public class SelfCheckMainTests
         Assert.StartsWith("0\nScenarios: ", report.ReplaceLineEndings("\n"));
         // Every scenario method of the SelfCheck files, Task XxxAsync(Run), has its line.
         var scenarios = typeof(SelfCheck).GetMethods(BindingFlags.NonPublic | BindingFlags.Static)
-            .Where(m => m.ReturnType == typeof(Task) && m.GetParameters() is [{ } p] && p.ParameterType == typeof(SelfCheck.Run))
+            .Where(IsScenario)
             .ToList();
         Assert.True(scenarios.Count >= 31);
         var listed = report.ReplaceLineEndings("\n").Split('\n').Count(l => l.StartsWith("  ") && l.Contains(": "));
         Assert.Equal(scenarios.Count, listed);
         Assert.Contains("  crashchild: ", report);
+    }
+
+    // A method whose signature names a WPF type can't be read without WPF; no scenario does.
+    static bool IsScenario(MethodInfo m)
+    {
+        try { return m.ReturnType == typeof(Task) && m.GetParameters() is [{ } p] && p.ParameterType == typeof(SelfCheck.Run); }
+        catch (FileNotFoundException) { return false; }
     }
 
     [Fact]
