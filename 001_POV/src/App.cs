@@ -574,6 +574,9 @@ public partial class App
     async Task StartRecordingAsync()
     {
         if (recorder == null) return;
+        // A start by a game or a settings pass ends the user's pause too, so a later stop by the
+        // game check isn't reported as one.
+        pausedByUser = false;
         try
         {
             await recorder.StartAsync();
