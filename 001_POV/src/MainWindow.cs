@@ -272,6 +272,8 @@ public sealed class MainWindow : Window
         if (key is not ("viewer" or "editor")) back = key;
         place = key;
         livePage = null;
+        // The badge sits on Friends: going there is reading them.
+        if (key == "friends") _ = Social.MarkReadAsync();
         var top = key.Split(':')[0] switch
         {
             "game" => "games",

@@ -52,6 +52,8 @@ public sealed partial class SettingsView : UserControl
                 Dialogs.Show(Window.GetWindow(this), Loc.T("settings.diagnostics.copied.paste.them.in.pov"),
                     Loc.T("settings.pov"), MessageBoxButton.OK, MessageBoxImage.Information);
             }));
+        // The bug report's own window: the note, with the same diagnostics, to POV's server.
+        Row(app, Loc.T("bug.report.a.bug"), Loc.T("bug.log.note"), Outline(Loc.T("settings.open"), () => BugReport.Show(App.CurrentSettings)));
         Row(app, Loc.T("settings.recorder.details"), Loc.T("settings.recorder.details.on.home"),
             Switch(draft.ShowRecorderDetails, v => draft.ShowRecorderDetails = v, true));
         Row(app, Loc.T("settings.settings.folder"), Settings.AppDataDir, Outline(Loc.T("settings.open"), () => OpenFile(Settings.AppDataDir)));
