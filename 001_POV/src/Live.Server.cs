@@ -114,9 +114,9 @@ public static partial class Live
                 if (beat is { Stop: true })
                 {
                     log("live: POV's server ended the stream: " + beat.Message);
-                    await EndAsync().ConfigureAwait(false);
+                    // Set before ending, so the "stream ended" notice the stop raises gives the reason.
                     Problem = beat.Message ?? Loc.T("live.pov.s.server.ended.the.stream");
-                    Changed?.Invoke();
+                    await EndAsync().ConfigureAwait(false);
                     return;
                 }
             }
