@@ -164,6 +164,11 @@ public static partial class PhoneRemote
                 // Backoff resets only after a connect succeeds.
                 backoff = 1;
                 SetConnected(true);
+                // A state pushed while there was no connection was dropped, and Update skips it as
+                // unchanged, so the new connection is given the last one.
+                string? last;
+                lock (gate) last = stateJson;
+                if (last != null) _ = SendAsync(last);
                 await ReceiveAsync(ws, cancel);          // returns when the server lets go of us
             }
             catch (OperationCanceledException) { break; }

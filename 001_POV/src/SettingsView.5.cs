@@ -54,6 +54,8 @@ public sealed partial class SettingsView : UserControl
         // that list. Automatic (the empty value) clears the name.
         draft.RecordWindowName = v.Length > 0
      ? open.FirstOrDefault(a => a.ExeName == v)?.DisplayName ?? draft.RecordWindowName : "";
+        // The window itself goes to the save, which re-pins the game to it.
+        App.PickedWindow = open.FirstOrDefault(a => a.ExeName == v)?.Window ?? 0;
         // Picking an app forces game-window capture. Going back to automatic drops the extra apps,
         // which are only shown while an app is picked.
         if (v.Length > 0) draft.CaptureMode = "game";
