@@ -227,6 +227,10 @@ public sealed partial class EditorView : UserControl
   {
     var clips = project.Segments;
     if (clips.Count == 0) return;
+    // Once per clip and strength, one pass at a time: the BuildPanel below comes back here.
+    var wanted = (clips[0].Path, project.LookStrength);
+    if (lookTilesLoading || lookTilesFor == wanted) return;
+    lookTilesLoading = true;
     var frames = await Task.Run(() =>
     {
       var result = new Dictionary<string, string>();
@@ -251,8 +255,10 @@ public sealed partial class EditorView : UserControl
       }
       return result;
     });
+    lookTilesLoading = false;
     // If every clip was removed while rendering, the result is dropped.
     if (project.Segments.Count == 0) return;
+    lookTilesFor = wanted;
     lookTiles = frames;
     BuildPanel();
   }

@@ -317,7 +317,7 @@ public sealed partial class EditorView : UserControl
                 o.Align, v => { o.Align = v; CommitNow(redraw: true); });
             Toggle(Loc.T("editor.soft.shadow"), o.Shadow, v => { o.Shadow = v; CommitNow(redraw: true); });
             Note(Loc.T("editor.colour"));
-            ColorRow(o.Color, v => { o.Color = v; CommitNow(redraw: true); });
+            ColorRow(o.Color, v => { o.Color = lastColor = v; CommitNow(redraw: true); });
             // The edge colour is offered only for styles that draw an edge, glow or box.
             if (o.Style is "outline" or "box" or "pill" or "glow")
             {
@@ -381,7 +381,7 @@ public sealed partial class EditorView : UserControl
         else if (o.Kind is "pen" or "arrow" or "line" or "rect" or "ellipse")
         {
             Note(Loc.T("editor.colour"));
-            ColorRow(o.Color, v => { o.Color = v; CommitNow(redraw: true); });
+            ColorRow(o.Color, v => { o.Color = lastColor = v; CommitNow(redraw: true); });
             SliderRow(Loc.T("editor.thickness"), 0.002, 0.04, o.Thickness, v => $"{v * 1000:0}", v => { o.Thickness = v; CommitDebounced(); }, 0.001);
             if (o.Kind == "pen") Toggle(Loc.T("editor.highlighter"), o.Highlighter, v => { o.Highlighter = v; CommitNow(redraw: true); });
             if (o.Kind is "rect" or "ellipse") Toggle(Loc.T("editor.filled"), o.Filled, v => { o.Filled = v; CommitNow(redraw: true); });

@@ -203,7 +203,7 @@ public sealed partial class EditorView : UserControl
     private EditOverlay? clipboardItem;
 
     private readonly Dictionary<string, (Border Layer, System.Windows.Shapes.Rectangle View, VisualBrush Brush)> liveBlurs = [];
-    private string? lastColor;
+    private string? lastColor;   // the colour last picked, for the next text or shape drawn
     private string stickerTab = "popular";
 
     private SourceInfo? pictureInfo;
@@ -273,17 +273,17 @@ public sealed partial class EditorView : UserControl
             {
                 // The key joins the path with the time in hundredths, so one file at different
                 // times gets separate entries. On a miss, the image comes from ThumbnailCache for
-                // the path alone.
+                // the path alone, shown while LoadHoverAsync fetches the frame itself.
                 var image = hoverCache.TryGetValue(wanted.path + "@" + Hundredths(wanted.seconds), out var cached)
                     ? cached
                     : ThumbnailCache.Get(wanted.path);
                 if (image != null)
                 {
                     hoverCache[wanted.path + "@" + Hundredths(wanted.seconds)] = image;
-                    hoverPopup.IsOpen = false;
                     hoverImage.Source = image;
                     hoverTime.Text = Time(wanted.seconds);
                 }
+                _ = LoadHoverAsync();
             }
         };
 

@@ -23,7 +23,7 @@ public sealed partial class SettingsView
         Row(encoding, Loc.T("settings.quality"),
             Loc.T("settings.customize.the.quality.of.clips.higher"));
         
-        (string Value, string Name, string Line1, string Line2, string Short, int Res, int Fps)[] presets =
+        (string Value, string Name, string Line1, string Line2, string Short, int Fps, int Mbps)[] presets =
         [
             ("low", Loc.T("settings.low.quality"), Loc.T("settings.lower.end.pcs.faster.sharing"), "360p 24 FPS", "360p", 24, 5),
             ("standard", Loc.T("settings.standard"), Loc.T("settings.performance.fast.sharing"), "720p 60 FPS", "720p", 60, 15),
@@ -31,6 +31,8 @@ public sealed partial class SettingsView
         ];
 
         string selected = draft.QualityPreset;
+        // A card's pick is saved and the page drawn again, so its check and the custom controls follow.
+        void Pick(string value) { draft.QualityPreset = value; Changed(); Render(); }
         // Hardware encoding counts as on for every encoder choice except "cpu", "auto" included.
         var facts = PcInfo.Facts(draft.MonitorIndex, draft.Encoder != "cpu");
         // The Automatic card shows what QualityPicker chooses for this PC and the current codec.
@@ -43,14 +45,14 @@ public sealed partial class SettingsView
             Loc.T("settings.recommended.for.your.pc"),
             $"{chosen.Resolution} {chosen.Fps} FPS {chosen.Codec}",
             selected == "auto",
-            () => selected = "auto"));
+            () => Pick("auto")));
 
         foreach (var preset in presets)
         {
             picks.Children.Add(PresetCard(
                 preset.Name, preset.Line1, preset.Line2,
                 selected == preset.Value,
-                () => selected = preset.Value));
+                () => { draft.Resolution = preset.Short; draft.Fps = preset.Fps; draft.BitrateMbps = preset.Mbps; Pick(preset.Value); }));
         }
         
         picks.Children.Add(PresetCard(
@@ -58,7 +60,7 @@ public sealed partial class SettingsView
             Loc.T("settings.customize.your.own.settings"),
             null,
             selected == "custom",
-            () => selected = "custom"));
+            () => Pick("custom")));
 
         encoding.Children.Add(picks);
 
