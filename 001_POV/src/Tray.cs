@@ -161,9 +161,11 @@ public sealed class Tray : IDisposable
         {
             // The direction is read on every open, so a language switch applies without a restart.
             menu.RightToLeft = Loc.RightToLeft ? RightToLeft.Yes : RightToLeft.No;
-            saveItem.Text = Loc.T("tray.save.clip");
-            screenshotItem.Text = Loc.T("tray.take.screenshot");
-            liveItem.Text = Loc.T("tray.go.live");
+            // With the shortcuts SetHotkeyLabels gave, so the new language keeps them.
+            saveItem.Text = clipKeys == null ? Loc.T("tray.save.clip") : Loc.F("tray.save.clip.0", clipKeys);
+            screenshotItem.Text = screenshotKeys == null ? Loc.T("tray.take.screenshot") : Loc.F("tray.take.screenshot.0", screenshotKeys);
+            // As SetLive words it: the item is disabled only while going live.
+            liveItem.Text = !liveItem.Enabled ? Loc.T("tray.going.live") : live ? Loc.T("tray.end.stream") : Loc.T("tray.go.live");
             library.Text = Loc.T("tray.clip.library");
             folder.Text = Loc.T("tray.open.clips.folder");
             settingsItem.Text = Loc.T("tray.settings");
@@ -226,9 +228,13 @@ public sealed class Tray : IDisposable
         }
     }
 
+    private string? clipKeys, screenshotKeys;
+
     /// <summary>Fill in the shortcuts so the menu itself teaches them.</summary>
     public void SetHotkeyLabels(string clip, string screenshot)
     {
+        clipKeys = clip;
+        screenshotKeys = screenshot;
         saveItem.Text = Loc.F("tray.save.clip.0", clip);
         screenshotItem.Text = Loc.F("tray.take.screenshot.0", screenshot);
     }
