@@ -208,8 +208,16 @@ public sealed class MainWindow : Window
             return;
         }
         bannerHost.Background = Ui.Res(banner.Critical ? "Record" : "Accent");
-        bannerHost.Child = Banner.Build(banner, bannerHost.Background, () => ((App)Application.Current).RestartToUpdate());
+        bannerHost.Child = Banner.Build(banner, bannerHost.Background, UpdateNow);
         bannerHost.Visibility = Visibility.Visible;
+    }
+
+    /// <summary>The banner's Update now: RestartToUpdate installs only a downloaded version, so one not
+    /// here yet is fetched first (nothing happens when there is none).</summary>
+    static async void UpdateNow()
+    {
+        if (App.Updates is { ReadyVersion: null } updates && await updates.CheckAsync() == null) return;
+        ((App)Application.Current).RestartToUpdate();
     }
 
     /// <summary>A downloaded update waits: a bar offers the restart that installs it.</summary>
