@@ -98,10 +98,6 @@ public sealed class MainWindow : Window
         rule.SetResourceReference(Border.BackgroundProperty, "Border");
         bottom.Children.Add(rule);
         bottom.Children.Add(profile);
-        // The bug report window (BugReport.cs) opens from here; nothing else opens it.
-        var bug = Ui.Button(Loc.T("bug.report.a.bug"), "\uEBE8", "GhostButton", () => BugReport.Show(settings()));
-        bug.HorizontalAlignment = HorizontalAlignment.Left;
-        bottom.Children.Add(bug);
         side.Children.Add(bottom);
 
         var places = new StackPanel { Margin = new Thickness(12, 0, 12, 0) };
