@@ -175,16 +175,14 @@ public sealed partial class EditProject
     string DraftPath => Clip != null && !Montage ? ClipDraftPath(Clip)
         : Path.Combine(DraftsFolder, "montage-" + (DraftId ??= Guid.NewGuid().ToString("N")[..12]) + ".json");
 
-    /// <summary>Writes the draft: to a temp name first, so a crash mid-write leaves the old one.</summary>
+    /// <summary>Writes the draft through SafeFile, so a crash mid-write leaves the old one.</summary>
     public void SaveDraft()
     {
         try
         {
             Directory.CreateDirectory(DraftsFolder);
             var path = DraftPath;           // names a montage first, so its name is in the text
-            var tmp = path + ".tmp";
-            File.WriteAllText(tmp, Snapshot());
-            File.Move(tmp, path, true);
+            SafeFile.WriteAllText(path, Snapshot());
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }

@@ -98,9 +98,7 @@ public static partial class ShareClient
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(StorePath)!);
-            var temp = StorePath + ".tmp";
-            File.WriteAllText(temp, JsonSerializer.Serialize(made ?? [], JsonOptions));
-            File.Move(temp, StorePath, true);
+            SafeFile.WriteAllText(StorePath, JsonSerializer.Serialize(made ?? [], JsonOptions));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }
