@@ -184,21 +184,11 @@ public static class Ui
         return answer;
     }
 
-    /// <summary>Puts text on the clipboard, trying again while another app holds it open.</summary>
+    /// <summary>Puts text on the clipboard, trying again while another app holds it open
+    /// (FileShareOut.CopyText); throws ExternalException when it stays busy.</summary>
     public static void CopyText(string text)
     {
-        for (int attempt = 0; ; attempt++)
-        {
-            try
-            {
-                Clipboard.SetDataObject(text, true);
-                return;
-            }
-            catch (ExternalException) when (attempt < 4)
-            {
-                Thread.Sleep(50);
-            }
-        }
+        if (!FileShareOut.CopyText(text)) throw new ExternalException(Loc.T("ui.the.clipboard.is.busy"));
     }
 
     /// <summary>CopyText that says so when the clipboard stays busy, rather than throwing.</summary>
