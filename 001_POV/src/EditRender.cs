@@ -113,11 +113,7 @@ public static partial class EditRender
                 (cameraW, cameraH) = sizes[^1];
         }
         if (width <= 0 || height <= 0) return null;
-        var duration = Regex.Match(log, @"Duration: (\d+):(\d\d):(\d\d(?:\.\d+)?)");
-        double seconds = duration.Success
-            ? int.Parse(duration.Groups[1].Value) * 3600 + int.Parse(duration.Groups[2].Value) * 60
-              + double.Parse(duration.Groups[3].Value, CultureInfo.InvariantCulture)
-            : 0;
+        double seconds = ClipLibrary.HeaderSeconds(log) ?? 0;
         return new SourceInfo(width, height, fps > 0 ? fps : 30, seconds, titles.ToArray(),
             cameraW > 0 && cameraH > 0 ? (double)cameraW / cameraH : 0);
     }
@@ -143,11 +139,7 @@ public static partial class EditRender
     public static async Task<double> AudioLengthAsync(string ffmpeg, string path)
     {
         if (!File.Exists(path)) return 0;
-        var (_, log) = await Ffmpeg.RunAsync(ffmpeg, new List<string> { "-hide_banner", "-i", path }, TimeSpan.FromSeconds(20));
-        var m = Regex.Match(log, @"Duration: (\d+):(\d\d):(\d\d(?:\.\d+)?)");
-        return m.Success
-            ? int.Parse(m.Groups[1].Value) * 3600 + int.Parse(m.Groups[2].Value) * 60 + double.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture)
-            : 0;
+        return await ClipLibrary.ProbeSecondsAsync(ffmpeg, path) ?? 0;
     }
 
     // ---- what plays ------------------------------------------------------------------------
