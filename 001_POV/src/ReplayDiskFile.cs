@@ -198,6 +198,15 @@ public sealed class ReplayDiskFile : IDisposable
         return true;
     }
 
+    /// <summary>Under the gate: empties the write queue and hands back its chunks.</summary>
+    List<BlockBuffer> TakeQueue()
+    {
+        var chunks = queue.Select(q => q.Chunk).ToList();
+        foreach (var q in queue) backlog -= q.Chunk.Length;
+        queue.Clear();
+        return chunks;
+    }
+
     void Fail(Exception e)
     {
         List<BlockBuffer> dropped;
@@ -205,9 +214,7 @@ public sealed class ReplayDiskFile : IDisposable
         {
             if (disposed) return;
             failure = e;
-            dropped = queue.Select(q => q.Chunk).ToList();
-            foreach (var q in queue) backlog -= q.Chunk.Length;
-            queue.Clear();
+            dropped = TakeQueue();
         }
         // The queued chunks keep their memory, since none of them reached the file.
         foreach (var chunk in dropped) chunk.Release();
@@ -222,9 +229,7 @@ public sealed class ReplayDiskFile : IDisposable
         {
             if (disposed) return;
             disposed = true;
-            dropped = queue.Select(q => q.Chunk).ToList();
-            foreach (var q in queue) backlog -= q.Chunk.Length;
-            queue.Clear();
+            dropped = TakeQueue();
             Monitor.PulseAll(gate);
         }
         writer.Join(5000);
