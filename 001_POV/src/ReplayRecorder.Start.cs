@@ -342,28 +342,8 @@ public sealed partial class ReplayRecorder
         lock (sessionGate)
         {
             if (!sessionActive || sessionPaused) return;
-            if (sessionFile != null)
-            {
-                sessionFiles.Add(sessionFile.Name);
-                try
-                {
-                    sessionFile.Dispose();
-                }
-                catch (IOException e)
-                {
-                    log("closing the session file failed: " + e.Message);
-                }
-                sessionFile = null;
-            }
-            if (sessionPartDir == null || !Directory.Exists(sessionPartDir))
-            {
-                BeginSessionFile();
-                return;
-            }
-            sessionFile = OpenSessionFile(Path.Combine(sessionPartDir, $"stream-{sessionFiles.Count + 1}{Ext}"));
-            ring.StartCapture(sessionFile);
-            if (sessionInfoPath != null)
-                WriteSessionInfo(sessionInfoPath, runLabel, trackTitles, sessionPartStarted, bookmarks);
+            CloseSessionFile();
+            OpenNextSessionFile();
         }
     }
 }

@@ -1926,19 +1926,7 @@ public sealed partial class ReplayRecorder : IDisposable
         {
             if (!sessionActive || sessionPaused) return false;
             ring.StopCapture();
-            if (sessionFile != null)
-            {
-                sessionFiles.Add(sessionFile.Name);
-                try
-                {
-                    sessionFile.Dispose();
-                }
-                catch (IOException e)
-                {
-                    log("closing the session file failed: " + e.Message);
-                }
-                sessionFile = null;
-            }
+            CloseSessionFile();
             sessionPaused = true;
             sessionPausedAt = DateTime.Now;
             if (sessionInfoPath != null)
@@ -1955,23 +1943,47 @@ public sealed partial class ReplayRecorder : IDisposable
             if (!sessionActive || !sessionPaused) return false;
             pauses.Add(new PauseSpan(sessionPausedAt, DateTime.Now));
             sessionPaused = false;
-            // If the part folder vanished, a fresh part is begun instead.
-            if (sessionPartDir == null || !Directory.Exists(sessionPartDir))
-            {
-                BeginSessionFile();
-            }
-            else
-            {
-                // Each resume writes to the next numbered file. Example: after the first pause
-                // sessionFiles holds one name, so the next is stream-2.
-                string path = Path.Combine(sessionPartDir, $"stream-{sessionFiles.Count + 1}{Ext}");
-                sessionFile = OpenSessionFile(path);
-                ring.StartCapture(sessionFile);
-                if (sessionInfoPath != null)
-                    WriteSessionInfo(sessionInfoPath, runLabel, trackTitles, sessionPartStarted, bookmarks);
-            }
+            OpenNextSessionFile();
             log("session resumed");
             return true;
+        }
+    }
+
+    /// <summary>Under sessionGate: closes the part file being written, keeping its name.</summary>
+    private void CloseSessionFile()
+    {
+        if (sessionFile != null)
+        {
+            sessionFiles.Add(sessionFile.Name);
+            try
+            {
+                sessionFile.Dispose();
+            }
+            catch (IOException e)
+            {
+                log("closing the session file failed: " + e.Message);
+            }
+            sessionFile = null;
+        }
+    }
+
+    /// <summary>Under sessionGate: goes on writing the long recording in the next numbered file.</summary>
+    private void OpenNextSessionFile()
+    {
+        // If the part folder vanished, a fresh part is begun instead.
+        if (sessionPartDir == null || !Directory.Exists(sessionPartDir))
+        {
+            BeginSessionFile();
+        }
+        else
+        {
+            // Each resume writes to the next numbered file. Example: after the first pause
+            // sessionFiles holds one name, so the next is stream-2.
+            string path = Path.Combine(sessionPartDir, $"stream-{sessionFiles.Count + 1}{Ext}");
+            sessionFile = OpenSessionFile(path);
+            ring.StartCapture(sessionFile);
+            if (sessionInfoPath != null)
+                WriteSessionInfo(sessionInfoPath, runLabel, trackTitles, sessionPartStarted, bookmarks);
         }
     }
 
