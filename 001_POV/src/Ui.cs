@@ -65,15 +65,15 @@ public static class Ui
     {
         var button = new Button { Cursor = Cursors.Hand };
         button.SetResourceReference(FrameworkElement.StyleProperty, style);
+        var words = new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center };
         if (string.IsNullOrEmpty(glyph))
         {
-            button.Content = label;
+            button.Content = Row(words);
         }
         else
         {
             var icon = Icon(glyph, 14);
             icon.SetBinding(TextBlock.ForegroundProperty, new System.Windows.Data.Binding("Foreground") { Source = button });
-            var words = new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center };
             if (label.Length > 0) icon.Margin = new Thickness(0, 0, 8, 0);
             button.Content = Row(icon, words);
         }

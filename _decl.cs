@@ -1,3 +1,0 @@
-namespace POV;
-public partial class SelfCheck { public class Run {} }
-public class PovUser {} public class ModelFile {} public class ReplayDiskFile {} public class BannerInfo {} public class KillOnCloseJob {} public class VoskRecognizer {} public class RetryBackoff {} public class QueuedFileStream {} public class PauseSpan {} public class Model {} public class MemoryRing {} public class MainWindow : System.Windows.Window {} public class Vosk {} public class StallCheck {} public struct RECT {} public class LowDiskWarning {} public class KeepUp {} public class HotkeyManager {} public class GunshotDetector {} public class AutoClipper {} public class AudioDeviceWatcher {}
