@@ -193,9 +193,13 @@ public class ClipStoreTests
         var old = Touch(Path.Combine(clips, "Apex", "Apex 2026-01-02 10-11-12.mp4"));
         var byHand = Touch(Path.Combine(clips, "Apex", "my edit.mp4"));
 
+        // The first save writes the list before the first seeding; the seeding still claims the old clip.
+        var saved = Touch(Path.Combine(clips, "Apex", "Apex 2026-01-03 09-00-00.mp4"));
+        new SavedClips(list).Add(saved);
         var mine = new SavedClips(list);
         mine.SeedOnce(clips);
         Assert.True(mine.Contains(old));
+        Assert.True(mine.Contains(saved));
         Assert.False(mine.Contains(byHand));
 
         var renamed = Path.Combine(clips, "Apex", "best.mp4");

@@ -79,7 +79,8 @@ public static class SafeDelete
         public string? lpszProgressTitle;
     }
 
-    [StructLayout(LayoutKind.Sequential, Pack = 4)]
+    // Natural alignment, as shellapi.h lays it out for 64-bit Windows (24 bytes).
+    [StructLayout(LayoutKind.Sequential)]
     struct SHQUERYRBINFO
     {
         public int cbSize;

@@ -52,15 +52,18 @@ public sealed class SavedClips
     }
 
     /// <summary>
-    /// Versions before this list made clips too. The first time the list is needed and no file
-    /// exists yet, the clips already in the folder that carry the recorder's own name form
-    /// ("Game 2026-12-15 20-31-05") are taken as POV's. Later calls do nothing.
+    /// Versions before this list made clips too. The first time this runs, the clips already in
+    /// the folder that carry the recorder's own name form ("Game 2026-12-15 20-31-05") are taken
+    /// as POV's, whether or not a save has written the list before. Later calls do nothing.
     /// </summary>
     public void SeedOnce(string clipsFolder)
     {
         lock (gate)
         {
-            if (File.Exists(file)) return;
+            // A mark beside the list says the seeding was done: the list itself may have been
+            // written by a save first.
+            var mark = file + ".seeded";
+            if (File.Exists(mark)) return;
             var set = Paths();
             try
             {
@@ -71,8 +74,9 @@ public sealed class SavedClips
                             set.Add(Path.GetFullPath(clip));
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
-            // Written even when empty, so the seeding happens once.
             Save();
+            try { File.WriteAllText(mark, ""); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         }
     }
 
