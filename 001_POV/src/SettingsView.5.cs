@@ -235,7 +235,9 @@ public sealed partial class SettingsView : UserControl
         Unloaded += (_, _) => PhoneRemote.Changed -= PhoneChanged;
 
         var tick = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-        tick.Tick += (_, _) => Refresh();
+        // Each Render builds a new card, so the timer stops itself, and drops its PhoneChanged,
+        // once its own card is no longer loaded (replaced, or the page unloaded).
+        tick.Tick += (_, _) => { if (card.IsLoaded) Refresh(); else { tick.Stop(); PhoneRemote.Changed -= PhoneChanged; } };
         tick.Start();
         // rebuild:false only updates the status line and never touches shownState or calls Fill.
         Refresh(rebuild: false);
@@ -271,10 +273,6 @@ public sealed partial class SettingsView : UserControl
         const double PhoneMinHeight = 650;
         void Refresh(bool? rebuild = null)
         {
-            // With rebuild null (from the timer or PhoneRemote.Changed) on a screen that
-            // MainWindow.ShortScreen reports as under 650, the whole page is rendered again
-            // instead of the status line being patched.
-            if (rebuild != false && MainWindow.ShortScreen(PhoneMinHeight)) { Render(); return; }
             string note = Loc.T("settings.copy.the.link.above.and.add");
             // On a short screen with rebuild false, this returns before the status line is set.
             if (MainWindow.ShortScreen(PhoneMinHeight))
@@ -315,6 +313,10 @@ public sealed partial class SettingsView : UserControl
             // here.
             if (key == shownState) return;
             shownState = key;
+            // On a screen that MainWindow.ShortScreen reports as under 650, a change of key
+            // renders the whole page again instead of patching the card. The new card's Fill
+            // ends in a Refresh that finds this key already shown.
+            if (MainWindow.ShortScreen(PhoneMinHeight)) { Render(); return; }
             if (waiting > 0)
             {
                 status.Text = Loc.F("settings.0.has.signed.in.send.them",
