@@ -64,10 +64,10 @@ public sealed partial class SettingsView : UserControl
         var updates = App.Updates;
         // Without an updater the whole Updates row is left out.
         if (updates == null) return;
-        var status = Ui.Text(updates.Status, 14, "TextSecondary");
         var holder = new ContentControl();
         // The check, and the restart once a downloaded version is ready (SettingsView.update.cs).
-        Proof(holder, updates);
+        // Proof keeps its status line current after each check; that line is the one placed below.
+        var status = Proof(holder, updates);
         Row(rows, Loc.T("settings.updates"), Loc.T("settings.pov.updates.itself.automatically.new.versions"), holder);
         // Relies on Row having just appended a Grid whose first child is the text StackPanel, so
         // the status line sits under the description; any other layout leaves the status unshown.

@@ -10,7 +10,7 @@ namespace POV;
 
 public sealed partial class SettingsView : UserControl
 {
-    private void Proof(ContentControl holder, Updater updates)
+    private TextBlock Proof(ContentControl holder, Updater updates)
     {
         var status = Ui.BodyText("");
         void Show()
@@ -24,5 +24,6 @@ public sealed partial class SettingsView : UserControl
         }
         async void Check() { status.Text = Loc.T("settings.checking.for.updates"); await updates.CheckAsync(); Show(); }
         Check();
+        return status;
     }
 }
