@@ -132,6 +132,8 @@ public class ClipStoreTests
         Touch(Path.Combine(clips, "Apex", "notes.txt"));
 
         var s = new Settings { ClipsFolder = clips, ExtraLibraryFolders = [extra, clips] };
+        // A share copy SharePrep wrote is not a clip of a game called "Shared".
+        Touch(Path.Combine(SharePrep.SharedFolder(s), "Apex 2026-01-02 10-11-12 720p.mp4"));
         var found = ClipLibrary.Files(s).ToDictionary(f => f.File.FullName, f => (f.Game, f.Kind, f.Tag));
 
         // Each file once, though the clips folder is also listed as an extra folder.

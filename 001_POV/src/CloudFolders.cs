@@ -86,6 +86,8 @@ public static class CloudFolders
         add("OneDrive", Environment.GetEnvironmentVariable("OneDriveConsumer"), "OneDrive");
         add(Loc.T("cloudfolders.onedrive.work.or.school"), Environment.GetEnvironmentVariable("OneDriveCommercial"), "OneDrive");
         add("OneDrive", Environment.GetEnvironmentVariable("OneDrive"), "OneDrive");
+        // The registry is Windows' alone.
+        if (OperatingSystem.IsWindows())
         try
         {
             using var acct = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\OneDrive\Accounts");
