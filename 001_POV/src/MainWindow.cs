@@ -398,7 +398,6 @@ public sealed class MainWindow : Window
         var grid = new WrapPanel();
         foreach (var clip in list)
         {
-            if (clip.Thumbnail == null && Thumbnails.Load(clip.FilePath, 320) is { } thumb) clip.Thumbnail = thumb;
             var picture = new Border { Height = 135, CornerRadius = new CornerRadius(6), ClipToBounds = true, Child = Pages.Thumb(clip) };
             picture.SetResourceReference(Border.BackgroundProperty, "Elevated");
             var name = Ui.Text(clip.DisplayTitle, 14, "Text", FontWeights.SemiBold);

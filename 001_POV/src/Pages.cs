@@ -52,12 +52,25 @@ public static class Pages
 		return root;
 	}
 
-	/// <summary>Binds to the clip's thumbnail rather than holding its own bitmap.</summary>
+	/// <summary>Binds to the clip's thumbnail rather than holding its own bitmap. A clip shown
+	/// without one has its poster and length read off the UI thread; the entry raises the change,
+	/// so the card follows.</summary>
 	public static Image Thumb(ClipEntry clip)
 	{
 		var image = new Image { Stretch = Stretch.UniformToFill };
 		image.SetBinding(Image.SourceProperty, new Binding("Thumbnail") { Source = clip });
+		if (clip.Thumbnail is null) Fill(clip);
 		return image;
+	}
+
+	static async void Fill(ClipEntry clip)
+	{
+		var ffmpeg = await Task.Run(() => Ffmpeg.Locate(App.CurrentSettings));
+		// A screenshot is its own picture; a video needs ffmpeg for both.
+		if (ffmpeg is null && !clip.IsImage) return;
+		clip.Thumbnail = await Task.Run(() => Thumbnails.GetAsync(ffmpeg!, clip.FilePath));
+		if (!clip.IsImage && await Task.Run(() => ClipLibrary.DurationAsync(ffmpeg!, clip.FilePath)) is double seconds)
+			clip.Duration = ClipLibrary.FormatTime(seconds);
 	}
 
 	/// <summary>The standard page surface — rounded, fill colour alone.</summary>
@@ -263,15 +276,17 @@ public sealed class HomePage : UserControl
 						},
 				},
 			};
-			if (clip.HasDuration)
+			// The badge follows the entry, whose length may arrive after the page is drawn.
+			var length = Ui.Text("", 12, "Text", FontWeights.Bold);
+			length.SetBinding(TextBlock.TextProperty, new Binding("Duration") { Source = clip });
+			var badge = new Border
 			{
-				cell.Children.Add(new Border
-				{
-					Style = (Style)Application.Current.FindResource("Badge"),
-					HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(6),
-					Child = Ui.Text(clip.Duration, 12, "Text", FontWeights.Bold),
-				});
-			}
+				Style = (Style)Application.Current.FindResource("Badge"),
+				HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(6),
+				Child = length,
+			};
+			badge.SetBinding(VisibilityProperty, new Binding("HasDuration") { Source = clip, Converter = new BooleanToVisibilityConverter() });
+			cell.Children.Add(badge);
 			cell.MouseLeftButtonUp += (_, _) => openClip(clip);
 			thumbs.Children.Add(cell);
 		}
