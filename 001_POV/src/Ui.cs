@@ -147,10 +147,10 @@ public static class Ui
     }
 
     /// <summary>
-    /// A small window asking for one line of text. Null when cancelled; otherwise the text as
-    /// typed (trimmed), which may be empty.
+    /// A small window asking for one line of text. Null when cancelled or left blank (unless
+    /// allowEmpty, which gives ""); otherwise the text as typed (trimmed).
     /// </summary>
-    public static string? Prompt(string title, string okLabel, string initial, string placeholder)
+    public static string? Prompt(string title, string okLabel, string initial, string placeholder, bool allowEmpty = false)
     {
         var box = new TextBox { Text = initial, MinWidth = 320, FontSize = 14.5 };
         box.SetResourceReference(FrameworkElement.StyleProperty, "Input");
@@ -163,7 +163,12 @@ public static class Ui
 
         string? answer = null;
         Window? window = null;
-        var ok = Button(okLabel, null, "AccentButton", () => { answer = box.Text.Trim(); window!.Close(); });
+        var ok = Button(okLabel, null, "AccentButton", () =>
+        {
+            var text = box.Text.Trim();
+            answer = text.Length > 0 || allowEmpty ? text : null;
+            window!.Close();
+        });
         ok.IsDefault = true;
         var cancel = Button(Loc.T("ui.cancel"), null, "BaseButton", () => window!.Close());
         cancel.IsCancel = true;
