@@ -185,10 +185,10 @@ public static class Ui
     }
 
     /// <summary>Puts text on the clipboard, trying again while another app holds it open
-    /// (FileShareOut.CopyText); throws ExternalException when it stays busy.</summary>
+    /// (FileShareOut.CopyText); throws IOException when it stays busy.</summary>
     public static void CopyText(string text)
     {
-        if (!FileShareOut.CopyText(text)) throw new ExternalException(Loc.T("ui.the.clipboard.is.busy"));
+        if (!FileShareOut.CopyText(text)) throw new IOException(Loc.T("ui.the.clipboard.is.busy"));
     }
 
     /// <summary>CopyText that says so when the clipboard stays busy, rather than throwing.</summary>
@@ -199,7 +199,7 @@ public static class Ui
             CopyText(text);
             return true;
         }
-        catch (ExternalException)
+        catch (IOException)
         {
             Dialogs.Show(owner == null ? Application.Current?.MainWindow : Window.GetWindow(owner),
                 Loc.T("ui.the.clipboard.is.busy"), Loc.T("ui.copy"), MessageBoxButton.OK, MessageBoxImage.Warning);
