@@ -106,6 +106,9 @@ public static class Feedback
             Content = frame,
         };
         var shown = card;
+        // Left out of screen capture as soon as its handle exists, before it first shows, so the
+        // card isn't recorded into clips of the game it sits on.
+        shown.SourceInitialized += (_, _) => CaptureShy.HideFromCapture(new System.Windows.Interop.WindowInteropHelper(shown).Handle);
         shown.Loaded += (_, _) =>
         {
             shown.Left = area.Right - shown.ActualWidth - 24;
