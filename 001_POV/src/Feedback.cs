@@ -16,10 +16,10 @@ public static class Feedback
     static Window? card;
     static DispatcherTimer? hide;
 
-    /// <summary>Plays the cue's sound at the volume in settings, when sounds are on.</summary>
+    /// <summary>Plays the cue's sound at the volume in settings, when sounds are on and Quiet mode is off.</summary>
     public static void Play(Cue cue, Settings settings)
     {
-        if (!settings.PlaySounds || settings.SoundVolume <= 0) return;
+        if (settings.QuietMode || !settings.PlaySounds || settings.SoundVolume <= 0) return;
         float volume = settings.SoundVolume / 100f;
         try
         {
@@ -68,10 +68,11 @@ public static class Feedback
     /// <summary>
     /// The corner card: a title and an optional line under it, for four seconds. Shown when the
     /// overlay is on in settings; an error shows even with it off, since it asks for the player's eye.
+    /// Quiet mode shows none.
     /// </summary>
     public static void Overlay(string title, string? text, Settings settings, bool error = false)
     {
-        if (!settings.ShowOverlay && !error) return;
+        if (settings.QuietMode || (!settings.ShowOverlay && !error)) return;
         var dispatcher = Application.Current?.Dispatcher;
         if (dispatcher == null) return;
         if (!dispatcher.CheckAccess()) { dispatcher.BeginInvoke(() => Overlay(title, text, settings, error)); return; }
