@@ -22,16 +22,14 @@ public static class AssistedShare
         var list = items.ToList();
         if (list.Count == 0) return;
         var rows = new StackPanel { Margin = new Thickness(20) };
-        rows.Children.Add(new TextBlock
-        {
-            Text = Loc.T("share.finish.in.your.browser"), FontSize = 18, FontWeight = FontWeights.Bold,
-            Margin = new Thickness(0, 0, 0, 12),
-        });
+        var heading = Ui.Text(Loc.T("share.finish.in.your.browser"), 18, "Text", FontWeights.Bold);
+        heading.Margin = new Thickness(0, 0, 0, 12);
+        rows.Children.Add(heading);
         foreach (var item in list) rows.Children.Add(Row(item));
         var owner = Application.Current?.MainWindow is { IsVisible: true } main ? main : null;
         var window = new Window
         {
-            Title = Loc.T("share.share"), Owner = owner, Content = new ScrollViewer { Content = rows },
+            Title = Loc.T("share.share"), Owner = owner, Content = new ScrollViewer { Content = rows }, Background = Ui.Res("Surface"),
             SizeToContent = SizeToContent.WidthAndHeight, MaxHeight = 700, ResizeMode = ResizeMode.NoResize,
             WindowStartupLocation = owner is null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner,
         };
@@ -51,13 +49,13 @@ public static class AssistedShare
     {
         var caption = new TextBox
         {
-            Text = item.Caption, IsReadOnly = true, TextWrapping = TextWrapping.Wrap, Width = 380,
+            Style = (Style)Application.Current.FindResource("Input"), Text = item.Caption, IsReadOnly = true, TextWrapping = TextWrapping.Wrap, Width = 380,
             Margin = new Thickness(0, 6, 0, 6),
         };
-        Button Button(string label, Action click)
+        Button Button(string label, Action click, string style = "BaseButton")
         {
-            var b = new Button { Content = label, Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(0, 0, 8, 0) };
-            b.Click += (_, _) => click();
+            var b = Ui.Button(label, null, style, click);
+            b.Margin = new Thickness(0, 0, 8, 0);
             return b;
         }
         var drag = Button(Loc.T("share.drag.the.file"), () => { });
@@ -67,15 +65,15 @@ public static class AssistedShare
             Margin = new Thickness(0, 0, 0, 16),
             Children =
             {
-                new TextBlock { Text = item.Target.Name, FontSize = 15, FontWeight = FontWeights.SemiBold },
-                new TextBlock { Text = Path.GetFileName(item.File), Opacity = 0.7 },
+                Ui.Text(item.Target.Name, 15, "Text", FontWeights.SemiBold),
+                Ui.Text(Path.GetFileName(item.File), 13, "TextSecondary"),
                 caption,
                 new StackPanel
                 {
                     Orientation = Orientation.Horizontal,
                     Children =
                     {
-                        Button(Loc.F("share.open.0", item.Target.Name), () => Open(item)),
+                        Button(Loc.F("share.open.0", item.Target.Name), () => Open(item), "AccentButton"),
                         Button(Loc.T("share.copy.caption"), () => FileShareOut.CopyText(item.Caption)),
                         drag,
                     },
