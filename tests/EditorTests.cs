@@ -132,7 +132,12 @@ public class EditorTests
 }
 
 
+// The captions test moves the temporary folder for the whole process, so no other test runs alongside these.
+[CollectionDefinition(nameof(EditRenderTests), DisableParallelization = true)]
+public class RendersAlone;
+
 // A real render with the ffmpeg on the PATH (CI installs Debian's).
+[Collection(nameof(EditRenderTests))]
 public class EditRenderTests
 {
     static string Ffmpeg()
@@ -239,6 +244,40 @@ public class EditRenderTests
         finally
         {
             EditRender.Painter = painter;
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
+    public async Task Captions_burn_in_when_the_temporary_folder_holds_a_quote()
+    {
+        var ffmpeg = Ffmpeg();
+        var folder = Directory.CreateTempSubdirectory("pov-render-").FullName;
+        var temp = Environment.GetEnvironmentVariable("TMPDIR");
+        try
+        {
+            var clip = await TestClipAsync(ffmpeg, folder);
+            var project = new EditProject
+            {
+                Segments = { new EditSegment { Path = clip, In = 0, Out = 4, Duration = 4 } },
+                Captions = { Size = 0.15 },
+                Words = { [clip] = [new EditWord { Start = 0.5, End = 3.5, Text = "MMMM" }] },
+            };
+            // A user named O'Brien: the export's work folder, with the captions file, sits in their temporary folder.
+            Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateDirectory(Path.Combine(folder, "O'Brien")).FullName);
+            var output = Path.Combine(folder, "captioned.mp4");
+            var result = await EditRender.ExportAsync(ffmpeg, project, output, (_, _) => { }, CancellationToken.None);
+            Environment.SetEnvironmentVariable("TMPDIR", temp);
+            Assert.True(result.Ok, result.Message);
+
+            // The word is drawn over the test picture: the frame differs from the clip's where it stands.
+            var drawn = await FrameAsync(ffmpeg, output, 2);
+            var changed = drawn.Zip(await FrameAsync(ffmpeg, clip, 2)).Count(b => Math.Abs(b.First - b.Second) > 100);
+            Assert.True(changed > 1000, $"{changed} bytes of the frame changed");
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TMPDIR", temp);
             Directory.Delete(folder, true);
         }
     }

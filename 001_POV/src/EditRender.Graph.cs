@@ -294,8 +294,9 @@ public static partial class EditRender
         return g.Add(v, f);
     }
 
-    /// <summary>A path as a filter option: forward slashes, and the drive's colon escaped.</summary>
-    static string FilterPath(string path) => path.Replace('\\', '/').Replace(":", "\\:").Replace("'", "");
+    /// <summary>A path as a quoted filter option: forward slashes, the drive's colon escaped, and a
+    /// quote closing the quotes, escaped for the graph and again for the option, then reopening them.</summary>
+    static string FilterPath(string path) => path.Replace('\\', '/').Replace(":", "\\:").Replace("'", "'\\\\\\''");
 
     /// <summary>The song under the edit from its start point, looped, faded, and pulled under the
     /// edit's own sound when ducking is on.</summary>
