@@ -288,7 +288,7 @@ public static partial class EditRender
         if (events.Count == 0) return v;
         var file = Path.Combine(work, "captions.ass");
         var font = Subtitler.FontFor(p.Words.Values.SelectMany(w => w));
-        File.WriteAllText(file, Subtitler.BuildAss(events, p.Captions, canvas.W, canvas.H, font is null ? "Arial" : Path.GetFileNameWithoutExtension(font)));
+        File.WriteAllText(file, Subtitler.BuildAss(events, p.Captions, canvas.W, canvas.H, font is null ? "Arial" : Subtitler.Family(font)));
         var f = $"subtitles=filename='{FilterPath(file)}'";
         if (font is not null) f += $":fontsdir='{FilterPath(Path.GetDirectoryName(font)!)}'";
         return g.Add(v, f);
