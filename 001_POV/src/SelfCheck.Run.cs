@@ -34,11 +34,15 @@ public static partial class SelfCheck
             // The time in the name keeps a folder kept by an earlier --keep from mixing with this one.
             Folder = Path.Combine(Path.GetTempPath(), "POV Test", $"{name} {DateTime.Now:yyyyMMdd-HHmmss-fff}");
             Directory.CreateDirectory(Folder);
+            Current = this;
             Say($"== {name} ({Folder})");
         }
 
         public string Name { get; }
         public string Folder { get; }
+
+        /// <summary>The scenario running now; they run one after another.</summary>
+        public static Run? Current { get; private set; }
 
         /// <summary>How many checks failed so far; a scenario passes only at 0.</summary>
         public int Failures { get { lock (gate) return failures; } }
@@ -166,12 +170,12 @@ public static partial class SelfCheck
 
     /// <summary>
     /// A quiet sine as a 16-bit 48 kHz WAV file that any player plays: ten seconds at 1 kHz, three
-    /// at any other pitch, at 0.15 of full scale. An empty folder means the test folder in %TEMP%.
+    /// at any other pitch, at 0.15 of full scale. An empty folder means the running scenario's folder.
     /// Returns the file's path.
     /// </summary>
     public static string Tone(string folder, double hz)
     {
-        if (folder.Length == 0) folder = Path.Combine(Path.GetTempPath(), "POV Test");
+        if (folder.Length == 0) folder = Run.Current!.Folder;
         Directory.CreateDirectory(folder);
         var path = Path.Combine(folder, $"tone{hz.ToString("0.##", CultureInfo.InvariantCulture)}.wav");
         const int rate = 48000;
@@ -195,7 +199,7 @@ public static partial class SelfCheck
         return path;
     }
 
-    /// <summary>The tone in the test folder in %TEMP%.</summary>
+    /// <summary>The tone in the running scenario's folder.</summary>
     public static string Tone(double hz) => Tone("", hz);
 
     /// <summary>
