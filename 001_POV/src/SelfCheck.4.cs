@@ -150,7 +150,7 @@ public static partial class SelfCheck
             "burning in puts the camera in the picture, keeps the sound, drops the raw camera"
             + (burnProblem != null ? ": " + burnProblem : ""));
 
-        await OnSta(run, () => { });
+        await OnSta(run, () => _ = CameraCompositeWorkAsync(run, settings, ffmpeg, clip));
     }
 
     /// <summary>
@@ -245,6 +245,31 @@ public static partial class SelfCheck
             };
             app.Run();
         });
+    }
+
+    /// <summary>
+    /// A four-second clip with the mix, the game and the mic as its sound tracks, in the viewer. The
+    /// viewer shows in an Application of its own, so this runs apart from <see cref="ViewerTracksAsync"/>.
+    /// </summary>
+    static async Task ViewerSoundAsync(Run run)
+    {
+        var settings = TestSettings(run);
+        var ffmpeg = Ffmpeg.Locate(settings);
+        var clip = Path.Combine(run.Folder, "sound.mp4");
+        var made = await CaptureAsync(ffmpeg,
+        [
+            "-v", "error", "-f", "lavfi", "-i", "testsrc2=size=640x360:rate=30:duration=4",
+            "-f", "lavfi", "-i", "sine=frequency=440:duration=4",
+            "-f", "lavfi", "-i", "sine=frequency=660:duration=4",
+            "-f", "lavfi", "-i", "sine=frequency=880:duration=4",
+            "-map", "0:v", "-map", "1:a", "-map", "2:a", "-map", "3:a",
+            "-c:v", "libx264", "-preset", "ultrafast", "-pix_fmt", "yuv420p", "-c:a", "aac",
+            "-metadata:s:a:0", "handler_name=Mix", "-metadata:s:a:1", "handler_name=Game", "-metadata:s:a:2", "handler_name=Microphone",
+            "-y", clip
+        ]);
+        if (made.Code != 0) { run.Fail("couldn't make the test clip"); return; }
+
+        await OnSta(run, () => _ = ViewerSoundWorkAsync(run, ffmpeg, clip));
     }
 
     /// <summary>

@@ -35,7 +35,7 @@ public static partial class SelfCheck
             ["player"] = ("the player plays H.264, HEVC and AV1 in time and in sync, seeks exactly, and lets go", PlayerAsync),
             ["wasapi"] = ("the player's clock follows the sound card while muted", WasapiAsync),
             ["camera"] = ("the camera recorded in sync with the screen, kept by a trim, and back after it was missing", CameraAsync),
-            ["cameracomposite"] = ("a clip's camera drawn round, square and on top, shared and burned in", CameraCompositeAsync),
+            ["cameracomposite"] = ("a clip's camera drawn round, square and on top, shared and burned in, and dragged in the editor", CameraCompositeAsync),
             ["captions"] = ("the mic's words transcribed on time and drawn (needs the captions model)", CaptionsAsync),
             ["share"] = ("a long clip fits 10 MB, copies are reused, and the Share tab lists every place", ShareAsync),
             ["stepback"] = ("one frame back across a keyframe is quick, in the engine and in a window", StepBackAsync),
@@ -45,6 +45,7 @@ public static partial class SelfCheck
             ["themedpages"] = ("each page with and without a theme's picture", ThemedPagesAsync),
             ["overlays"] = ("overlays, zooms, looks and speeds export where and when they should", OverlaysAsync),
             ["viewertracks"] = ("the viewer lists a clip's sound tracks by name", ViewerTracksAsync),
+            ["viewersound"] = ("the viewer's Sound picker names each track and plays only the one picked", ViewerSoundAsync),
             ["editorui"] = ("the editor's tools driven as a pointer would", EditorUiAsync),
             ["editorcamera"] = ("the editor plays the camera live in its box", EditorCameraAsync),
             ["gapless"] = ("the editor swaps to the waiting part at each cut", GaplessAsync),
@@ -58,8 +59,8 @@ public static partial class SelfCheck
     /// </summary>
     private static readonly HashSet<string> OnlyWhenNamed = new(StringComparer.OrdinalIgnoreCase)
     {
-        "crashchild", "stepback", "playerui", "settingsui", "languages", "themedpages", "overlays",
-        "viewertracks", "share", "editorui", "editorcamera", "gapless", "pictureedit",
+        "crashchild", "stepback", "playerui", "settingsui", "languages", "themedpages", "overlays", "cameracomposite",
+        "viewertracks", "viewersound", "share", "editorui", "editorcamera", "gapless", "pictureedit",
     };
 
     /// <summary>One stream of a clip as ffprobe lists it.</summary>
@@ -191,6 +192,22 @@ public static partial class SelfCheck
             clips.Add(clip);
         }
         EditorIntegration(clips[0], clips[1], settings, ffmpeg, run);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>A montage's camera dragged in the editor from its corner to the other one.</summary>
+    private static Task CameraCompositeWorkAsync(Run run, Settings settings, string? ffmpeg, string clip)
+    {
+        if (ffmpeg is null) { run.Fail("ffmpeg not found next to POV.exe"); return Task.CompletedTask; }
+        DragCamera(run, ffmpeg, clip, settings);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>The viewer on a clip with the mix, the game and the mic: its Sound picker, and the track picked.</summary>
+    private static Task ViewerSoundWorkAsync(Run run, string? ffmpeg, string clip)
+    {
+        if (ffmpeg is null) { run.Fail("ffmpeg not found next to POV.exe"); return Task.CompletedTask; }
+        EditorWaveform(run, ffmpeg, clip);
         return Task.CompletedTask;
     }
 
