@@ -288,14 +288,15 @@ public static partial class EditRender
         if (events.Count == 0) return v;
         var file = Path.Combine(work, "captions.ass");
         var font = Subtitler.FontFor(p.Words.Values.SelectMany(w => w));
-        File.WriteAllText(file, Subtitler.BuildAss(events, p.Captions, canvas.W, canvas.H, font is null ? "Arial" : Path.GetFileNameWithoutExtension(font)));
+        File.WriteAllText(file, Subtitler.BuildAss(events, p.Captions, canvas.W, canvas.H, font is null ? "Arial" : Subtitler.Family(font)));
         var f = $"subtitles=filename='{FilterPath(file)}'";
         if (font is not null) f += $":fontsdir='{FilterPath(Path.GetDirectoryName(font)!)}'";
         return g.Add(v, f);
     }
 
-    /// <summary>A path as a filter option: forward slashes, and the drive's colon escaped.</summary>
-    static string FilterPath(string path) => path.Replace('\\', '/').Replace(":", "\\:").Replace("'", "");
+    /// <summary>A path as a quoted filter option: forward slashes, the drive's colon escaped, and a
+    /// quote closing the quotes, escaped for the graph and again for the option, then reopening them.</summary>
+    static string FilterPath(string path) => path.Replace('\\', '/').Replace(":", "\\:").Replace("'", "'\\\\\\''");
 
     /// <summary>The song under the edit from its start point, looped, faded, and pulled under the
     /// edit's own sound when ducking is on.</summary>
