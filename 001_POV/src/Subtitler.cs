@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -370,31 +369,16 @@ public static class Subtitler
         return File.Exists(path) ? path : null;
     }
 
-    /// <summary>The family name that a font file (or a collection's first font) holds in its 'name'
-    /// table, which is what libass matches a style's font by; the file's base name where none is read.</summary>
+    /// <summary>The family name that a font file (or a collection's first font) holds, which is what
+    /// libass matches a style's font by; the file's base name where none is read.</summary>
     public static string Family(string font)
     {
         try
         {
-            var b = File.ReadAllBytes(font);
-            int U16(int at) => BinaryPrimitives.ReadUInt16BigEndian(b.AsSpan(at));
-            int U32(int at) => BinaryPrimitives.ReadInt32BigEndian(b.AsSpan(at));
-            // A .ttc starts with "ttcf" and the offsets of its fonts' table directories.
-            var dir = b.AsSpan(0, 4).SequenceEqual("ttcf"u8) ? U32(12) : 0;
-            for (var t = dir + 12; t < dir + 12 + U16(dir + 4) * 16; t += 16)
-            {
-                if (!b.AsSpan(t, 4).SequenceEqual("name"u8)) continue;
-                var name = U32(t + 8);
-                string? family = null;
-                // Name 1 is the family. Windows' Unicode records (platform 3, encoding 1) are UTF-16
-                // big-endian; US English is taken before another language.
-                for (var r = name + 6; r < name + 6 + U16(name + 2) * 12; r += 12)
-                    if (U16(r) == 3 && U16(r + 2) == 1 && U16(r + 6) == 1 && (family is null || U16(r + 4) == 0x409))
-                        family = Encoding.BigEndianUnicode.GetString(b, name + U16(name + 4) + U16(r + 10), U16(r + 8));
-                if (family is not null) return family;
-            }
+            var names = new System.Windows.Media.GlyphTypeface(new Uri(font)).Win32FamilyNames;
+            return names.TryGetValue(CultureInfo.GetCultureInfo("en-US"), out var family) ? family : names.Values.First();
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or FormatException or ArgumentException or InvalidOperationException) { }
         return Path.GetFileNameWithoutExtension(font);
     }
 
