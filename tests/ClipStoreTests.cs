@@ -255,6 +255,38 @@ public class ClipStoreTests
         Assert.DoesNotContain("line 100\n", report);   // only the end of a long log
     }
 
+    [Fact]
+    public async Task Console_captures_are_imported_under_their_game_and_date_once()
+    {
+        // A PS5 drive as the settings page's "Choose" finds it; the app then imports each item
+        // (App.ImportItemsAsync, WPF) through ConsoleImport.ImportAsync, here without ffmpeg.
+        var root = NewFolder();
+        var create = Path.Combine(root, "PS5", "CREATE");
+        var clip = Touch(Path.Combine(create, "Video Clips", "Astro Bot", "Astro Bot_20250301201533.mp4"));
+        var shot = Touch(Path.Combine(create, "Screenshots", "Astro_Bot_20250301201540.jpeg"));
+        var webm = Touch(Path.Combine(create, "Video Clips", "Astro Bot", "Astro Bot_20250301201600.webm"));
+        Touch(Path.Combine(create, "notes.txt"));
+        foreach (var (file, what) in new[] { (clip, "-t 1"), (shot, "-frames:v 1") })
+            Assert.Equal(0, (await POV.Ffmpeg.RunAsync(Ffmpeg, ["-v", "error", "-f", "lavfi", "-i", "testsrc2=size=160x90", .. what.Split(' '), "-y", file], TimeSpan.FromSeconds(60))).Item1);
+        var s = new Settings { ClipsFolder = NewFolder() };
+
+        var found = ConsoleImport.FindPs5(root);
+        Assert.Equal(3, found.Count);
+        var done = new List<string>();
+        foreach (var item in found.Where(i => i.Source != webm)) done.Add(await ConsoleImport.ImportAsync(item, s, null!));
+        // WebM has to be converted, and there is no ffmpeg to do it: refused, and left to try again.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => ConsoleImport.ImportAsync(found.Single(i => i.Source == webm), s, null!));
+
+        var folder = Path.Combine(s.ClipsFolder, "Astro Bot");
+        var (mp4, jpg) = (Path.Combine(folder, "Astro Bot 2025-03-01 20-15-33.mp4"), Path.Combine(folder, "Astro Bot 2025-03-01 20-15-40.jpg"));
+        Assert.Equal([mp4, jpg], done.Order());
+        Assert.Equal(File.ReadAllBytes(clip), File.ReadAllBytes(mp4));
+        Assert.Equal(new DateTime(2025, 3, 1, 20, 15, 33), File.GetLastWriteTime(mp4));
+        Assert.All(done, d => Assert.True(SavedClips.Mine.Contains(d)));
+        Assert.Empty(Directory.GetFiles(Path.Combine(s.ClipsFolder, ".pov-work")));
+        Assert.Equal([webm], ConsoleImport.FindPs5(root).Select(i => i.Source));
+    }
+
     // ---------------------------------------------------------------- files
 
     [Fact]
