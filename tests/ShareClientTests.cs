@@ -163,6 +163,38 @@ public class ShareClientTests
         Assert.Contains("\"reason\":\"spam\"", Encoding.UTF8.GetString(request.Body));
     }
 
+    [Fact]
+    public async Task The_admin_page_asks_once_reads_and_acts_as_the_signed_in_account()
+    {
+        // Signing in keeps the token with DPAPI, which only Windows has: the account is put in
+        // place as Account.Set leaves it in memory.
+        static void Set(string? token, PovUser? user)
+        {
+            typeof(Account).GetField("token", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, token);
+            typeof(Account).GetProperty(nameof(Account.User))!.SetValue(null, user);
+        }
+        Set("tok-7", new PovUser(Guid.NewGuid().ToString()));
+        try
+        {
+            using var service = new Service(r => r.Path switch
+            {
+                "/api/admin/check" => (200, "{}"),
+                "/api/admin/reports" => (200, """[{"report":"r1","clip":"c9","reason":"spam","details":"","created":"","exists":true,"owner":"5","title":"Ace","page":""}]"""),
+                _ => (403, """{"error":"Only owners can take clips down."}"""),
+            });
+            Assert.True(await AdminApi.IsAdminAsync());
+            Assert.True(await AdminApi.IsAdminAsync());   // answered from the first check
+            var report = Assert.Single(await AdminApi.ReportsAsync());
+            var refused = await Assert.ThrowsAsync<HttpRequestException>(() => AdminApi.TakeDownAsync(report.Clip));
+
+            Assert.Equal("Only owners can take clips down.", refused.Message);
+            Assert.Equal(["GET /api/admin/check", "GET /api/admin/reports", "POST /api/admin/takedown"], service.Requests.Select(r => r.Method + " " + r.Path));
+            Assert.All(service.Requests, r => Assert.Equal("Bearer tok-7", r.Headers["Authorization"]));
+            Assert.Equal("""{"id":"c9"}""", Encoding.UTF8.GetString(service.Requests[2].Body));
+        }
+        finally { Set(null, null); }
+    }
+
     [Theory]
     [InlineData(-1, false)]
     [InlineData(1, true)]
