@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 using Xunit;
 
 namespace POV.Tests;
@@ -262,6 +263,44 @@ public class EditRenderTests
             Assert.False(File.Exists(output));
             // Left to finish, this takes several times as long.
             Assert.True(watch.Elapsed < TimeSpan.FromSeconds(5), $"took {watch.Elapsed.TotalSeconds:0.0} s");
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
+    public async Task A_saved_clip_takes_the_camera_as_a_stream_and_burns_it_into_its_corner()
+    {
+        var ffmpeg = Ffmpeg();
+        var folder = Directory.CreateTempSubdirectory("pov-render-").FullName;
+        try
+        {
+            // The camera's ring fed with what its ffmpeg writes (CameraRecorder.RunAsync; its
+            // process tuning is Windows-only): eight seconds of green, so longer than the clip.
+            var clip = await TestClipAsync(ffmpeg, folder);
+            var (code, log) = await POV.Ffmpeg.RunAsync(ffmpeg, ["-v", "error", "-f", "lavfi", "-i", "color=green:size=320x180:rate=30:duration=8",
+                "-c:v", "libx264", "-preset", "ultrafast", "-g", "30", "-bf", "0", "-f", "mpegts", "-y", Path.Combine(folder, "cam.ts")], TimeSpan.FromSeconds(60));
+            Assert.True(code == 0, log);
+            var ring = new MemoryRing(20);
+            var stream = File.ReadAllBytes(Path.Combine(folder, "cam.ts"));
+            ring.Feed(stream, stream.Length);
+            var before = await FrameAsync(ffmpeg, clip, 2);
+            // The burn-in asks which cloud folders there are, from the registry Windows alone has:
+            // none here, as a machine without them answers.
+            var cloud = typeof(CloudFolders);
+            cloud.GetField("detected", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, new List<CloudFolders.Provider>());
+            cloud.GetField("detectedAt", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, DateTime.UtcNow);
+
+            Assert.True(await CameraRecorder.AttachAsync(ffmpeg, clip, ring.Take(ring.ChunkCount), 0, _ => { }));
+            Assert.True(await CameraRecorder.HasCameraAsync(ffmpeg, clip));
+            Assert.InRange((await EditRender.ProbeAsync(ffmpeg, clip))!.Duration, 3.9, 4.1);
+            Assert.Null(await CameraClips.BurnInAsync(ffmpeg, clip, new Settings { CameraX = 1, CameraY = 0 }, null));
+
+            // A quarter of the 320-wide frame, top right (x 240 to 320, y 0 to 44); the rest as it was.
+            var after = await FrameAsync(ffmpeg, clip, 2);
+            int[] Px(byte[] frame, (int X, int Y) p) => [.. frame.AsSpan((p.Y * 320 + p.X) * 3, 3).ToArray()];
+            Assert.True(Px(after, (300, 10)) is [< 60, > 100, < 60], "no camera at the top right");
+            Assert.All([(230, 10), (300, 50), (40, 200)], p => Assert.InRange(Px(after, p).Zip(Px(before, p), (a, b) => Math.Abs(a - b)).Max(), 0, 40));
+            Assert.InRange((await EditRender.ProbeAsync(ffmpeg, clip))!.Duration, 3.9, 4.1);
         }
         finally { Directory.Delete(folder, true); }
     }
