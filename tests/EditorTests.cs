@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Reflection;
 using Xunit;
 
 namespace POV.Tests;
@@ -323,11 +322,6 @@ public class EditRenderTests
             var stream = File.ReadAllBytes(Path.Combine(folder, "cam.ts"));
             ring.Feed(stream, stream.Length);
             var before = await FrameAsync(ffmpeg, clip, 2);
-            // The burn-in asks which cloud folders there are, from the registry Windows alone has:
-            // none here, as a machine without them answers.
-            var cloud = typeof(CloudFolders);
-            cloud.GetField("detected", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, new List<CloudFolders.Provider>());
-            cloud.GetField("detectedAt", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, DateTime.UtcNow);
 
             Assert.True(await CameraRecorder.AttachAsync(ffmpeg, clip, ring.Take(ring.ChunkCount), 0, _ => { }));
             Assert.True(await CameraRecorder.HasCameraAsync(ffmpeg, clip));
