@@ -163,18 +163,7 @@ public static partial class SelfCheck
         // SessionFolder scans this folder, so the clip has to be written here to be found.
         Directory.CreateDirectory(settings.ClipsFolder);
         var clip = Path.Combine(settings.ClipsFolder, "Tracks.mp4");
-        var made = (await CaptureAsync(ffmpeg,
-        [
-            "-v", "error", "-f", "lavfi", "-i", "testsrc2=size=640x360:rate=30:duration=4",
-            "-f", "lavfi", "-i", "sine=frequency=440:duration=4",
-            "-f", "lavfi", "-i", "sine=frequency=660:duration=4",
-            "-f", "lavfi", "-i", "sine=frequency=880:duration=4",
-            "-map", "0:v", "-map", "1:a", "-map", "2:a", "-map", "3:a",
-            "-c:v", "libx264", "-preset", "ultrafast", "-pix_fmt", "yuv420p", "-c:a", "aac",
-            "-metadata:s:a:0", "handler_name=Mix", "-metadata:s:a:1", "handler_name=Game",
-            "-metadata:s:a:2", "handler_name=Microphone",
-            "-y", clip
-        ])).Code;
+        var made = (await ThreeTrackClipAsync(ffmpeg, clip)).Code;
         run.Check(made == 0, "made a clip with three sound tracks");
 
         await OnSta(run, () =>
@@ -247,6 +236,20 @@ public static partial class SelfCheck
         });
     }
 
+    /// <summary>A four-second clip with the mix, the game and the mic as its three named sound tracks.</summary>
+    static Task<(int Code, byte[] Output)> ThreeTrackClipAsync(string? ffmpeg, string clip) => CaptureAsync(ffmpeg,
+        [
+            "-v", "error", "-f", "lavfi", "-i", "testsrc2=size=640x360:rate=30:duration=4",
+            "-f", "lavfi", "-i", "sine=frequency=440:duration=4",
+            "-f", "lavfi", "-i", "sine=frequency=660:duration=4",
+            "-f", "lavfi", "-i", "sine=frequency=880:duration=4",
+            "-map", "0:v", "-map", "1:a", "-map", "2:a", "-map", "3:a",
+            "-c:v", "libx264", "-preset", "ultrafast", "-pix_fmt", "yuv420p", "-c:a", "aac",
+            "-metadata:s:a:0", "handler_name=Mix", "-metadata:s:a:1", "handler_name=Game",
+            "-metadata:s:a:2", "handler_name=Microphone",
+            "-y", clip
+        ]);
+
     /// <summary>
     /// A four-second clip with the mix, the game and the mic as its sound tracks, in the viewer. The
     /// viewer shows in an Application of its own, so this runs apart from <see cref="ViewerTracksAsync"/>.
@@ -256,17 +259,7 @@ public static partial class SelfCheck
         var settings = TestSettings(run);
         var ffmpeg = Ffmpeg.Locate(settings);
         var clip = Path.Combine(run.Folder, "sound.mp4");
-        var made = await CaptureAsync(ffmpeg,
-        [
-            "-v", "error", "-f", "lavfi", "-i", "testsrc2=size=640x360:rate=30:duration=4",
-            "-f", "lavfi", "-i", "sine=frequency=440:duration=4",
-            "-f", "lavfi", "-i", "sine=frequency=660:duration=4",
-            "-f", "lavfi", "-i", "sine=frequency=880:duration=4",
-            "-map", "0:v", "-map", "1:a", "-map", "2:a", "-map", "3:a",
-            "-c:v", "libx264", "-preset", "ultrafast", "-pix_fmt", "yuv420p", "-c:a", "aac",
-            "-metadata:s:a:0", "handler_name=Mix", "-metadata:s:a:1", "handler_name=Game", "-metadata:s:a:2", "handler_name=Microphone",
-            "-y", clip
-        ]);
+        var made = await ThreeTrackClipAsync(ffmpeg, clip);
         if (made.Code != 0) { run.Fail("couldn't make the test clip"); return; }
 
         await OnSta(run, () => _ = ViewerSoundWorkAsync(run, ffmpeg, clip));
