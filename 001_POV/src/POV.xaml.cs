@@ -16,6 +16,9 @@ public partial class App
     /// </summary>
     public static Settings CurrentSettings => (Current as App)?.settings ?? fallbackSettings;
 
+    /// <summary>The ffmpeg the app located when it applied its settings; null where it found none.</summary>
+    public static string? FfmpegPath => (Current as App)?.ffmpegPath;
+
     /// <summary>The encoder the recorder is using, if it's running.</summary>
     public static string? CurrentEncoderName => (Current as App)?.recorder?.EncoderName;
 

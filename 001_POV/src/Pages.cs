@@ -65,7 +65,7 @@ public static class Pages
 
 	static async void Fill(ClipEntry clip)
 	{
-		var ffmpeg = await Task.Run(() => Ffmpeg.Locate(App.CurrentSettings));
+		var ffmpeg = App.FfmpegPath;
 		// A screenshot is its own picture; a video needs ffmpeg for both.
 		if (ffmpeg is null && !clip.IsImage) return;
 		clip.Thumbnail = await Task.Run(() => Thumbnails.GetAsync(ffmpeg!, clip.FilePath));
