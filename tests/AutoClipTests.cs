@@ -127,6 +127,54 @@ public class AutoClipTests
     private static FieldInfo Field(string name) => typeof(VoiceClipper).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!;
     private static MethodInfo Method(string name) => typeof(VoiceClipper).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!;
 
+    // Data/gunshot-peak.onnx stands in for YAMNet: input [1, 15600] float, output [1, 521] float,
+    // where class 421 ("Gunshot, gunfire") scores the peak of the window's absolute value and every
+    // other class 0 (Abs, ReduceMax over axis 1, times a one-hot constant). It was made once with
+    // Debian's python3-onnx (onnx.helper.make_graph, opset 13).
+    [Fact]
+    public async Task GunshotClipper_saves_one_clip_for_a_loud_fight_and_none_for_quiet()
+    {
+        // The add-on as it lies installed; its native files only need to exist, as the tests'
+        // own onnxruntime package brings the library.
+        var folder = Addons.Folder(Addons.Gunshot);
+        foreach (var file in Addons.Gunshot.Files)
+        {
+            var path = Path.Combine(folder, file);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            if (file.EndsWith(".onnx")) File.Copy(Path.Combine(AppContext.BaseDirectory, "Data", "gunshot-peak.onnx"), path, true);
+            else File.WriteAllBytes(path, []);
+        }
+        // KeepSeconds 36: the fight is saved 2 s after its first shot (see OnShot).
+        var settings = new Settings { AutoClipEnabled = true, GunshotMode = "all", BufferSeconds = 36 };
+        var log = new List<string>();
+        var saves = new List<(int, int)>();
+        var saved = new TaskCompletionSource();
+        using var clipper = new GunshotClipper(() => settings, line => { lock (log) log.Add(line); },
+            (length, dropEnd) => { lock (saves) saves.Add((length, dropEnd)); saved.TrySetResult(); return Task.CompletedTask; });
+        var game = CaptureTarget.ForGame(new GameInfo(1, "game.exe", "Game", 0), 0);
+        // 0.1 s blocks of 48 kHz stereo, fed four times faster than the recorder does.
+        void Feed(float level, int blocks)
+        {
+            var block = new float[9600];
+            for (int b = 0; b < blocks; b++)
+            {
+                for (int i = 0; i < block.Length; i++) block[i] = level * MathF.Sin(i / 2 * 2 * MathF.PI * 440 / 48000);
+                clipper.Feed(game, block, block.Length);
+                Thread.Sleep(25);
+            }
+        }
+        Feed(0.01f, 20);
+        await Task.Delay(500);
+        Assert.Contains("gunshot detection: listening to Game", log);
+        Assert.Empty(saves);
+        Feed(0.8f, 10);
+        Feed(0, 10);
+        await saved.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await Task.Delay(1000);
+        Assert.Contains("gunshot detection: fight started", log);
+        Assert.Single(saves);
+    }
+
     [Theory]
     // As the settings' accuracy choices name them.
     [InlineData("base", "60 MB")]

@@ -90,7 +90,8 @@ public sealed class GunshotDetector : IDisposable
             {
                 if (stopped) return;
                 using var value = OrtValue.CreateTensorValueFromMemory(window, shape);
-                using var results = session.Run(null, [input], [value], [output]);
+                using var run = new RunOptions();
+                using var results = session.Run(run, [input], [value], [output]);
                 // Several frames of scores come back when the window spans more than one; the
                 // loudest shot in any of them counts.
                 var scores = results[0].GetTensorDataAsSpan<float>();
