@@ -156,9 +156,9 @@ public class AutoClipTests
         void Feed(float level, int blocks)
         {
             var block = new float[9600];
+            for (int i = 0; i < block.Length; i++) block[i] = level * MathF.Sin(i / 2 * 2 * MathF.PI * 440 / 48000);
             for (int b = 0; b < blocks; b++)
             {
-                for (int i = 0; i < block.Length; i++) block[i] = level * MathF.Sin(i / 2 * 2 * MathF.PI * 440 / 48000);
                 clipper.Feed(game, block, block.Length);
                 Thread.Sleep(25);
             }
