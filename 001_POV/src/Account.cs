@@ -104,6 +104,7 @@ public static class Account
                 (await ShareClient.Http.SendAsync(request)).Dispose();
             }
             catch (HttpRequestException) { }
+            catch (TaskCanceledException) { }
         }
         Set(null, null);
     }
