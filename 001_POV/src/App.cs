@@ -38,6 +38,7 @@ public partial class App
             }
             // Saves are marshalled to the dispatcher, where the saving flag and pendingSaves are
             // kept.
+            voice?.Dispose();
             voice = new VoiceClipper(() => Dispatcher.BeginInvoke(() => SaveClipAsync("Voice")), log.Write);
             voice.Start(settings.MicrophoneDeviceId);
         }
