@@ -41,7 +41,13 @@ public static class CameraClips
     /// <summary>
     /// Normalised to a full path, so a relative and an absolute spelling of the same clip match.
     /// </summary>
-    public static bool Contains(string path) => Known().Contains(System.IO.Path.GetFullPath(path));
+    public static bool Contains(string path)
+    {
+        lock (gate)
+        {
+            return Known().Contains(System.IO.Path.GetFullPath(path));
+        }
+    }
 
     public static void Add(string path) => Change(delegate (HashSet<string> set)
     {
