@@ -294,6 +294,7 @@ public partial class ClipViewer
         // Nothing happens without a chosen place, FFmpeg, or a built panel.
         if (chosen == null || chosen.Count == 0 || ffmpeg == null || jobRows == null) return;
         var s = ShareSettings;
+        var clip = entry;
         s.ShareLastTargets = chosen.ToList();     // next time, check what was just checked
         App.SaveCurrentSettings();
 
@@ -346,7 +347,7 @@ public partial class ClipViewer
                     var (f0, t0, cut) = Share.Fit(from, to, ShareTarget.Discord, limit);
                     // The Discord cut is never vertical and uses a centred crop position.
                     var file = await SharePrep.PrepareAsync(ffmpeg!, s,
-                        new SharePrep.Request(entry.FilePath, f0, t0,
+                        new SharePrep.Request(clip.FilePath, f0, t0,
                             false, 0.5, "crop", limit, 60), progress, cancel.Token);
                     // The clipboard and the row both want the UI thread.
                     await Dispatcher.InvokeAsync(() =>
@@ -370,13 +371,13 @@ public partial class ClipViewer
                 // the overlay edits.
                 var vertical = s.ShareVerticalFor.Contains(key);
                 var file2 = await SharePrep.PrepareAsync(ffmpeg!, s,
-                    new SharePrep.Request(entry.FilePath, from2, to2,
+                    new SharePrep.Request(clip.FilePath, from2, to2,
                         vertical, s.ShareCropPosition, s.ShareFill, target.MaxBytes, 60), progress, cancel.Token);
 
                 // Post it for them when X, TikTok or YouTube are connected. A post that fails
                 // says why, unless the place is not connected: that falls through to the
                 // normal hand off below.
-                var caption = Share.Caption(text, entry.Game, s.ShareTags, target.CaptionLimit);
+                var caption = Share.Caption(text, clip.Game, s.ShareTags, target.CaptionLimit);
                 // API posting runs only when it is enabled, the place is YouTube, X or TikTok, and
                 // tokens exist.
                 if (s.ShareApiPosting && (key == "youtube" || key == "x" || key == "tiktok") && ShareApis.Tokens != null)
@@ -393,7 +394,7 @@ public partial class ClipViewer
                             status.Text = Loc.F("share.uploading.0.p0", f);
                         }));
                         var made = key == "x" ? await ShareApis.XAsync(api, file2, caption, uploading, cancel.Token)
-                            : key == "youtube" ? await ShareApis.YouTubeAsync(api, file2, entry.DisplayTitle, caption, uploading, cancel.Token)
+                            : key == "youtube" ? await ShareApis.YouTubeAsync(api, file2, clip.DisplayTitle, caption, uploading, cancel.Token)
                             : await ShareApis.TikTokAsync(api, file2, uploading, cancel.Token);
                         // TikTok receives the file in the user's inbox to finish there; the other
                         // places report the posted URL.
@@ -415,6 +416,7 @@ public partial class ClipViewer
               }
               catch (OperationCanceledException) { Say("Cancelled"); }
               catch (InvalidOperationException dse) { Say(cancel.IsCancellationRequested ? "Cancelled" : dse.Message); }
+              catch (Exception ex) { Say(ex.Message); }
             }));
         }
 
