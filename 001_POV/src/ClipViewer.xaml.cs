@@ -977,25 +977,26 @@ public partial class ClipViewer : UserControl
         var position = Player.Position;
         var wasPlaying = playing;
         var source = Player.Source;
+        var renamed = entry;
         await Player.CloseAsync();
 
         try
         {
-            FileRetry.Move(entry.FilePath, target);
+            FileRetry.Move(renamed.FilePath, target);
             // The playback copy and the cached thumbnail, strip and wave images follow the file;
             // the images replace anything already at the new name.
-            PlaybackCopy.Renamed(entry.FilePath, target);
+            PlaybackCopy.Renamed(renamed.FilePath, target);
             foreach (var ext in new[] { ".jpg", ".strip.jpg", ".wave.png" })
             {
-                var old = Path.ChangeExtension(Thumbnails.PathFor(entry.FilePath), ext);
+                var old = Path.ChangeExtension(Thumbnails.PathFor(renamed.FilePath), ext);
                 if (File.Exists(old)) FileRetry.Move(old, Path.ChangeExtension(Thumbnails.PathFor(target), ext), overwrite: true);
             }
             // The entry learns the new path only after the file and its side files have moved.
-            entry.Renamed(target);
+            renamed.Renamed(target);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { /* name stays as it was */ }
 
-        if (!entry.IsImage)
+        if (!renamed.IsImage && entry == renamed)
         {
             // The player reopens even when the rename failed. A playback copy is reused as is;
             // otherwise the clip opens at entry's current path.
@@ -1152,6 +1153,7 @@ public partial class ClipViewer : UserControl
             // for.
             try { await Social.SetOnProfileAsync(id, on); }
             catch (HttpRequestException) { /* the switch shows what was asked for */ }
+            catch (TaskCanceledException) { /* the switch shows what was asked for */ }
         }
     }
 
