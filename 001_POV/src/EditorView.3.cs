@@ -614,9 +614,9 @@ public sealed partial class EditorView : UserControl
                 if (drag.Kind == "speedMove")
                 {
                     // Moving keeps the range length fixed. The start is clamped so the end cannot
-                    // pass Out.
+                    // pass Out while the range fits within In..Out.
                     double len = drag.B - drag.A;
-                    sp.From = Math.Round(Math.Clamp(drag.A + delta, s.In, s.Out - len), 3);
+                    sp.From = Math.Round(Math.Clamp(drag.A + delta, s.In, Math.Max(s.In, s.Out - len)), 3);
                     sp.To = sp.From + len;
                 }
                 else if (drag.Kind == "speedFrom")
