@@ -246,6 +246,8 @@ public sealed partial class EditorView : UserControl
         if (tab == "audio") BuildPanel();
     }
 
+    bool customSize;
+
     void BuildExportTab()
     {
         var first = FirstSource;
@@ -296,11 +298,15 @@ public sealed partial class EditorView : UserControl
 
             if (export.Quality == "size")
             {
-                var known = export.TargetMB is 10 or 50 or 500;
+                var known = !customSize && export.TargetMB is 10 or 50 or 500;
                 Chips(new[] { (Loc.T("editor.10.mb"), "10"), (Loc.T("editor.50.mb"), "50"), (Loc.T("editor.500.mb"), "500"), (Loc.T("editor.custom"), "custom") },
-                    known ? export.TargetMB.ToString(CultureInfo.InvariantCulture) : "custom", v => Apply(x => x.TargetMB = double.Parse(v, CultureInfo.InvariantCulture)));
+                    known ? export.TargetMB.ToString(CultureInfo.InvariantCulture) : "custom", v =>
+                    {
+                        customSize = v == "custom";
+                        Apply(x => { if (!customSize) x.TargetMB = double.Parse(v, CultureInfo.InvariantCulture); });
+                    });
 
-                if (export.TargetMB != 10 && export.TargetMB != 50 && export.TargetMB != 500)
+                if (!known)
                 {
                     var box = new TextBox { Style = (Style)FindResource("Input"), Text = export.TargetMB.ToString(CultureInfo.InvariantCulture), Width = 100, HorizontalAlignment = HorizontalAlignment.Left, FontSize = 14 };
                     box.TextChanged += (_, _) =>
