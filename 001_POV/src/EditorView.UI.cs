@@ -355,7 +355,11 @@ public sealed partial class EditorView
         foreach (var seg in project.Segments.ToList())
         {
             // Sources are cached by path, so a file used by several segments is probed only once.
-            if (sources.ContainsKey(seg.Path)) continue;
+            if (sources.TryGetValue(seg.Path, out var known))
+            {
+                if (seg.Duration <= 0) seg.Duration = known.Duration;
+                continue;
+            }
             var info = File.Exists(seg.Path) ? await EditRender.ProbeAsync(ffmpeg!, seg.Path) : null;
             if (info is null)
             {
