@@ -108,10 +108,13 @@ public static class ModelFiles
 				// A truncated or damaged download is deleted and the next place is tried from the start.
 				if (new FileInfo(part).Length != model.Bytes)
 					throw new InvalidDataException("the download was cut short");
-				await using FileStream file = File.OpenRead(part);
-				// The hex is lowercased to match the lowercase constants. That gives 64 characters
-				// for the 32-byte digest.
-				string hash = Convert.ToHexString(await SHA256.HashDataAsync(file, cancel)).ToLowerInvariant();
+				string hash;
+				await using (FileStream file = File.OpenRead(part))
+				{
+					// The hex is lowercased to match the lowercase constants. That gives 64 characters
+					// for the 32-byte digest.
+					hash = Convert.ToHexString(await SHA256.HashDataAsync(file, cancel)).ToLowerInvariant();
+				}
 				if (hash != model.Sha256)
 					throw new InvalidDataException("the download was damaged");
 				await FileRetry.MoveAsync(part, path, overwrite: true, cancel);
