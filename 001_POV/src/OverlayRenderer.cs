@@ -24,8 +24,9 @@ namespace POV
 
             double cx = o.X * size.Width, cy = o.Y * size.Height;
             // Pen points and line or arrow endpoints already hold their orientation, so these
-            // kinds are never rotated. Bounds and Hit also leave them unrotated.
-            bool rotate = System.Math.Abs(o.Rotation) > 0.01 && !o.IsLine && o.Kind is not ("pen");
+            // kinds are never rotated. Bounds and Hit also leave them unrotated. The spotlight
+            // turns only its ellipse, so the darkening still covers the whole frame.
+            bool rotate = System.Math.Abs(o.Rotation) > 0.01 && !o.IsLine && o.Kind is not ("pen" or "spotlight");
             if (rotate) dc.PushTransform(new RotateTransform(o.Rotation, cx, cy));
 
             var col = Parse(o.Color, Colors.White);
@@ -55,7 +56,7 @@ namespace POV
                     var r = Box(o, size);
                     // The spotlight darkens the whole frame except the ellipse, so its bounds are
                     // the full frame.
-                    var g = new CombinedGeometry(GeometryCombineMode.Exclude, new RectangleGeometry(new Rect(size)), new EllipseGeometry(r));
+                    var g = new CombinedGeometry(GeometryCombineMode.Exclude, new RectangleGeometry(new Rect(size)), new EllipseGeometry(r) { Transform = new RotateTransform(o.Rotation, cx, cy) });
                     // Alpha is 150 × Strength, clamped to 40..235. Strength 1 gives 150, 0.1 gives
                     // 40 and 2 gives 235.
                     byte a = (byte)System.Math.Clamp(150 * o.Strength, 40, 235);
