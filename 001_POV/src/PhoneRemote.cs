@@ -171,7 +171,7 @@ public static partial class PhoneRemote
                 if (last != null) _ = SendAsync(last);
                 await ReceiveAsync(ws, cancel);          // returns when the server lets go of us
             }
-            catch (OperationCanceledException) { break; }
+            catch (OperationCanceledException) when (cancel.IsCancellationRequested) { break; }
             catch (Exception ex) { log($"connection dropped: {ex.Message}"); }
             finally
             {
