@@ -36,6 +36,10 @@ public sealed class PlayerEngine : IDisposable
     /// One count per worker thread. Closed completes when both have called Finish.
     /// </summary>
     int running = 2;
+    /// <summary>
+    /// 1 until the audio thread's share of running is claimed, by starting that thread or by giving it up.
+    /// </summary>
+    int audioShare = 1;
 
     public bool Camera { get; init; }                                 // the live camera preview
     public double Duration { get; private set; }
@@ -259,7 +263,7 @@ public sealed class PlayerEngine : IDisposable
                         };
                     }
                     catch (Exception ex) { log($"player: no sound device ({ex.Message})"); audioFailed = true; }
-                audioThread.Start();
+                if (Interlocked.Exchange(ref audioShare, 0) == 1) audioThread.Start();
                 // Play may have been called before opening finished. The device starts here
                 // because it could not start earlier.
                 if (playing && HasAudio) { wallBase = 0; audioOut.Play(); }
@@ -269,7 +273,7 @@ public sealed class PlayerEngine : IDisposable
             {
                 // opening failed: the audio thread never starts, so its share of Closed is given up here
                 opened.TrySetException(ex);
-                Interlocked.Decrement(ref running);
+                if (Interlocked.Exchange(ref audioShare, 0) == 1) Interlocked.Decrement(ref running);
                 return;
             }
 
@@ -530,8 +534,8 @@ public sealed class PlayerEngine : IDisposable
         disposing = true;
         playing = false;
         try { audioOut?.Dispose(); } catch (Exception) { }
-        // the audio thread may never have started (opening failed)
-        if (!audioThread.IsAlive && audioThread.ThreadState == System.Threading.ThreadState.Unstarted)
+        // the audio thread may never start (opening failed or is still under way)
+        if (Interlocked.Exchange(ref audioShare, 0) == 1)
             Finish();
     }
 
