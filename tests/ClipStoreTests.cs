@@ -110,6 +110,7 @@ public class ClipStoreTests
             Assert.NotNull(Settings.LoadError);
             Assert.Equal("{ not json", File.ReadAllText(Settings.FilePath));
             Assert.Equal("h264", fallback.Codec);
+            Assert.NotEmpty(fallback.AudioRows);             // normalised like a read file
             // No half-written copies are left beside it.
             Assert.Empty(Directory.GetFiles(Settings.AppDataDir, "*.tmp"));
         }

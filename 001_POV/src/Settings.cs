@@ -268,14 +268,23 @@ public sealed class Settings
                     loaded.Normalize();
                     // Saving straight after Normalize writes the repaired values back. Properties
                     // added since the file was written get their normalized values too.
-                    loaded.Save();
+                    try
+                    {
+                        loaded.Save();
+                    }
+                    catch (Exception)
+                    {
+                        // The loaded values still apply for this session when the write-back fails.
+                    }
                     return loaded;
                 }
             }
             catch (Exception ex)
             {
                 LoadError = ex.Message;
-                return new Settings(); // never touch the original file when it can't be read
+                var fallback = new Settings();
+                fallback.Normalize();
+                return fallback; // never touch the original file when it can't be read
             }
         }
         // Only this path sets freshInstall. Normalize reads it for the audio rows, MixerNoteShown
