@@ -182,11 +182,11 @@ public sealed partial class SettingsView : UserControl
     // The meters run only while this screen is loaded, and stop with it.
     meterTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
     var ticks = 0;
-    meterTimer.Tick += (_, _) =>
+    meterTimer.Tick += (sender, _) =>
     {
       // Each Render builds new bars, so the timer stops itself once its own bars are no longer
       // loaded. The count check keeps meters[0] from failing on a card with no rows.
-      if (!IsLoaded || meters.Count == 0 || !meters[0].Bar.IsLoaded) { meterTimer?.Stop(); return; }
+      if (!IsLoaded || meters.Count == 0 || !meters[0].Bar.IsLoaded) { ((DispatcherTimer)sender!).Stop(); return; }
       // With no recorder, every meter reads silent and the source names are left unchanged.
       var recorder = App.Recorder;
       // At 100 ms per tick, the source names refresh about once a second. Because ticks starts at
