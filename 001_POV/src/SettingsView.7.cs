@@ -488,8 +488,8 @@ namespace POV
 
                 // Changes made while hidden are written through when it loses
                 // the keyboard, not on every keypress.
-                hidden.PasswordChanged += delegate { shown.Text = hidden.Password; };
-                shown.TextChanged += delegate { hidden.Password = shown.Text; };
+                hidden.PasswordChanged += delegate { if (shown.Text != hidden.Password) shown.Text = hidden.Password; };
+                shown.TextChanged += delegate { if (hidden.Password != shown.Text) hidden.Password = shown.Text; };
 
                 // This starts as the stored key, so focus leaving the box without an edit starts
                 // no lookup. SaveKey moves it forward after each new non-empty key.
