@@ -42,13 +42,13 @@ public class StringTableTests
         static string Slug(string name, int take = int.MaxValue) =>
             string.Join(".", Regex.Matches(name.ToLowerInvariant(), "[a-z0-9]+").Select(m => m.Value).Take(take));
         var keys = new List<string>();
-        foreach (var file in new[] { "SettingsView.Sections.cs", "SettingsView.8.cs" })
+        foreach (var file in new[] { "SettingsView.Sections.cs", "SettingsView.About.cs" })
             foreach (Match group in Regex.Matches(File.ReadAllText(Path.Combine(Src, file)), @"\(""([^""]+)"", new\[\] \{([^}]*)\}\)"))
             {
                 keys.Add("settings.group." + Slug(group.Groups[1].Value));
                 keys.AddRange(Regex.Matches(group.Groups[2].Value, @"""([^""]+)""").Select(m => "settings.section." + Slug(m.Groups[1].Value)));
             }
-        keys.AddRange(Regex.Matches(File.ReadAllText(Path.Combine(Src, "Pages.2.cs")), @"\(""\\u[0-9A-F]{4}"", ""([^""]+)""\)")
+        keys.AddRange(Regex.Matches(File.ReadAllText(Path.Combine(Src, "CollectionPages.cs")), @"\(""\\u[0-9A-F]{4}"", ""([^""]+)""\)")
             .Select(m => "pages." + Slug(m.Groups[1].Value, 6)));
         Assert.True(keys.Count > 30, $"only {keys.Count} built keys found");
         Assert.Empty(keys.Where(k => Loc.T(k) == k).Distinct());

@@ -291,7 +291,7 @@ public static partial class SelfCheck
         app.Run();
     }
 
-#if false // EditorGesturesAsync stands in SelfCheck.3.cs too; that copy is the one built
+#if false // EditorGesturesAsync stands in SelfCheck.Editor.cs too; that copy is the one built
     /// <summary>
     /// Drives the timeline as a pointer would: each drag step picks a tool, presses, moves there in
     /// five steps and lets go.
