@@ -53,7 +53,7 @@ public class LocTests
     [Fact]
     public void Setup_table_has_every_key_its_window_looks_up()
     {
-        var src = Path.Combine(Root.Dir, "002_POVSetup", "src");
+        var src = Path.Combine(Root.Dir, "POVSetup", "src");
         var keys = Directory.EnumerateFiles(src, "*.cs", SearchOption.AllDirectories)
             .SelectMany(f => System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(f), "Loc\\.[TF]\\(\"([^\"]+)\"")
                 .Select(m => m.Groups[1].Value))
@@ -71,7 +71,7 @@ static class Root
     static string Find()
     {
         for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
-            if (Directory.Exists(Path.Combine(d.FullName, "001_POV")) && Directory.Exists(Path.Combine(d.FullName, "002_POVSetup")))
+            if (Directory.Exists(Path.Combine(d.FullName, "POV")) && Directory.Exists(Path.Combine(d.FullName, "POVSetup")))
                 return d.FullName;
         throw new DirectoryNotFoundException("repository root");
     }

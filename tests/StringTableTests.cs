@@ -5,13 +5,13 @@ using Xunit;
 namespace POV.Tests;
 
 /// <summary>
-/// The app's English table (001_POV/Lang/en.json, embedded as POV.Lang.en.json) against the keys
+/// The app's English table (POV/Lang/en.json, embedded as POV.Lang.en.json) against the keys
 /// the app's code looks up. Loc loads the table once from the embedded resource, so these go
 /// through the real embedding; a missing key comes back from Loc.T as the key itself.
 /// </summary>
 public class StringTableTests
 {
-    static readonly string Src = Path.Combine(Root.Dir, "001_POV", "src");
+    static readonly string Src = Path.Combine(Root.Dir, "POV", "src");
 
     /// <summary>Every Loc.T/F/N call whose key is a literal: the method, the key, and where the
     /// call's text goes on after the key (for F's arguments).</summary>
