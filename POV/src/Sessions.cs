@@ -1,6 +1,6 @@
 namespace POV;
 
-// Edits made from recordings. The self-check shares this class (issue 9 adds its own members).
+// Edits made from recordings. The self-check shares this class and adds its own members.
 public static partial class Sessions
 {
     /// <summary>A fresh edit of the whole of <paramref name="clip"/>, probed for its length, keyed

@@ -2,9 +2,9 @@ using Xunit;
 
 namespace POV.Tests;
 
-/// <summary>The recorder's rules that wait on issue 3's types (ClipNotSavedException, Ffmpeg,
+/// <summary>The recorder's rules around a save and a recovery (ClipNotSavedException, Ffmpeg,
 /// SafeDelete, and SafeFile for Settings).</summary>
-public class RecordingPendingTests : IDisposable
+public class RecordingSaveTests : IDisposable
 {
     readonly string dir = Directory.CreateTempSubdirectory("pov-recording-").FullName;
 
