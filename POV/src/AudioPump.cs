@@ -2,8 +2,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
-using CoreCapture = NAudio.CoreAudioApi.WasapiCapture;
-using CoreLoopback = NAudio.Wave.WasapiLoopbackCapture;
+using WasapiCapture = NAudio.CoreAudioApi.WasapiCapture;
 using MMDevice = NAudio.CoreAudioApi.MMDevice;
 using MMDeviceEnumerator = NAudio.CoreAudioApi.MMDeviceEnumerator;
 
@@ -34,9 +33,7 @@ public sealed class AudioPump : IDisposable
         // The set is static and case-insensitive, so each label is reported once per process
         // whichever pump hits it.
         lock (refused) if (!refused.Add(label)) return;
-        // Copied first so an unsubscribe between the check and the call cannot leave it null.
-        Action<string, string>? hook = DeviceRefused;
-        hook?.Invoke(label, $"{label} won't share its sound right now. Bluetooth headsets often do this in call mode: pick its stereo device in Settings → Audio, or end the call.");
+        DeviceRefused?.Invoke(label, $"{label} won't share its sound right now. Bluetooth headsets often do this in call mode: pick its stereo device in Settings → Audio, or end the call.");
     }
 
     // Capture and log in fixed lockstep: <see cref="labels"/>[i] names <see cref="captures"/>[i].
@@ -137,15 +134,15 @@ public sealed class AudioPump : IDisposable
         this.isOpen = isOpen;
         // ReadFully makes the mixer fill every read, with silence when there are no inputs, so the
         // pump keeps writing a steady stream.
-        mixer = new(WaveFormat.CreateIeeeFloatWaveFormat(SampleRate, 2)) { ReadFully = true };
+        mixer = new(WaveFormat.CreateIeeeFloatWaveFormat(SampleRate, Channels)) { ReadFully = true };
         foreach (var (label, capture, row) in sources) AddSource(label, capture, row);
     }
 
     /// <summary>Everything the machine plays. Needs no Stereo Mix driver and survives the user
     /// changing their default output mid-run, which a WaveInEvent on "default" does not.</summary>
-    public static CoreCapture SystemLoopback() => new CoreLoopback();
+    public static WasapiCapture SystemLoopback() => new WasapiLoopbackCapture();
 
-    public static CoreCapture Microphone(string? deviceId) =>
+    public static WasapiCapture Microphone(string? deviceId) =>
         new(MicrophoneDevice(deviceId));
 
     // A stale id (an adapter unplugged since it was chosen) falls back to the default device
@@ -441,7 +438,7 @@ public sealed class AudioPump : IDisposable
         {
             this.source = source;
             inChannels = source.WaveFormat.Channels;
-            WaveFormat = WaveFormat.CreateIeeeFloatWaveFormat(source.WaveFormat.SampleRate, 2);
+            WaveFormat = WaveFormat.CreateIeeeFloatWaveFormat(source.WaveFormat.SampleRate, Channels);
         }
 
         public WaveFormat WaveFormat { get; }

@@ -45,7 +45,7 @@ public static class AudioTracks
         var tracks = new List<TrackSpec> { new(0, "Mix", [.. rows.Where(r => r.InMix).Select(r => r.Id)]) };
         if (!separateTracks) return tracks;
 
-        var otherIds = new List<string>();
+        var sharedIds = new List<string>();
         // A slot is held for Shared when some in-mix row has no own track, or when more than seven
         // own-track rows would overflow the cap.
         bool reserve = rows.Any(r => !r.OwnTrack && r.InMix) || rows.Count(r => r.OwnTrack) > MaxTracks - 1;
@@ -54,13 +54,13 @@ public static class AudioTracks
             // With a reserve, own tracks stop at index 6 so Shared lands at 7. For example, nine
             // own-track rows give six own tracks plus Shared. Own-track rows past the cap join
             // Shared only if they are in the mix.
-            bool cap = tracks.Count < MaxTracks - (reserve ? 1 : 0);
-            if (r.OwnTrack && cap) tracks.Add(new(tracks.Count, r.Title, [r.Id]));
-            else if (r.InMix) otherIds.Add(r.Id);
+            bool underCap = tracks.Count < MaxTracks - (reserve ? 1 : 0);
+            if (r.OwnTrack && underCap) tracks.Add(new(tracks.Count, r.Title, [r.Id]));
+            else if (r.InMix) sharedIds.Add(r.Id);
         }
         // Shared takes the next index, so track numbers stay contiguous, and it is left out when
         // empty.
-        if (otherIds.Count > 0) tracks.Add(new(tracks.Count, "Shared", otherIds));
+        if (sharedIds.Count > 0) tracks.Add(new(tracks.Count, "Shared", sharedIds));
         return tracks;
     }
 

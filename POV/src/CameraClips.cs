@@ -138,7 +138,7 @@ public static class CameraClips
         var chains = new List<string>();
         int n = 0;
         // Hands out unique filter-graph labels b0, b1, b2, … for the chains and the final output.
-        string Tmp()
+        string NextLabel()
         {
             return "b" + n++;
         }
@@ -149,15 +149,15 @@ public static class CameraClips
             // odd 1081 is trimmed to 1080.
             int height = Math.Max(2, source.Height / 2 * 2);
             int width = Math.Max(2, (int)Math.Round(height * 9.0 / 16 / 2) * 2); // tall 9:16
-            video = CameraComposite.Vertical(chains, Tmp, "0:v:0", "0:v:1", width, height, settings.CameraSplit, mirror: false, fps: (int)Math.Round(source.Fps));
+            video = CameraComposite.Vertical(chains, NextLabel, "0:v:0", "0:v:1", width, height, settings.CameraSplit, mirror: false, fps: (int)Math.Round(source.Fps));
         }
         else
         {
             bool round = settings.CameraShape == "round";
             var rect = CameraMath.Corner(source.Width, source.Height, source.CameraAspect, settings.CameraX, settings.CameraY, settings.CameraSize, round);
-            video = CameraComposite.Corner(chains, Tmp, "0:v:0", "0:v:1", rect, round, mirror: false, fps: (int)Math.Round(source.Fps));
+            video = CameraComposite.Corner(chains, NextLabel, "0:v:0", "0:v:1", rect, round, mirror: false, fps: (int)Math.Round(source.Fps));
         }
-        string final = Tmp();
+        string final = NextLabel();
         // The final pad is forced to yuv420p so the encoders get a pixel format they accept.
         chains.Add($"[{video}]format=yuv420p[{final}]");
         // Rendered into a separate file and moved over the clip only after a verified success, so
@@ -265,15 +265,15 @@ public static class CameraMath
         {
             return Math.Min(m.Width, m.Height); // landscape or portrait, a phone camera is still the camera
         }
-        var wide = modes.Where(m => Short(m) <= 1080 && m.Fps >= 14).ToList();
-        if (wide.Count == 0)
+        var candidates = modes.Where(m => Short(m) <= 1080 && m.Fps >= 14).ToList();
+        if (candidates.Count == 0)
         {
             // An empty list returns null.
             return modes.OrderBy(Short).FirstOrDefault(); // nothing qualifies: the lowest resolution
         }
         // Resolution key example: 720 → 0, 1080 → 1.36, 480 → 2.24, so 720 wins, then the nearest
         // above, then the nearest below.
-        return wide.OrderByDescending(m => m.Fps >= 24 ? 1 : 0)
+        return candidates.OrderByDescending(m => m.Fps >= 24 ? 1 : 0)
                    .ThenBy(m => Short(m) == 720 ? 0.0 : Short(m) > 720 ? 1 + (Short(m) - 720) / 1000.0 : 2 + (720 - Short(m)) / 1000.0)
                    .ThenByDescending(m => Short(m) > 720 ? (m.Compressed ? 1 : 0) : (m.Compressed ? 0 : 1))
                    .ThenBy(m => Math.Abs(m.Fps - 30))
@@ -335,7 +335,7 @@ public static class CameraMath
     {
         // Split on '\n' only; the Trim below removes a trailing '\r'.
         string[] lines = ffmpegInfo.Split('\n');
-        bool attachment = false;
+        bool inVideo = false;
         int videoStreams = 0;
         foreach (string raw in lines)
         {
@@ -344,13 +344,13 @@ public static class CameraMath
             {
                 // Tracks whether the stream block being read is video, so metadata under audio or
                 // data streams is skipped.
-                attachment = l.Contains(": Video:");
-                if (attachment)
+                inVideo = l.Contains(": Video:");
+                if (inVideo)
                 {
                     videoStreams++;
                 }
             }
-            else if (attachment && videoStreams >= 2 && (l.StartsWith("title", StringComparison.Ordinal) || l.StartsWith("handler_name", StringComparison.Ordinal) || l.StartsWith("name", StringComparison.Ordinal)))
+            else if (inVideo && videoStreams >= 2 && (l.StartsWith("title", StringComparison.Ordinal) || l.StartsWith("handler_name", StringComparison.Ordinal) || l.StartsWith("name", StringComparison.Ordinal)))
             {
                 // Exact, case-sensitive suffix, so "Camera 2" or "camera" don't match the default
                 // title.

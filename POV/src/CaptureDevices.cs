@@ -123,10 +123,10 @@ public static partial class CaptureDevices
     {
         var list = recordingDevices.ToList();
         // This is a substring match, and the first listed device that contains the card name wins.
-        var exact = list.FirstOrDefault(d => d.name.Contains(videoName,
+        var containing = list.FirstOrDefault(d => d.name.Contains(videoName,
             StringComparison.OrdinalIgnoreCase));
         // With no match, FirstOrDefault yields a default tuple whose id is null.
-        if (exact.id is not null) return exact.id;
+        if (containing.id is not null) return containing.id;
 
         string[] generic = ["video", "audio", "capture", "device", "digital", "interface", "input", "usb", "hdmi", "microphone", "camera", "the"];
         // Short and generic words are dropped. "HDMI Capture Pro" leaves only "pro". A name made

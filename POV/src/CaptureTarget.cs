@@ -89,10 +89,10 @@ public sealed record CaptureTarget(int MonitorIndex, GameInfo? Game,
         // the automatic choice below decides.
         if (MonitorMethodOverride == "dda" && output is { rotated: false })
         {
-            var cropSource = $"ddagrab=output_idx={output.Value.index}:framerate={s.Fps}:draw_mouse={showCursor}";
+            var overrideSource = $"ddagrab=output_idx={output.Value.index}:framerate={s.Fps}:draw_mouse={showCursor}";
             return ow == 0
-                ? (cropSource, null, false)
-                : (cropSource, $"hwdownload,format=bgra,scale={ow}:{oh}:force_original_aspect_ratio=decrease:flags=bilinear," +
+                ? (overrideSource, null, false)
+                : (overrideSource, $"hwdownload,format=bgra,scale={ow}:{oh}:force_original_aspect_ratio=decrease:flags=bilinear," +
                                 $"pad={ow}:{oh}:(ow-iw)/2:(oh-ih)/2", true);
         }
         // A missing or rotated duplication output goes to Windows' capture when it can.

@@ -60,8 +60,8 @@ public sealed class ChunkStore
     /// keep.
     /// </summary>
     public int Count => earlier.Sum(r => r.Chunks.Count) + chunks.Count + (Current != null ? 1 : 0);
-    public long Bytes => All().Sum(c => (long)c.Length);
-    public long RamBytes => All().Where(c => c.InRam).Sum(c => (long)c.Length);
+    public long Bytes => All().Sum(c => c.Length);
+    public long RamBytes => All().Where(c => c.InRam).Sum(c => c.Length);
     public int Runs => earlier.Count + (chunks.Count > 0 || Current != null ? 1 : 0);
 
     private IEnumerable<BlockBuffer> All() => earlier.SelectMany(r => r.Chunks).Concat(chunks).Concat(Current != null ? new[] { Current } : []);

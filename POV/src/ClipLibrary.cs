@@ -193,7 +193,7 @@ public static class Favorites
     /// <summary>
     /// Loads on first access and reuses the same set afterwards.
     /// </summary>
-    private static HashSet<string> Set_ => set ??= LoadSet();
+    private static HashSet<string> Paths => set ??= LoadSet();
 
     private static HashSet<string> LoadSet()
     {
@@ -211,21 +211,21 @@ public static class Favorites
         }
     }
 
-    public static bool Contains(string path) => Set_.Contains(path);
+    public static bool Contains(string path) => Paths.Contains(path);
 
     // Only called from user gestures, so the synchronous read-on-first-use and write-through are fine.
     public static void Set(string path, bool favorite)
     {
         // Add fails when the path is already present and Remove fails when it is absent; either
         // way there is nothing to save.
-        if (favorite ? !Set_.Add(path) : !Set_.Remove(path))
+        if (favorite ? !Paths.Add(path) : !Paths.Remove(path))
             return;
 
         // If the write fails, the in-memory set still holds the change.
         try
         {
             Directory.CreateDirectory(Settings.AppDataDir);
-            SafeFile.WriteAllText(FilePath, JsonSerializer.Serialize(Set_.ToArray()));
+            SafeFile.WriteAllText(FilePath, JsonSerializer.Serialize(Paths.ToArray()));
         }
         catch (IOException)
         {

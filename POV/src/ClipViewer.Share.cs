@@ -415,7 +415,7 @@ public partial class ClipViewer
                 Say(Loc.T("share.ready.finish.in.your.browser") + (trimmed ? $" · trimmed to the last {to2 - from2:0} s ({target.Name}'s limit)" : ""));
               }
               catch (OperationCanceledException) { Say("Cancelled"); }
-              catch (InvalidOperationException dse) { Say(cancel.IsCancellationRequested ? "Cancelled" : dse.Message); }
+              catch (InvalidOperationException ex) { Say(cancel.IsCancellationRequested ? "Cancelled" : ex.Message); }
               catch (Exception ex) { Say(ex.Message); }
             }));
         }

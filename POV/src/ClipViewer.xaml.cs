@@ -1111,9 +1111,9 @@ public partial class ClipViewer : UserControl
             var ok = await FileShareOut.CopyClipsAsync(new[] { entry.FilePath }, ffmpeg);
             CopyLabel.Text = ok ? "Copied!" : "Clipboard busy, try again";
         }
-        catch (InvalidOperationException dse)
+        catch (InvalidOperationException ex)
         {
-            CopyLabel.Text = dse.Message;
+            CopyLabel.Text = ex.Message;
         }
     }
 
