@@ -401,8 +401,7 @@ namespace POV
 
                 // The file name depends only on content and frame size, so an identical overlay
                 // reuses an existing PNG.
-                string hash = Hash(o, w, h);
-                string file = Path.Combine(cacheDir, hash + ".png");
+                string file = Path.Combine(cacheDir, Hash(o, w, h) + ".png");
                 if (!File.Exists(file))
                 {
                     var dv = new DrawingVisual();

@@ -10,5 +10,5 @@ public static class POVIcons
 /// <summary>The sign on the Discord bot's settings page: the icon font has no Discord logo, so chat bubbles stand in.</summary>
 public static class DiscordIcon
 {
-    public const string Path = "\uE8F2";       // ChatBubbles
+    public const string Glyph = "\uE8F2";       // ChatBubbles
 }

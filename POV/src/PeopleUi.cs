@@ -357,7 +357,7 @@ public static class PeopleUi
             foreach (var u in shown)
             {
                 // An empty glyph keeps the 24-wide column, so names line up whether ticked or not.
-                var tick = Ui.Icon(People.IsTagged(clip, u.Id) ? "\uE73E" : "", 15, "Accent");
+                var tick = Ui.Icon(People.IsTagged(clip, u.Id) ? POVIcons.Check : "", 15, "Accent");
                 tick.Width = 24;
                 var row = new DockPanel { Margin = new Thickness(8, 7, 8, 7) };
                 DockPanel.SetDock(tick, Dock.Right);
@@ -441,7 +441,7 @@ public static class PeopleUi
             debounce.Start();
         };
 
-        ((Button)done).Click += (_, _) => dialog.Close();
+        done.Click += (_, _) => dialog.Close();
         // Preview, so Return closes the picker before the text box sees it.
         dialog.PreviewKeyDown += (_, e) =>
         {

@@ -75,7 +75,7 @@ public static class QualityPicker
             e.Resolution = Ladder[Math.Min(Math.Max(step, 0) + 1, Ladder.Length - 1)].Name;
         }
         // 4, the lightest: 720p at most, with its 30 FPS rate at most.
-        if (relief >= 4)
+        if (relief >= Lightest)
         {
             var step = Math.Max(Index(e.Resolution), Index("720p"));
             e.Resolution = Ladder[step].Name;

@@ -332,7 +332,7 @@ public sealed partial class ReplayRecorder : IDisposable
             return;
         }
         // Steps stop at 4 or when the user has turned automatic lowering off.
-        if (!userSettings.AutoLowerQuality || relief >= 4) return;
+        if (!userSettings.AutoLowerQuality || relief >= QualityPicker.Lightest) return;
         if (!keepUp.Sample(now, LagSeconds, progressFps, settings.Fps, steady, Volatile.Read(ref activeSaves) > 0)) return;
         int next = relief + 1;
         // From step 3 up, a game waits for a clip saved since the last step, because a step
@@ -395,7 +395,7 @@ public sealed partial class ReplayRecorder : IDisposable
             }
             ReliefChanged?.Invoke(step);
             Notice?.Invoke(Loc.F("recorder.lighter", new object[] { QualityPicker.Describe(step) }));
-            if (step >= 4 && !toldLightest)
+            if (step >= QualityPicker.Lightest && !toldLightest)
             {
                 toldLightest = true;
                 Notice?.Invoke(Loc.T("replayrecorder.recording.is.at.its.lightest.capping"));
@@ -445,7 +445,7 @@ public sealed partial class ReplayRecorder : IDisposable
             log($"a quiet week: recording is one step closer to full quality (step {history.Relief})");
         }
         // Steps outside 0–4 in the history file are clamped into range.
-        relief = Math.Clamp(history.Relief, 0, 4);
+        relief = Math.Clamp(history.Relief, 0, QualityPicker.Lightest);
         if (relief > 0)
             log($"recording starts at lighter step {relief} ({QualityPicker.Describe(relief)}), as this PC needed before");
     }
@@ -1094,7 +1094,7 @@ public sealed partial class ReplayRecorder : IDisposable
         // With no input in the mix, a silent 48 kHz stereo source keeps the [mix] label defined.
         if (mixInputs.Count == 0)
         {
-            filters.Add("anullsrc=r=48000:cl=stereo[m_silent]");
+            filters.Add($"anullsrc=r={AudioPump.SampleRate}:cl=stereo[m_silent]");
             mixInputs.Add("m_silent");
         }
         string mixLabels = string.Concat(mixInputs.Select(l => "[" + l + "]"));
@@ -1771,7 +1771,7 @@ public sealed partial class ReplayRecorder : IDisposable
         {
             try
             {
-                path = chosen.Folder != null ? Path.Combine(chosen.Folder, "buffer.povreplay") : ReplayStore.Prepare(chosen.Drive, log);
+                path = chosen.Folder != null ? Path.Combine(chosen.Folder, ReplayStore.FileName) : ReplayStore.Prepare(chosen.Drive, log);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
@@ -1802,7 +1802,7 @@ public sealed partial class ReplayRecorder : IDisposable
             disk.Failed += _ => Notice?.Invoke(Loc.T("replayrecorder.the.drive.the.replay.file.is"));
             try
             {
-                string journal = Path.Combine(Path.GetDirectoryName(path)!, "buffer.povjournal");
+                string journal = Path.Combine(Path.GetDirectoryName(path)!, ReplayJournal.FileName);
                 disk.Journal = ReplayJournal.Create(journal, disk.Capacity);
                 disk.TrackTitles = () => trackTitles;
                 ReplayRecovery.Remember(journal);
@@ -2278,8 +2278,7 @@ public sealed partial class ReplayRecorder : IDisposable
             // The older layout only works with exactly three pumps: game, voice and mic.
             if (pumps.Length != 3) return;
             log("audio devices changed: reconnecting system audio and the microphone");
-            AudioPump game = pumps[0];
-            game.Replace(await GameSourcesAsync());
+            pumps[0].Replace(await GameSourcesAsync());
             pumps[2].Replace(MicSources());
         }
         catch (Exception e)

@@ -57,7 +57,7 @@ public static class ReplayRecovery
         {
             var contents = ReplayJournal.Read(journalPath);
             if (contents is null) return new(null, 0, 0, 0, "nothing to recover");
-            var ring = Path.Combine(Path.GetDirectoryName(journalPath)!, "buffer.povreplay");
+            var ring = Path.Combine(Path.GetDirectoryName(journalPath)!, ReplayStore.FileName);
 
             var stretch = contents.Newest(longest);
             if (stretch.Count == 0) return new(null, 0, 0, 0, "the replay held nothing that can be played");

@@ -257,7 +257,7 @@ internal sealed class RtmpConnection : IDisposable
             ["swfUrl"] = tcUrl,
             ["tcUrl"] = tcUrl,
         }), token);
-        if ((string?)response.Item1 != "_result")
+        if (response.Item1 != "_result")
             throw new RtmpException(RtmpFailure.Rejected, "connect: " + StatusOf(response.Item2));
 
         // releaseStream and FCPublish are not awaited. Their answers find no pending entry and
@@ -267,7 +267,7 @@ internal sealed class RtmpConnection : IDisposable
         response = await CallAsync(4, Amf0.Command("createStream", 4, obj: null), token);
         // Past the name and id come the command object and then the new stream id, so the id is in
         // second place.
-        if ((string?)response.Item1 != "_result"
+        if (response.Item1 != "_result"
             || response.Item2 is not [_, double id, ..])
             throw new RtmpException(RtmpFailure.Rejected, "createStream: " + StatusOf(response.Item2));
         streamId = (uint)id;

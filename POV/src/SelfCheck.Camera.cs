@@ -52,10 +52,10 @@ public static partial class SelfCheck
             var project = Sessions.NewClipProject(ffmpeg, clip);
             change(project);
             var file = Path.Combine(run.Folder, name);
-            var ok = await EditRender.RenderAsync(ffmpeg, project, file);
+            var rendered = await EditRender.RenderAsync(ffmpeg, project, file);
             // A null result from the render is a failure. Otherwise the path of the written export
             // is returned.
-            return ok == null ? Fail(run, name, ok) : file;
+            return rendered == null ? Fail(run, name, rendered) : file;
         }
         Task<byte[]> Frame(string file, int w, int h) => FrameAt(ffmpeg!, file, w, h);
 
@@ -393,13 +393,13 @@ public static partial class SelfCheck
             // way the test file doesn't stay on the user's clipboard.
             try
             {
-                var two = FileShareOut.CopyFile(small);
+                var onClipboard = FileShareOut.CopyFile(small);
                 var drop = Clipboard.GetFileDropList();
                 // The drop effect is a 4-byte integer, and 1 is the Windows code for copy. The
                 // value is −1 when the clipboard has no such entry.
                 var effect = Clipboard.GetData("Preferred DropEffect") is MemoryStream m
                     ? BitConverter.ToInt32(m.ToArray(), 0) : -1;
-                run.Check(two && drop.Count == 1 && drop[0] == small && effect == 1,
+                run.Check(onClipboard && drop.Count == 1 && drop[0] == small && effect == 1,
                     $"the clipboard holds the file, marked as a copy (effect {effect})");
             }
             finally { FileShareOut.CopyText(text ?? " "); }

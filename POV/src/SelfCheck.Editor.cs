@@ -262,10 +262,10 @@ public static partial class SelfCheck
         view.SeekTo(2.5);
         view.PlayNow();
         await Task.Delay(700);
-        var frames = view.LiveBlurs;
+        var liveBlurs = view.LiveBlurs;
 
         view.PauseNow();
-        run.Check(frames == 1, $"while playing, the blur box blurs the live picture ({frames} live blur)");
+        run.Check(liveBlurs == 1, $"while playing, the blur box blurs the live picture ({liveBlurs} live blur)");
 
         // Trimming moves the item by exactly what was cut off the front of the clip.
         var start = box.Start;

@@ -296,7 +296,7 @@ public static partial class SelfCheck
         app.Run();
     }
 
-    private static void EditorWaveform(Run run, string ffmpeg, string clip)
+    private static void ViewerSoundPicker(Run run, string ffmpeg, string clip)
     {
         var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
         app.ThemeMode = ThemeMode.Dark;

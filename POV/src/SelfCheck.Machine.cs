@@ -167,10 +167,9 @@ public static partial class SelfCheck
             // gives the hidden pass its meaning.
             foreach (var hidden in new[] { false, true })
             {
-                var made = new Window { WindowStyle = WindowStyle.None, AllowsTransparency = true, Topmost = true,
+                var window = new Window { WindowStyle = WindowStyle.None, AllowsTransparency = true, Topmost = true,
                     ShowActivated = false, ShowInTaskbar = false, Width = 160, Height = 160, Left = 40, Top = 40,
                     Background = new SolidColorBrush(Color.FromRgb(255, 0, 255)) };
-                var window = made;
                 nint hwnd = 0;
                 // Opting out happens as soon as the handle exists and before the window is shown,
                 // so no frame with it visible reaches the screen.

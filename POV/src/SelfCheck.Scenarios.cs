@@ -207,7 +207,7 @@ public static partial class SelfCheck
     private static Task ViewerSoundWorkAsync(Run run, string? ffmpeg, string clip)
     {
         if (ffmpeg is null) { run.Fail("ffmpeg not found next to POV.exe"); return Task.CompletedTask; }
-        EditorWaveform(run, ffmpeg, clip);
+        ViewerSoundPicker(run, ffmpeg, clip);
         return Task.CompletedTask;
     }
 

@@ -274,7 +274,7 @@ namespace POV
 
         private void DiscordBot(StackPanel page)
         {
-            Header(page, DiscordIcon.Path, Loc.T("settings.pov.discord.bot"),
+            Header(page, DiscordIcon.Glyph, Loc.T("settings.pov.discord.bot"),
                 Loc.T("settings.let.friends.send.clips.straight.into"), titleIcon: false);
 
             StackPanel card = Card(page, Loc.T("settings.add.the.bot"));

@@ -103,7 +103,7 @@ public sealed unsafe class AudioSource : IDisposable
 		// Microseconds on the container's clock: 10 s into a clip starting at 1.4 s seeks to 11
 		// 400 000.
 		var target = (long)((seconds + startSeconds) * 1e6);
-		ffmpeg.av_seek_frame(format, -1, target, 1); // backwards to a keyframe
+		ffmpeg.av_seek_frame(format, -1, target, ffmpeg.AVSEEK_FLAG_BACKWARD); // backwards to a keyframe
 		foreach (var track in tracks)
 		{
 			ffmpeg.avcodec_flush_buffers(track.Codec);
@@ -230,7 +230,7 @@ public sealed unsafe class AudioSource : IDisposable
 			SwrContext* resampler = null;
 			// Stereo out, from the frame's own layout in, so a surround track is downmixed.
 			AVChannelLayout stereo;
-			ffmpeg.av_channel_layout_default(&stereo, 2);
+			ffmpeg.av_channel_layout_default(&stereo, Channels);
 			var input = f->ch_layout;
 			ffmpeg.swr_alloc_set_opts2(&resampler, &stereo, AVSampleFormat.AV_SAMPLE_FMT_FLT, Rate,
 				&input, (AVSampleFormat)f->format, f->sample_rate, 0, null);

@@ -47,7 +47,7 @@ public sealed class FakeAudioOut : IAudioOut
 			if (!playing) { Thread.Sleep(2); waited.Restart(); given = 0; continue; }
 			// It takes another 10 ms each time the clock has carried another 10 ms,
 			// and takes no more than that.
-			if ((long)(waited.Elapsed.TotalSeconds * 48000) < given) { Thread.Sleep(1); continue; }
+			if ((long)(waited.Elapsed.TotalSeconds * AudioSource.Rate) < given) { Thread.Sleep(1); continue; }
 			// The whole 480 frames are kept and counted whatever read returns.
 			read!(buffer, 0, buffer.Length);
 			lock (heard) heard.AddRange(buffer);

@@ -13,7 +13,7 @@ namespace POV.Playback;
 // Speeds audio up or down without changing its pitch.
 public sealed unsafe class Tempo : IDisposable
 {
-    const int rate = 48000;
+    const int rate = AudioSource.Rate;
     AVFilterGraph* graph;
     AVFilterContext* source, sink, first, second;
     AVFrame* inFrame, outFrame;
@@ -36,8 +36,8 @@ public sealed unsafe class Tempo : IDisposable
         // Each stage gets the square root, so the two multiply back to the speed: 4x runs as 2 × 2
         // and 0.25x as 0.5 × 0.5. These are the edges of both atempo's range and ClipPlayer's
         // clamp.
-        first = Create("atempo", "t1", "tempo=" + bpx(stage));
-        second = Create("atempo", "t2", "tempo=" + bpx(stage));
+        first = Create("atempo", "t1", "tempo=" + Invariant(stage));
+        second = Create("atempo", "t2", "tempo=" + Invariant(stage));
         sink = Create("abuffersink", "out", null);
         ffmpeg.avfilter_link(source, 0, first, 0);
         ffmpeg.avfilter_link(first, 0, second, 0);
@@ -107,7 +107,7 @@ public sealed unsafe class Tempo : IDisposable
         fixed (AVFilterGraph** pGraph = &graph) ffmpeg.avfilter_graph_free(pGraph);
     }
 
-    internal static string bpx(double v) => v.ToString("0.######", CultureInfo.InvariantCulture);
+    internal static string Invariant(double v) => v.ToString("0.######", CultureInfo.InvariantCulture);
 }
 
 // A playback failure, shaped like MediaElement's so handlers work with either player.

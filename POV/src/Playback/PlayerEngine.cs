@@ -12,7 +12,7 @@ namespace POV.Playback;
 /// </summary>
 public sealed class PlayerEngine : IDisposable
 {
-    const int Rate = 48000;
+    const int Rate = AudioSource.Rate;
     const int MaxFrames = 6;           // a small bounded queue so stepping never holds many converted frames
     const double AudioAhead = 0.12;
 
@@ -233,7 +233,7 @@ public sealed class PlayerEngine : IDisposable
         int seenRevision = -1;
         var decodedPastTarget = false;
         var seeking = false;
-        var passes = 0;
+        var seekBack = 0;
         try
         {
             try
@@ -290,7 +290,7 @@ public sealed class PlayerEngine : IDisposable
                             frames.Dequeue().Return();
                     source.Seek(target);
                     decodedPastTarget = seeking = true;
-                    passes = 0;
+                    seekBack = 0;
                 }
 
                 int len;
@@ -326,13 +326,13 @@ public sealed class PlayerEngine : IDisposable
                 if (seconds == null) { videoEnded = true; continue; }
                 // The first frame after a seek landed past the target: seek again further back,
                 // doubling the distance up to 16 seconds.
-                if (seeking && decodedPastTarget && seconds > target + fineness && target > 0 && passes < 16)
+                if (seeking && decodedPastTarget && seconds > target + fineness && target > 0 && seekBack < 16)
                 {
                     // Back-offs go 1, 2, 4, 8, 16 seconds. After that the frame is accepted even
                     // though it lies past the target. decodedPastTarget stays true across these
                     // re-seeks, so each first frame is checked again.
-                    passes = passes == 0 ? 1 : passes * 2;
-                    source.Seek(Math.Max(0, target - passes));
+                    seekBack = seekBack == 0 ? 1 : seekBack * 2;
+                    source.Seek(Math.Max(0, target - seekBack));
                     continue;
                 }
                 decodedPastTarget = false;
@@ -423,12 +423,12 @@ public sealed class PlayerEngine : IDisposable
                     continue;
                 }
 
-                var g = muted ? 0f : volume;
-                var pg = gains;
-                var pgg = new float[source.TrackCount];
+                var level = muted ? 0f : volume;
+                var trackGains = gains;
+                var mixGains = new float[source.TrackCount];
                 // Streams beyond the given gains list play at 0.
-                for (var i = 0; i < pgg.Length; i++) pgg[i] = (i < pg.Length ? pg[i] : 0f) * g;    // mute/volume applied here too
-                source.SetGains(pgg);
+                for (var i = 0; i < mixGains.Length; i++) mixGains[i] = (i < trackGains.Length ? trackGains[i] : 0f) * level;    // mute/volume applied here too
+                source.SetGains(mixGains);
                 var got = source.Mix(buffer.AsSpan(), 480);
                 if (got == 0) { audioEnded = true; continue; }          // audio's own end: the video decides the rest
                 var s = speed;

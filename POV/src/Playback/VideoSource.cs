@@ -50,15 +50,15 @@ namespace POV.Playback
         // a name the second video stream is taken.
         unsafe int CameraStream()
         {
-            int first = -1, pictures = 0;
+            int secondVideo = -1, videoStreams = 0;
             for (int i = 0; i < (int)format->nb_streams; i++)
             {
                 var candidate = format->streams[i];
                 if (candidate->codecpar->codec_type != AVMediaType.AVMEDIA_TYPE_VIDEO) continue;
-                if ((candidate->disposition & 0x400) != 0) continue;    // attached pictures aren't this
-                // pictures counts the video streams seen before this one, so the test is true on
+                if ((candidate->disposition & ffmpeg.AV_DISPOSITION_ATTACHED_PIC) != 0) continue;    // attached pictures aren't this
+                // videoStreams counts the video streams seen before this one, so the test is true on
                 // the second.
-                if (pictures++ == 1) first = i;
+                if (videoStreams++ == 1) secondVideo = i;
                 foreach (var name in new[] { "title", "handler_name" })
                 {
                     var word = ffmpeg.av_dict_get(candidate->metadata, name, null, 0);
@@ -67,7 +67,7 @@ namespace POV.Playback
             }
             // -1 when no stream is named and there are fewer than two; Open reports that as no
             // camera.
-            return first;
+            return secondVideo;
         }
 
         unsafe void Open(bool tryHardware)
