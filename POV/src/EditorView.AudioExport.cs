@@ -382,7 +382,7 @@ public sealed partial class EditorView : UserControl
         {
             Heading(Loc.T("editor.your.export"), false);
             Note(Path.GetFileName(done.path) + " · " + ClipLibrary.FormatSize(done.bytes));
-            ActionButton(Loc.T("editor.show.in.folder"), "\xE838", () => FolderArt.Show(done.path));
+            ActionButton(Loc.T("editor.show.in.folder"), "\xE838", () => InFolder.Show(done.path));
             ActionButton(Loc.T("editor.copy.the.file"), "\xE8C8", () => Clipboard.SetFileDropList(new System.Collections.Specialized.StringCollection { done.path }));
 
             // Sharing and sending are offered for MP4 only.

@@ -32,7 +32,7 @@ public sealed partial class EditorView : UserControl
             "-i", path, "-frames:v", "1", "-vf", "scale=400:-2", "-q:v", "4", "-y", jpg
         }, TimeSpan.FromSeconds(10));
         // A failed or timed-out run caches nothing, so the next hover over that frame tries again.
-        if (run.Item1 != 0 || !File.Exists(jpg)) return;
+        if (run.Code != 0 || !File.Exists(jpg)) return;
         try
         {
             var bi = new BitmapImage();

@@ -102,7 +102,7 @@ public sealed partial class EditorView : UserControl
         // Prefer the segment already loaded, and fall back to the one under the playhead only when
         // that index is out of range.
         int seg = loadedSegment >= 0 && loadedSegment < project.Segments.Count
-            ? loadedSegment : project.Locate(position).Item1;
+            ? loadedSegment : project.Locate(position).Index;
         if (!sources.TryGetValue(project.Segments[seg].Path, out var info) || !info.HasCamera) return null;
         var size = CanvasSize;
         // The inset is laid out in a 1080-tall frame whose width follows the canvas aspect, then
@@ -111,7 +111,7 @@ public sealed partial class EditorView : UserControl
         var corner = CameraMath.Corner((int)Math.Round(1080 * size.Width / size.Height), 1080,
             info.CameraAspect, cam.X, cam.Y, cam.Size, cam.Shape == "round");
         double scale = size.Height / 1080;
-        return new Rect(corner.Item1 * scale, corner.Item2 * scale, corner.Item3 * scale, corner.Item4 * scale);
+        return new Rect(corner.x * scale, corner.y * scale, corner.width * scale, corner.height * scale);
     }
 
     void BuildCameraPanel()
@@ -212,22 +212,22 @@ public sealed partial class EditorView : UserControl
                 var overlay = view.project.Overlays[i];
                 // An overlay that is not active at the playhead is drawn only while selected, and
                 // then at 40% opacity.
-                bool self = overlay.ShowsAt(view.position) || overlay == view.drawing;
-                if (overlay.Hidden || (!self && overlay != selected))
+                bool active = overlay.ShowsAt(view.position) || overlay == view.drawing;
+                if (overlay.Hidden || (!active && overlay != selected))
                     continue;
                 // && binds tighter than ||, so a still frame skips every active overlay except the
                 // one being drawn, even when it is selected. During playback, active non-picture
                 // overlays are skipped unless they are selected.
-                if (stillOnly && self && overlay != view.drawing || (view.playing && !overlay.IsPicture && self) && overlay != selected)
+                if (stillOnly && active && overlay != view.drawing || (view.playing && !overlay.IsPicture && active) && overlay != selected)
                     continue;
-                if (!self) dc.PushOpacity(0.4);
+                if (!active) dc.PushOpacity(0.4);
                 OverlayRenderer.Draw(dc, overlay, size, dip);
-                if (!self) dc.Pop();
+                if (!active) dc.Pop();
             }
             var cameraBox = view.CameraBox();
             if (cameraBox != null)
             {
-                Rect toFrame = cameraBox.GetValueOrDefault();
+                Rect camRect = cameraBox.GetValueOrDefault();
                 bool round = view.project.Camera.Shape == "round";
                 SolidColorBrush stroke = new(Color.FromRgb(160, 91, 255));
                 Pen pen = new(stroke, view.selKind == "camera" ? 2 : 1.2)
@@ -236,10 +236,10 @@ public sealed partial class EditorView : UserControl
                 // The translucent fill is shown only when neither the still frame nor the camera
                 // player is showing the real camera.
                 Brush fill = stillOnly || playingCam ? null : new SolidColorBrush(Color.FromArgb(0x50, 160, 91, 255));
-                if (round) dc.DrawEllipse(fill, pen, new Point(toFrame.X + toFrame.Width / 2, toFrame.Y + toFrame.Height / 2), toFrame.Width / 2, toFrame.Height / 2);
-                else dc.DrawRectangle(fill, pen, toFrame);
+                if (round) dc.DrawEllipse(fill, pen, new Point(camRect.X + camRect.Width / 2, camRect.Y + camRect.Height / 2), camRect.Width / 2, camRect.Height / 2);
+                else dc.DrawRectangle(fill, pen, camRect);
                 if (view.selKind == "camera")
-                    dc.DrawEllipse(Brushes.White, new Pen(stroke, 2), toFrame.BottomRight, 5, 5);
+                    dc.DrawEllipse(Brushes.White, new Pen(stroke, 2), camRect.BottomRight, 5, 5);
                 if (!stillOnly && !playingCam)
                 {
                     // Said in words where there is nothing else saying it, an
@@ -247,7 +247,7 @@ public sealed partial class EditorView : UserControl
                     FormattedText text = new(Loc.T("editor.camera"),
                         CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
                         new Typeface("Segoe UI"), 11, Brushes.White, dip);
-                    dc.DrawText(text, new Point(toFrame.X + 6, toFrame.Y + 4));
+                    dc.DrawText(text, new Point(camRect.X + 6, camRect.Y + 4));
                 }
             }
             // The visible outline goes on whichever of the two is being moved,

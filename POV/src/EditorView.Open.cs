@@ -30,7 +30,7 @@ public sealed partial class EditorView
     }
 
     /// <summary>Lifts the loading cover: the editor is there to use.</summary>
-    void MarkOpaque() => loadingCover.Visibility = Visibility.Collapsed;
+    void HideLoadingCover() => loadingCover.Visibility = Visibility.Collapsed;
 
     /// <summary>A time as whole hundredths, for cache keys that mustn't differ by rounding noise.</summary>
     static long Hundredths(double seconds) => (long)Math.Round(seconds * 100);

@@ -81,13 +81,13 @@ public sealed partial class EditorView : UserControl
         // The pattern binds first, so this reads as Alt held and the key being Left or Right.
         if (bareAlt && key is Key.Left or Key.Right)
         {
-            var wood = key == Key.Left ? -0.1 : 0.1;
+            var timeStep = key == Key.Left ? -0.1 : 0.1;
             var length = o.End - o.Start;
             // The length is kept and the start is clamped so the end stays within Total. Max(0, …)
             // keeps the range valid when the item is longer than Total. With Total 10, length 3
             // and start 6.95, a step right gives 7.05, which is clamped to 7, so the item runs 7
             // to 10.
-            o.Start = Math.Round(Math.Clamp(o.Start + wood, 0, Math.Max(0, Total - length)), 3);
+            o.Start = Math.Round(Math.Clamp(o.Start + timeStep, 0, Math.Max(0, Total - length)), 3);
             // The end is derived from the rounded start, so the length never changes.
             o.End = o.Start + length;
             project.Anchor(o);
@@ -123,7 +123,7 @@ public sealed partial class EditorView : UserControl
     /// that is free by its start, else the row that frees soonest.</summary>
     private void LayoutOverlayLane(double total)
     {
-        var ends = new double[4];   // what each row holds until
+        var ends = new double[OverlayRows];   // what each row holds until
         for (var i = 0; i < project.Overlays.Count; i++)
         {
             var o = project.Overlays[i];
@@ -411,16 +411,16 @@ public sealed partial class EditorView : UserControl
             SliderRow(Loc.T("editor.fade.out"), 0, 1.5, o.FadeOut, Sec, v => { o.FadeOut = v; CommitDebounced(); }, 0.05);
         }
         // The start and end buttons are hidden in picture mode.
-        var inc = new UniformGrid { Columns = 2, Margin = new Thickness(0, 8, 0, 6), Visibility = PictureMode ? Visibility.Collapsed : Visibility.Visible };
+        var ends = new UniformGrid { Columns = 2, Margin = new Thickness(0, 8, 0, 6), Visibility = PictureMode ? Visibility.Collapsed : Visibility.Visible };
         // The start stays at least 0.1 before the end and is rounded to 3 decimals.
         var setIn = Ui.Button(Loc.T("editor.start.here"), null, "BaseButton", () => { o.Start = Math.Round(Math.Min(position, o.End - 0.1), 3); project.Anchor(o); CommitNow(redraw: true); });
         // The end lands between start + 0.1 and Total. With the start at 2 and the playhead at
         // 1.95, the end becomes 2.1.
         var setOut = Ui.Button(Loc.T("editor.end.here"), null, "BaseButton", () => { o.End = Math.Round(Math.Clamp(position, o.Start + 0.1, Total), 3); project.Anchor(o); CommitNow(redraw: true); });
         setIn.Margin = new Thickness(0, 0, 4, 0); setOut.Margin = new Thickness(4, 0, 0, 0);
-        inc.Children.Add(setIn);
-        inc.Children.Add(setOut);
-        panel.Children.Add(inc);
+        ends.Children.Add(setIn);
+        ends.Children.Add(setOut);
+        panel.Children.Add(ends);
         // Layering: which item draws in front. New ones land on top.
         var layers = new UniformGrid { Columns = 3, Margin = new Thickness(0, 0, 0, 8) };
         // Forward adds 1 to the item's index, which draws it in front.

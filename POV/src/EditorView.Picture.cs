@@ -345,7 +345,7 @@ public sealed partial class EditorView : UserControl
         {
             return;
         }
-        var (i, output) = AtPlayhead();
+        var (i, sourceTime) = AtPlayhead();
         EditSegment segment = project.Segments[i];
         double fitZoom = r.Width / size.Width, fitZoomY = r.Height / size.Height;
         // The box covering a quarter of the width becomes 4×, limited to between 1.05× and 10×.
@@ -357,7 +357,7 @@ public sealed partial class EditorView : UserControl
         // A zoom already selected on this segment is reshaped. Otherwise a new one is placed at
         // the playhead, kept inside the segment.
         EditZoom? existing = selKind == "zoom" && selSeg == i && SelectedItemExists() ? segment.Zooms[selItem] : null;
-        var z = existing ?? new EditZoom { At = Math.Round(Math.Clamp(output, segment.In, segment.Out), 3) };
+        var z = existing ?? new EditZoom { At = Math.Round(Math.Clamp(sourceTime, segment.In, segment.Out), 3) };
         z.Scale = scale;
         z.X = Math.Round(centreX, 4);
         z.Y = Math.Round(centreY, 4);

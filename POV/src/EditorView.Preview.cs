@@ -210,11 +210,11 @@ public sealed partial class EditorView : UserControl
         double sourceRatio = (double)source.Width / source.Height;
         double targetRatio = project.Aspect > 0 ? project.Aspect : (double)first.Width / first.Height;
         // Ratios within 0.01 count as matching, so the player just fills the frame.
-        bool fitModule = Math.Abs(sourceRatio - targetRatio) >= .01;
-        frame.Background = fitModule && project.Fill == "blur"
+        bool shapesDiffer = Math.Abs(sourceRatio - targetRatio) >= .01;
+        frame.Background = shapesDiffer && project.Fill == "blur"
             ? new SolidColorBrush(Color.FromRgb(36, 36, 40)) : Brushes.Black;
         double playerW, playerH, playerL, playerTop;
-        if (fitModule && project.Fill == "crop")
+        if (shapesDiffer && project.Fill == "crop")
         {
             // Scale the source so the target ratio covers the frame, offset by the crop position.
             double coverW = sourceRatio > targetRatio ? source.Height * targetRatio : source.Width;
@@ -227,7 +227,7 @@ public sealed partial class EditorView : UserControl
             playerL = -(source.Width - coverW) * activeSegment.CropPosition * scale;
             playerTop = -(source.Height - coverH) * activeSegment.CropPosition * scale;
         }
-        else if (fitModule)
+        else if (shapesDiffer)
         {
             double scale = Math.Min(outW / source.Width, outH / source.Height);
             playerW = source.Width * scale;

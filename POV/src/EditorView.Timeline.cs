@@ -86,7 +86,7 @@ public sealed partial class EditorView : UserControl
                         IsHitTestVisible = false
                     };
                     Canvas.SetLeft(ghost, X(leftEdge));
-                    Canvas.SetTop(ghost, 22);
+                    Canvas.SetTop(ghost, VideoTop);
                     timeline.Children.Add(ghost);
                 }
 
@@ -124,7 +124,7 @@ public sealed partial class EditorView : UserControl
                 Background = Ui.Res("Elevated"),
                 BorderBrush = selected ? accent : Ui.Res("Border"),
                 BorderThickness = new Thickness(selected ? 2 : 1),
-                Tag = ("segment" as string, i, -1),
+                Tag = ("segment", i, -1),
                 Cursor = Cursors.Hand
             };
             Grid blockInner = new();
@@ -179,7 +179,7 @@ public sealed partial class EditorView : UserControl
 
             block.Child = blockInner;
             Canvas.SetLeft(block, X(clipStart));
-            Canvas.SetTop(block, 22);
+            Canvas.SetTop(block, VideoTop);
             timeline.Children.Add(block);
 
             if (i > 0)
@@ -204,7 +204,7 @@ public sealed partial class EditorView : UserControl
                         10,
                         segment.Transition == "cut" ? "TextSecondary" : "OnAccent"
                     ),
-                    Tag = ("transition" as string, i, -1),
+                    Tag = ("transition", i, -1),
                     Cursor = Cursors.Hand,
                     ToolTip = Loc.T("editor.transition") + TransitionName(segment.Transition)
                 };
@@ -276,7 +276,7 @@ public sealed partial class EditorView : UserControl
                             }
                         }
                     },
-                    Tag = ("speed" as string, i, s),
+                    Tag = ("speed", i, s),
                     Cursor = Cursors.SizeAll,
                     ToolTip = $"{speed.Speed:0.##}× speed{(speed.Smooth ? ", smooth" : "")}{(speed.Mute ? ", muted" : "")}"
                 };
@@ -305,7 +305,7 @@ public sealed partial class EditorView : UserControl
                     Stroke = active ? Brushes.White : null,
                     StrokeThickness = 1.5,
                     RenderTransform = new RotateTransform(45, 6, 6),
-                    Tag = ("zoom" as string, i, z),
+                    Tag = ("zoom", i, z),
                     Cursor = Cursors.SizeWE,
                     ToolTip = Loc.F("editor.zoom.0.0", zoom.Scale)
                 };
@@ -323,12 +323,12 @@ public sealed partial class EditorView : UserControl
             Border mb = new()
             {
                 Width = Math.Max(8, total * Pps),
-                Height = 22,
+                Height = MusicHeight,
                 CornerRadius = new CornerRadius(5),
                 Background = new SolidColorBrush(Color.FromRgb(46, 184, 138)),
                 BorderBrush = selKind == "music" ? Brushes.White : null,
                 BorderThickness = new Thickness(selKind == "music" ? 1.5 : 0),
-                Tag = ("music" as string, -1, -1),
+                Tag = ("music", -1, -1),
                 Cursor = Cursors.Hand,
                 Child = new TextBlock
                 {

@@ -111,8 +111,7 @@ public sealed partial class EditorView : UserControl
         player.Close();
         try
         {
-            var window = new System.Windows.Interop.WindowInteropHelper(Window.GetWindow(this)).Handle;
-            SafeDelete.ToRecycleBin(clip.FilePath, window);
+            SafeDelete.ToRecycleBin(clip.FilePath, new System.Windows.Interop.WindowInteropHelper(Window.GetWindow(this)).Handle);
             Thumbnails.Delete(clip.FilePath);
             var marks = Path.ChangeExtension(clip.FilePath, ".bookmarks.json");
             if (File.Exists(marks)) File.Delete(marks);
@@ -236,17 +235,17 @@ public sealed partial class EditorView : UserControl
                 live = (new Border { ClipToBounds = true, IsHitTestVisible = false, Child = rectangle }, rectangle, brush);
                 liveBlurs[o.Id] = live;
             }
-            var (border, layerRect, visual) = live;
+            var (border, viewRect, blurBrush) = live;
             var box = OverlayRenderer.Box(o, size);
             // The sampled area is padded by 12 on each side so the blur has pixels past the box
             // edges; the border below clips the soft rim back to the box.
-            visual.Viewbox = new Rect(box.X - 12, box.Y - 12, box.Width + 24, box.Height + 24);
-            layerRect.Width = box.Width + 24;
-            layerRect.Height = box.Height + 24;
-            layerRect.Margin = new Thickness(-12);
+            blurBrush.Viewbox = new Rect(box.X - 12, box.Y - 12, box.Width + 24, box.Height + 24);
+            viewRect.Width = box.Width + 24;
+            viewRect.Height = box.Height + 24;
+            viewRect.Margin = new Thickness(-12);
             // Radius scales with frame height: strength 1 at 720 high gives 14 × 720 / 360 = 28,
             // or 20 for pixelate, never below 4.
-            layerRect.Effect = new BlurEffect { Radius = Math.Max(4, (o.Kind == "pixelate" ? 10 : 14) * o.Strength * size.Height / 360) };
+            viewRect.Effect = new BlurEffect { Radius = Math.Max(4, (o.Kind == "pixelate" ? 10 : 14) * o.Strength * size.Height / 360) };
             border.Width = box.Width;
             border.Height = box.Height;
             Canvas.SetLeft(border, box.X);
@@ -403,14 +402,14 @@ public sealed partial class EditorView : UserControl
         if (tool == "crop") { gesture = Gesture.CropBox; return; }   // dropped at the end
         if (tool is "text" or "sticker")
         {
-            var width = 0.16;
+            var heightFraction = 0.16;
             // W and H are fractions of width and height: at 1920×1080, W is 0.09 and H is 0.16,
             // both 172.8 pixels.
-            var height = width * size.Height / size.Width;   // square in pixels
+            var widthFraction = heightFraction * size.Height / size.Width;   // square in pixels
             var o = tool == "text"
                 ? new EditOverlay { Kind = "text", Text = Loc.T("editor.your.text"), X = x, Y = y, Start = start, End = end, Color = lastColor ?? "#FFFFFF" }
                 : new EditOverlay { Kind = "sticker", Emoji = "🔥", X = x, Y = y,
-                    W = height, H = width, Start = start, End = end };
+                    W = widthFraction, H = heightFraction, Start = start, End = end };
             AddOverlay(o);
             SetTool("select");
             if (o.Kind == "text") FocusTextBox();
@@ -435,13 +434,12 @@ public sealed partial class EditorView : UserControl
             UpdateOverlay();
             return;
         }
-        var o2 = new EditOverlay { Kind = tool, Start = start, End = end, X = x, Y = y, X2 = x, Y2 = y,
+        drawing = new EditOverlay { Kind = tool, Start = start, End = end, X = x, Y = y, X2 = x, Y2 = y,
             W = 0.001, H = 0.001,
             Color = tool is "arrow" or "line" or "rect" or "ellipse"
                 ? lastColor ?? "#FF3D3D" : "#FFFFFF",
             FadeIn = tool is "blur" or "pixelate" ? 0 : .15,
             FadeOut = tool is "blur" or "pixelate" ? 0 : .15 };
-        drawing = o2;
         gesture = Gesture.Draw;
         UpdateOverlay();
     }

@@ -300,14 +300,14 @@ public sealed partial class EditorView : UserControl
 
         PreviewKeyDown += OnKeyDown;
         // The loaded flag is set before the first await, so code that runs during the awaits
-        // already sees the view as loaded. The view is marked opaque only after the first open
+        // already sees the view as loaded. The loading cover is lifted only after the first open
         // finishes.
         Loaded += async (_, _) =>
         {
             loaded = true;
             await Ui.RenderActionAsync();
             await FirstOpenAsync();
-            MarkOpaque();
+            HideLoadingCover();
         };
         // Only the playback tick stops on unload. The other timers and the players are left as
         // they are.

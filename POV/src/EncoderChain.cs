@@ -93,16 +93,15 @@ public static class EncoderLatency
     /// </summary>
     public static double FromX264(string options, double fps)
     {
-        string o = options;
-        int n0(string k, int d = 0) => Num(k, d, o);
-        int bframes = n0("bframes"), la = n0("rc_lookahead");
-        bool sliced = n0("sliced_threads") == 1;
-        int extra = Math.Max(0, n0("threads", 1) - 1);
-        bool windowUsed = n0("mbtree") == 1 || n0("vbv_bufsize") > 0;
+        int Option(string key, int fallback = 0) => Num(key, fallback, options);
+        int bframes = Option("bframes"), la = Option("rc_lookahead");
+        bool sliced = Option("sliced_threads") == 1;
+        int extra = Math.Max(0, Option("threads", 1) - 1);
+        bool windowUsed = Option("mbtree") == 1 || Option("vbv_bufsize") > 0;
         int window = Math.Max(bframes, windowUsed ? la : 0) + (sliced ? 0 : extra);
         // With bframes=3 rc_lookahead=40 mbtree=1 threads=12 sync_lookahead=0 at 60 fps: window
         // 40+11=51, so 52/60 ≈ 0.87 s. An fps below 1 counts as 1.
-        return (window + n0("sync_lookahead") + 1) / Math.Max(1.0, fps);
+        return (window + Option("sync_lookahead") + 1) / Math.Max(1.0, fps);
     }
 
     /// <summary>

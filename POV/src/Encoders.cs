@@ -164,7 +164,7 @@ public static class Encoders
         // use it without testing again.
         if (History(ffmpeg).RememberedWinner is { } remembered && chain.Count > 0 && chain[0] == remembered)
         {
-            var profile = Build(remembered.Item1, remembered.Item2, s);
+            var profile = Build(remembered.Name, remembered.Codec, s);
             log("encoder selected: " + profile.DisplayName + " (remembered)");
             return profile;
         }
@@ -398,7 +398,7 @@ public static class Encoders
         // monitor that is actually being captured; fall back to output 0 when it isn't found.
         var args = new List<string> { "-hide_banner", "-loglevel", "error", "-f", "lavfi", "-i",
             TestRig.Active ? "testsrc2=size=320x240:rate=30"
-            : $"ddagrab=output_idx={CaptureTarget.DesktopDuplicationOutput(s.MonitorIndex)?.Item1 ?? 0}:framerate=30",
+            : $"ddagrab=output_idx={CaptureTarget.DesktopDuplicationOutput(s.MonitorIndex)?.index ?? 0}:framerate=30",
             "-frames:v", "15" };
         // The self-check feeds testsrc2 frames from system memory, so the GPU-frame prepare
         // filters can't apply; only qsv and amfcopy get a plain nv12 conversion and every other

@@ -28,7 +28,7 @@ public sealed class FriendsPage : UserControl
 
         DockPanel header = new();
         Button saved = Ui.Button("Saved clips", "\uE8B7", "GhostButton",
-            () => openAlbum("Sent by friends"));
+            () => openAlbum(FriendClips.AlbumName));
         DockPanel.SetDock(saved, Dock.Right);
         header.Children.Add(saved);
         header.Children.Add(Ui.Text("Sent by friends", 24, "Text", FontWeights.Bold));
@@ -78,7 +78,7 @@ public sealed class FriendsPage : UserControl
         {
             body.Children.Add(Empty(Loc.T("friendspage.nothing.from.friends.right.now"), Loc.T("friendspage.when.a.friend.tags.you.in.2"),
                 Ui.Button(Loc.T("friendspage.open.saved.clips"), null, "BaseButton",
-                    () => openAlbum("Sent by friends"))));
+                    () => openAlbum(FriendClips.AlbumName))));
             return;
         }
 
@@ -142,7 +142,7 @@ public sealed class FriendsPage : UserControl
             Margin = new Thickness(14, 12, 14, 0),
             Children = { title, from, caption },
         };
-        ((FrameworkElement)from).Margin = new Thickness(0, 6, 0, 4);
+        from.Margin = new Thickness(0, 6, 0, 4);
 
         Button watch = Ui.Button("Watch", "\uE768", "GhostButton", () => Open(clip.Url));
         Button saveButton = Ui.Button(Loc.T("friendspage.save.to.my.clips"), "\uE896", "GhostButton");
@@ -160,7 +160,7 @@ public sealed class FriendsPage : UserControl
         {
             // Checked again at click time: once saved, the button opens the album instead of
             // downloading a second copy.
-            if (FriendClips.SavedFile(clip.Id) != null) { openAlbum("Sent by friends"); return; }
+            if (FriendClips.SavedFile(clip.Id) != null) { openAlbum(FriendClips.AlbumName); return; }
             // Disabled during the download so a second click cannot start a parallel save.
             saveButton.IsEnabled = false;
             TextBlock label = Ui.Text("Saving…", 14, "Text");
@@ -173,7 +173,7 @@ public sealed class FriendsPage : UserControl
                 // The settings are read at click time, so a changed clips folder is honoured.
                 Saved(await FriendClips.SaveAsync(clip, settings().ClipsFolder, progress));
                 refreshLibrary();
-                Feedback.Overlay(Loc.T("friendspage.saved.to.your.clips"), Loc.F("friendspage.in.the.0.album", "Sent by friends"), settings(), false);
+                Feedback.Overlay(Loc.T("friendspage.saved.to.your.clips"), Loc.F("friendspage.in.the.0.album", FriendClips.AlbumName), settings(), false);
             }
             catch (Exception e) when (e is HttpRequestException or IOException or TaskCanceledException)
             {

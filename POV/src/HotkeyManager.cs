@@ -138,7 +138,7 @@ public sealed class HotkeyManager : IDisposable
 
     static readonly (uint Key, string Name)[] Named =
     [
-        (0x04, "Mouse3"), (0x05, "Mouse4"), (0x06, "Mouse5"),
+        (VkMButton, "Mouse3"), (VkXButton1, "Mouse4"), (VkXButton2, "Mouse5"),
         (0x08, "Backspace"), (0x09, "Tab"), (0x0D, "Enter"), (0x13, "Pause"), (0x14, "CapsLock"), (0x1B, "Esc"),
         (0x20, "Space"), (0x21, "PageUp"), (0x22, "PageDown"), (0x23, "End"), (0x24, "Home"),
         (0x25, "Left"), (0x26, "Up"), (0x27, "Right"), (0x28, "Down"), (0x2C, "PrintScreen"), (0x2D, "Insert"), (0x2E, "Delete"),

@@ -282,7 +282,7 @@ public static class ConsoleImport
                 string[] encoder = await EditRender.MasterEncoderAsync(ffmpeg);
                 // Only the local file protocol may be opened and only the first video stream is
                 // taken. The "?" makes audio optional, so a silent clip still converts.
-                var golden = new List<string>
+                var arguments = new List<string>
                 {
                     "-hide_banner", "-loglevel", "error", "-protocol_whitelist", "file",
                     "-i", item.Source,
@@ -290,12 +290,12 @@ public static class ConsoleImport
                     "-map", "0:a?",
                     "-vf", "format=yuv420p",
                 };
-                golden.AddRange(encoder);
+                arguments.AddRange(encoder);
                 // +faststart puts the MP4 index at the front. -y keeps ffmpeg from stopping to ask
                 // about overwriting.
-                golden.AddRange(["-c:a", "aac", "-b:a", "192k", "-movflags", "+faststart", "-y", tmp]);
+                arguments.AddRange(["-c:a", "aac", "-b:a", "192k", "-movflags", "+faststart", "-y", tmp]);
 
-                var (code, err) = await Ffmpeg.RunAsync(ffmpeg, golden, TimeSpan.FromMinutes(30));
+                var (code, err) = await Ffmpeg.RunAsync(ffmpeg, arguments, TimeSpan.FromMinutes(30));
                 if (code != 0)
                     throw new InvalidOperationException(Loc.T("consoleimport.couldn.t.convert.the.clip") + Ffmpeg.ErrorSummary(err));
             }
@@ -341,8 +341,7 @@ public static class ConsoleImport
         foreach (var fi in all)
         {
             string ext = fi.Extension.ToLowerInvariant();
-            bool Saved = VideoExtensions.Contains(ext) || ImageExtensions.Contains(ext);
-            if (Saved)
+            if (VideoExtensions.Contains(ext) || ImageExtensions.Contains(ext))
                 yield return fi;
         }
     }

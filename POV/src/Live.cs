@@ -338,7 +338,7 @@ public static partial class Live
             }
 
             var options = new LiveOptions(targets, monitor, width, height, fps, kbps,
-                LiveOptions.Default.Item5, s.ShowCursor, encoder ?? "cpu",
+                LiveOptions.Default.Audio, s.ShowCursor, encoder ?? "cpu",
                 new[] { s.LiveGameAudio, s.LiveVoiceChat, s.LiveMicrophone },
                 ReplayRecorder.MicFilter(s), card);
             // The streamer is reused unless the add-on's exe path changed. Its events are

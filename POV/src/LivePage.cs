@@ -238,8 +238,8 @@ public sealed class LivePage : UserControl
         {
             // The card appears for the first chosen platform that accepts titles. With none, there
             // is no title card.
-            if (chosen.FirstOrDefault(p => Live.TitleSupported(p.Id)) is { } editor)
-                body.Children.Add(TitleCard(editor, chosen));
+            if (chosen.FirstOrDefault(p => Live.TitleSupported(p.Id)) is { } titlePlatform)
+                body.Children.Add(TitleCard(titlePlatform, chosen));
         }
 
         var past = Live.Clips;

@@ -594,11 +594,11 @@ public sealed partial class LiveStreamer : IDisposable {
     private void Summary(string how) {
         // Nothing connected, so there is no per-output summary.
         if (liveSince == default) { log("stream " + how + " before going live"); return; }
-        var seconds = DateTime.UtcNow - liveSince;
-        log($"stream {how}: live {seconds:h\\:mm\\:ss}, {encoderRestarts.Count} encoder restart{(encoderRestarts.Count == 1 ? "" : "s")}" + (basicEncoder ? ", basic encoder settings" : ""));
+        var liveFor = DateTime.UtcNow - liveSince;
+        log($"stream {how}: live {liveFor:h\\:mm\\:ss}, {encoderRestarts.Count} encoder restart{(encoderRestarts.Count == 1 ? "" : "s")}" + (basicEncoder ? ", basic encoder settings" : ""));
         foreach (var o in outputs) {
             // The average is over the whole live time, at least 1 s.
-            double kbps = o.BytesBefore * 8.0 / 1000 / Math.Max(1, seconds.TotalSeconds), dropped = o.FramesIn == 0 ? 0 : 100.0 * o.Dropped / o.FramesIn;
+            double kbps = o.BytesBefore * 8.0 / 1000 / Math.Max(1, liveFor.TotalSeconds), dropped = o.FramesIn == 0 ? 0 : 100.0 * o.Dropped / o.FramesIn;
             log($"  {o.Name}: {(o.State == LiveState.Failed ? "stopped early, " : "")}average {kbps:0} kbps, {o.Dropped} of {o.FramesIn} frames skipped ({dropped:0.0}%), {o.Reconnects} reconnect{(o.Reconnects == 1 ? "" : "s")}");
         }
     }

@@ -184,10 +184,10 @@ public static class Loc
     {
         // Each table is read with its own language's plural rules. English may need "one" where
         // the current language chose "few".
-        string form = PluralForm(Language, count), nonePresent = PluralForm(English, count);
+        string form = PluralForm(Language, count), englishForm = PluralForm(English, count);
         // This tries key.form, then key.other, in the current table and then in English. For
         // example, in Russian a count of 21 tries "clips.one".
-        var format = Lookup(current, key, form) ?? Lookup(english, key, nonePresent);
+        var format = Lookup(current, key, form) ?? Lookup(english, key, englishForm);
         if (format is null)
             return key;
         try

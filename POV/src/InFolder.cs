@@ -3,7 +3,7 @@ using System.Diagnostics;
 namespace POV;
 
 /// <summary>Shows a file in its folder, in Explorer, with the file selected.</summary>
-public static class FolderArt
+public static class InFolder
 {
     public static void Show(string path)
     {
