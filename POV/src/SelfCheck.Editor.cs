@@ -69,19 +69,19 @@ public static partial class SelfCheck
         var p = await ProbeAsync(ffmpeg, output);
         run.Check(Math.Abs(p.Duration - project.OutputDuration()) <= 1.9 / 30, $"its length is exact ({p.Duration:0.000} s for {project.OutputDuration():0.000} s)");
 
-        var inside = Pixels(await FrameAsync(ffmpeg, output, 1.5), 1280, 128, 72, 10);
-        var outside = Pixels(await FrameAsync(ffmpeg, output, 0.5), 1280, 128, 72, 10);
-        var elsewhere = Pixels(await FrameAsync(ffmpeg, output, 2.5), 1280, 128, 72, 10);
+        var inside = MeanColour(await FrameAsync(ffmpeg, output, 1.5), 1280, 128, 72, 10);
+        var outside = MeanColour(await FrameAsync(ffmpeg, output, 0.5), 1280, 128, 72, 10);
+        var elsewhere = MeanColour(await FrameAsync(ffmpeg, output, 2.5), 1280, 128, 72, 10);
         run.Check(GreenFrom(inside) && !GreenFrom(outside) && !GreenFrom(elsewhere),
             $"the box shows only inside its time (1.5 s: {inside.G:0} green; 0.5 s: {outside.G:0}; 2.5 s: {elsewhere.G:0})");
 
         // The sticker is drawn in colour, at the bottom right.
-        var sticker = Pixels(await FrameAsync(ffmpeg, output, 3.0), 1280, 1152, 625, 12);
+        var sticker = MeanColour(await FrameAsync(ffmpeg, output, 3.0), 1280, 1152, 625, 12);
         run.Check(sticker.R > 180 && sticker.R > sticker.B + 80, $"a sticker is drawn in colour (R {sticker.R:0}, G {sticker.G:0}, B {sticker.B:0})");
 
         // Half way through the 1 s fade the picture is halfway between the frame and the square.
-        var half = Pixels(await FrameAsync(ffmpeg, output, 4.5), 1280, 128, 432, 8);
-        var full = Pixels(await FrameAsync(ffmpeg, output, 5.5), 1280, 128, 432, 8);
+        var half = MeanColour(await FrameAsync(ffmpeg, output, 4.5), 1280, 128, 432, 8);
+        var full = MeanColour(await FrameAsync(ffmpeg, output, 5.5), 1280, 128, 432, 8);
         run.Check(half.G > 70 && half.G < 190 && full.G > 230, $"a fade passes through the middle (4.5 s: {half.G:0}, 5.5 s: {full.G:0})");
 
         var source4 = await FrameAsync(ffmpeg, clip, 4.0);
@@ -90,15 +90,15 @@ public static partial class SelfCheck
         var before = await FrameAsync(ffmpeg, output, 2.0);
 
         // The blur moved the picture only inside its own box, and only while it was on.
-        var inside4 = Difference(source4, blurred, 800, 130, 1100, 300);
-        var outside4 = Difference(source4, blurred, 250, 250, 500, 400);
-        var before2 = Difference(source2, before, 800, 130, 1100, 300);
+        var inside4 = Psnr(source4, blurred, 800, 130, 1100, 300);
+        var outside4 = Psnr(source4, blurred, 250, 250, 500, 400);
+        var before2 = Psnr(source2, before, 800, 130, 1100, 300);
         run.Check(inside4 < 30 && outside4 > 35 && before2 > 35, $"blur changes only its box while on (inside {inside4:0.0} dB, outside {outside4:0.0} dB, before it starts {before2:0.0} dB)");
 
         // A box smaller than a block.
         run.Check(true, "a 24×24 pixelate box exports without an error");
 
-        var wordsDiff = Difference(source4, blurred, 500, 580, 780, 640);
+        var wordsDiff = Psnr(source4, blurred, 500, 580, 780, 640);
         run.Check(wordsDiff < 25, $"the text is drawn ({wordsDiff:0.0} dB from the source where it is)");
 
         // Two zooms, centred on opposite sides of the frame.
@@ -110,8 +110,8 @@ public static partial class SelfCheck
         if (!zoom.Ok) { run.Fail("the zoom edit didn't export: " + zoom.Message); return; }
         var first = await FrameAsync(ffmpeg, zoomed, 1.5);
         var second = await FrameAsync(ffmpeg, zoomed, 4.5);
-        var atFirst = Pixels(first, 1280, 640, 360, 20);
-        var atSecond = Pixels(second, 1280, 640, 360, 20);
+        var atFirst = MeanColour(first, 1280, 640, 360, 20);
+        var atSecond = MeanColour(second, 1280, 640, 360, 20);
         run.Check(atFirst.R > 180 && atFirst.B < 80 && atSecond.B > 180 && atSecond.R < 80,
             $"each zoom has its own centre (first: red {atFirst.R:0}, second: blue {atSecond.B:0})");
 

@@ -275,10 +275,9 @@ public static partial class SelfCheck
                     // wide; it has to be there.
                     Descendants(view).OfType<System.Windows.Controls.ScrollViewer>().First(s =>
                         (s.Content as System.Windows.Controls.StackPanel)?.MaxWidth == 960);
-                    var wb = (FrameworkElement)view;
                     // The picture is capped at the window's 2400 height.
-                    var bmp = new RenderTargetBitmap((int)wb.ActualWidth,
-                        (int)System.Math.Min(wb.ActualHeight, 2400), 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+                    var bmp = new RenderTargetBitmap((int)view.ActualWidth,
+                        (int)System.Math.Min(view.ActualHeight, 2400), 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
                     bmp.Render(view);
                     var path = System.IO.Path.Combine(run.Folder, "audio-settings.png");
                     using (var f = System.IO.File.Create(path))
@@ -301,8 +300,8 @@ public static partial class SelfCheck
                                                    "Turn", "Mirror", "Sync", "Where it goes",
                                                    "Layout", "Round", "Size" })
                         run.Check(camTexts.Contains(expect), $"the Camera page shows \"{expect}\"");
-                    var camBmp = new RenderTargetBitmap((int)wb.ActualWidth,
-                        (int)System.Math.Min(wb.ActualHeight, 2400), 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+                    var camBmp = new RenderTargetBitmap((int)view.ActualWidth,
+                        (int)System.Math.Min(view.ActualHeight, 2400), 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
                     camBmp.Render(view);
 
                     // The first-run pages, every one of them, each drawn off screen.
@@ -376,7 +375,7 @@ public static partial class SelfCheck
             "-preset", "ultrafast", "-pix_fmt", "yuv420p", "-c:a", "aac", "-y", clip })).Code;
         var halves = Path.Combine(run.Folder, "halves.mp4");
         // The left half is red and the right half is blue, each 640×720, with silent stereo sound.
-        var h = (await CaptureAsync(ffmpeg, new List<string> {
+        var halvesMade = (await CaptureAsync(ffmpeg, new List<string> {
             "-v", "error", "-f", "lavfi", "-i", "color=red:s=640x720:r=30:d=6",
             "-f", "lavfi", "-i", "color=blue:s=640x720:r=30:d=6",
             "-f", "lavfi", "-i", "anullsrc=r=48000:cl=stereo",
@@ -385,7 +384,7 @@ public static partial class SelfCheck
             "-pix_fmt", "yuv420p", "-c:a", "aac", "-y", halves })).Code;
         // Both clips are made before either result is looked at, and a failure in either one stops
         // the overlay run.
-        if (made != 0 || h != 0) { run.Fail("couldn't make the test clips"); return; }
+        if (made != 0 || halvesMade != 0) { run.Fail("couldn't make the test clips"); return; }
         await OnSta(run, () =>
         {
             var wpf = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };

@@ -235,7 +235,7 @@ public static partial class SelfCheck
     /// The mean colour of the square of <paramref name="radius"/> pixels around (x, y) of a packed
     /// RGB frame <paramref name="width"/> wide; pixels outside the frame are left out.
     /// </summary>
-    private static (double R, double G, double B) Pixels(byte[] rgb, int width, int x, int y, int radius)
+    private static (double R, double G, double B) MeanColour(byte[] rgb, int width, int x, int y, int radius)
     {
         double r = 0, g = 0, b = 0;
         var n = 0;
@@ -283,7 +283,7 @@ public static partial class SelfCheck
     /// blurred or drawn-over one falls below 30. Identical areas give 100. The frames are the
     /// 1280-wide test clips unless a width is given.
     /// </summary>
-    private static double Difference(byte[] a, byte[] b, int x0, int y0, int x1, int y1, int width = 1280)
+    private static double Psnr(byte[] a, byte[] b, int x0, int y0, int x1, int y1, int width = 1280)
     {
         double squares = 0;
         long n = 0;

@@ -175,8 +175,8 @@ public static partial class SelfCheck
                         Frames = { System.Windows.Media.Imaging.BitmapFrame.Create(image) },
                     }.Save(stream);
                 }
-                var clip = FileShareOut.CopyFile(shot);
-                run.Check(clip && System.Windows.Clipboard.ContainsFileDropList() && System.Windows.Clipboard.ContainsImage(),
+                var copied = FileShareOut.CopyFile(shot);
+                run.Check(copied && System.Windows.Clipboard.ContainsFileDropList() && System.Windows.Clipboard.ContainsImage(),
                     "a screenshot pastes as a file and as a picture");
             }
             catch (Exception e) { run.Fail("crashed: " + e.Message); }
@@ -475,7 +475,7 @@ public static partial class SelfCheck
             lock (lines) snapshot = lines.ToList();
             var restarts = snapshot.Count(l => l.Contains("no new picture for"));
             // At most three restarts may be counted for the run.
-            run.Check(restarts <= 3, $"at most {3} restarts a run ({restarts})");
+            run.Check(restarts <= StallCheck.MaxRestarts, $"at most {StallCheck.MaxRestarts} restarts a run ({restarts})");
             await recorder.StopAsync();
         }
         finally { TestRig.SteadySource = false; }

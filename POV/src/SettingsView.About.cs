@@ -66,8 +66,8 @@ public sealed partial class SettingsView : UserControl
         if (updates == null) return;
         var holder = new ContentControl();
         // The check, and the restart once a downloaded version is ready (SettingsView.update.cs).
-        // Proof keeps its status line current after each check; that line is the one placed below.
-        var status = Proof(holder, updates);
+        // UpdateControls keeps its status line current after each check; that line is the one placed below.
+        var status = UpdateControls(holder, updates);
         Row(rows, Loc.T("settings.updates"), Loc.T("settings.pov.updates.itself.automatically.new.versions"), holder);
         // Relies on Row having just appended a Grid whose first child is the text StackPanel, so
         // the status line sits under the description; any other layout leaves the status unshown.

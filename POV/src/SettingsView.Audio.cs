@@ -140,7 +140,7 @@ public sealed partial class SettingsView : UserControl
       remove.Margin = new Thickness(8, 0, 0, 0);
       picture.Children.Add(remove);
     }
-    Row(watermark, Loc.T("settings.picture"), Loc.F("settings.a.png.or.jpg.0.1", 32, 1024, 2L), picture);
+    Row(watermark, Loc.T("settings.picture"), Loc.F("settings.a.png.or.jpg.0.1", Watermark.MinSide, Watermark.MaxSide, Watermark.MaxBytes >> 20), picture);
 
     Row(watermark, Loc.T("settings.position"), Loc.T("settings.where.the.watermark.sits.in.the"),
       Dropdown(Watermark.Positions.Select(p => (p.Name, p.Id)), draft.WatermarkPosition, v => draft.WatermarkPosition = v, 180, false));
@@ -259,20 +259,20 @@ public sealed partial class SettingsView : UserControl
     var controls = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
     void Slot(double width, UIElement? child) => controls.Children.Add(new Border { Width = width, Child = child });
 
-    var limitable = row.Kind is "app" or "input" or "output";
+    var removable = row.Kind is "app" or "input" or "output";
     Slot(230, Labeled(Loc.T("settings.volume"), Ui.Row(slider, volumeText)));
     Slot(90, Labeled(Loc.T("settings.record"), Switch(!row.Muted, v => row.Muted = !v)));
     if (draft.SeparateAudioTracks)
       Slot(100, Labeled(Loc.T("settings.own.track"), Switch(row.OwnTrack, v => row.OwnTrack = v)));
     // An empty slot still takes its 100 width, which keeps the columns in line across rows. Music
     // and removable rows get the in-mix switch.
-    Slot(100, row.Kind == "music" || limitable ? Labeled(Loc.T("settings.in.the.mix"), Switch(row.InMix, v => row.InMix = v)) : null);
+    Slot(100, row.Kind == "music" || removable ? Labeled(Loc.T("settings.in.the.mix"), Switch(row.InMix, v => row.InMix = v)) : null);
     // The remove column appears only when some row can be removed. Rows that can't be removed
     // still get an empty 90-wide slot, so the buttons line up.
     if (draft.AudioRows.Any(r => r.Kind is "app" or "input" or "output"))
     {
       Button? remove = null;
-      if (limitable)
+      if (removable)
       {
         remove = Outline(Loc.T("settings.remove"), () => { draft.AudioRows.Remove(row); Changed(); Render(); });
         remove.VerticalAlignment = VerticalAlignment.Bottom;

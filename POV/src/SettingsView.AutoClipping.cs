@@ -37,7 +37,7 @@ public sealed partial class SettingsView : UserControl
 
         var gunfights = Card(page, Loc.T("settings.gunfights"));
         Row(gunfights, Loc.T("settings.clip.gunfights"),
-            Loc.F("settings.gunfights.note", 30, 15, 30) + Loc.T("settings.pick.your.games.in.slower.games"), Dropdown(
+            Loc.F("settings.gunfights.note", GunshotClipper.SecondsBefore, GunshotClipper.SecondsAfter, GunshotClipper.QuietSeconds) + Loc.T("settings.pick.your.games.in.slower.games"), Dropdown(
             [(Loc.T("settings.off"), "off"), (Loc.T("settings.only.games.i.pick"), "picked"), (Loc.T("settings.all.games"), "all")],
             draft.GunshotMode, v => { draft.GunshotMode = v; Render(); }, 220),
             enabled: true);

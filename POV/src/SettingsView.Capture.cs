@@ -21,7 +21,7 @@ public sealed partial class SettingsView : UserControl
         var screens = System.Windows.Forms.Screen.AllScreens;
         Row(rec, Loc.T("settings.monitor"), Loc.T("settings.the.display.recorded.when.no.game"),
        Dropdown(
-               screens.Select((s, i) => ((string)(Loc.F("main.display.0", i + 1) + ($" — {s.Bounds.Width}×{s.Bounds.Height}"
+               screens.Select((s, i) => ((Loc.F("main.display.0", i + 1) + ($" — {s.Bounds.Width}×{s.Bounds.Height}"
                + (s.Primary ? Loc.T("main.main") : ""))), i)), draft.MonitorIndex, v => draft.MonitorIndex =
                v, 300),
                null);
@@ -75,14 +75,14 @@ public sealed partial class SettingsView : UserControl
                         Render();
                     }), null);
             // The cap is checked against PickedApps, matching the "up to 5 in all" text.
-            if (draft.PickedApps.Count < 5)
+            if (draft.PickedApps.Count < Settings.MaxPickedApps)
             {
                 // Apps already picked are left out, with names compared ignoring case.
                 var addable = open.Where(a => !draft.PickedApps.Contains(a.ExeName,
                    StringComparer.OrdinalIgnoreCase)).ToList();
                 if (addable.Count > 0)
                     Row(rec,
-                  Loc.T("settings.add.another.app"), Loc.F("settings.up.to.0.in.all", 5),
+                  Loc.T("settings.add.another.app"), Loc.F("settings.up.to.0.in.all", Settings.MaxPickedApps),
                   Dropdown(
                        new List<(string, string)> { (Loc.T("settings.choose.an.app"), "") }.Concat(addable.Select(a => (a.DisplayName, a.ExeName))).ToList(),
                 "",
@@ -276,7 +276,7 @@ public sealed partial class SettingsView : UserControl
             string note = Loc.T("settings.copy.the.link.above.and.add");
             // On a short screen with rebuild false, this returns before the status line is set.
             if (MainWindow.ShortScreen(PhoneMinHeight))
-            {   note += UiSounds.ReadMore(() => Render(), Loc.T("settings.shown.all.of.this.page"));
+            {   note += ReadMoreNote.ReadMore(() => Render(), Loc.T("settings.shown.all.of.this.page"));
                 if (rebuild == false) return;
             }
 

@@ -56,8 +56,8 @@ public sealed partial class SettingsView : UserControl
             // Runs on focus loss and shows the security notice only when the stored key is
             // non-empty and differs from the last one seen. Because keyBefore is then updated,
             // repeated focus changes on the same key show the notice once.
-            void Reflect() { var now = LiveKey.Get(platform.Id) ?? ""; if (now.Length > 0 && now != keyBefore) { keyBefore = now; Dialogs.Show(Window.GetWindow(this), Loc.T("settings.for.security.it.is.recommended.to"), Loc.T("settings.pov.live"), MessageBoxButton.OK, MessageBoxImage.Information); } }
-            hidden.LostKeyboardFocus += (_, _) => Reflect(); shown.LostKeyboardFocus += (_, _) => Reflect();
+            void WarnIfKeyChanged() { var now = LiveKey.Get(platform.Id) ?? ""; if (now.Length > 0 && now != keyBefore) { keyBefore = now; Dialogs.Show(Window.GetWindow(this), Loc.T("settings.for.security.it.is.recommended.to"), Loc.T("settings.pov.live"), MessageBoxButton.OK, MessageBoxImage.Information); } }
+            hidden.LostKeyboardFocus += (_, _) => WarnIfKeyChanged(); shown.LostKeyboardFocus += (_, _) => WarnIfKeyChanged();
             inputRow.Children.Add(hidden); inputRow.Children.Add(shown);
             var show = new Button { Content = Loc.T("settings.show") };
             // The box about to appear first receives the other box's value, so the key survives
@@ -66,7 +66,7 @@ public sealed partial class SettingsView : UserControl
             inputRow.Children.Add(Ui.Spacer(6, 0)); inputRow.Children.Add(show);
             // Blank clipboard text is ignored. Otherwise the trimmed text fills both boxes and is
             // stored directly before the security check.
-            inputRow.Children.Add(Ui.Spacer(6, 0)); inputRow.Children.Add(Ui.Outline(Loc.T("settings.paste"), () => { var t = POV.FileShareOut.ReadText().Trim(); if (t.Length == 0) return; hidden.Password = shown.Text = t; LiveKey.Set(platform.Id, t); Reflect(); }));
+            inputRow.Children.Add(Ui.Spacer(6, 0)); inputRow.Children.Add(Ui.Outline(Loc.T("settings.paste"), () => { var t = POV.FileShareOut.ReadText().Trim(); if (t.Length == 0) return; hidden.Password = shown.Text = t; LiveKey.Set(platform.Id, t); WarnIfKeyChanged(); }));
             keyRow.Children.Add(inputRow);
             var name = new TextBox { Width = 300, Text = draft.LiveChannels.GetValueOrDefault(platform.Id) ?? "" };
             // The trimmed name is kept per platform and, for the primary platform, is also

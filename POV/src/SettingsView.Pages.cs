@@ -28,12 +28,12 @@ public sealed partial class SettingsView
         Header(page, "\uE714", Loc.T("settings.camera"),
             Loc.T("settings.your.webcam.or.phone.in.a"), learnMore: false);
 
-        var toggle = Card(page, Loc.T("settings.camera"));
-        Row(toggle, Loc.T("settings.record.the.camera"), Loc.T("settings.only.while.pov.records.the.tray"),
+        var cameraCard = Card(page, Loc.T("settings.camera"));
+        Row(cameraCard, Loc.T("settings.record.the.camera"), Loc.T("settings.only.while.pov.records.the.tray"),
             Switch(draft.CameraEnabled, v => { draft.CameraEnabled = v; Render(); })); // the preview + picture both depend on it
         // The status row appears only when App.CameraLine has a value.
         if (App.CameraLine is { } state)
-            Row(toggle, Loc.T("settings.now.2"), state);
+            Row(cameraCard, Loc.T("settings.now.2"), state);
         // With the camera off, the page stops here. There are no device rows, no preview and no
         // preview timer, and Render has already stopped the last one.
         if (!draft.CameraEnabled)
@@ -41,30 +41,30 @@ public sealed partial class SettingsView
 
         // Which camera. Both camera rows read straight off ffmpeg, which can take a beat on a slow machine.
         var src = new ContentControl { Content = Ui.Text(Loc.T("settings.looking.for.cameras"), 13.5, "TextMuted") };
-        Row(toggle, Loc.T("settings.camera"), Loc.T("settings.phone.camera.apps.phone.link.camo"), src);
+        Row(cameraCard, Loc.T("settings.camera"), Loc.T("settings.phone.camera.apps.phone.link.camo"), src);
 
         // One camera has a ladder of modes — 1080p, 4K, 60fps — and a different camera's
         // list means nothing, so this empties whenever the camera does.
         var mode = new ContentControl { Content = Ui.Text(Loc.T("settings.reading.the.camera.s.modes"), 13.5, "TextMuted") };
-        Row(toggle, Loc.T("settings.picture"), Loc.T("settings.automatic.records.720p.at.30.fps"), mode);
+        Row(cameraCard, Loc.T("settings.picture"), Loc.T("settings.automatic.records.720p.at.30.fps"), mode);
 
         // The values are clockwise degrees, and only these four are offered.
-        Row(toggle, Loc.T("settings.turn"), Loc.T("settings.for.a.phone.on.its.side"),
+        Row(cameraCard, Loc.T("settings.turn"), Loc.T("settings.for.a.phone.on.its.side"),
             Dropdown(new[]
             {
                 (Loc.T("settings.not.turned"), 0), (Loc.T("settings.90.right"), 90),
                 (Loc.T("settings.upside.down"), 180), (Loc.T("settings.90.left"), 270),
             }, draft.CameraRotation, v => draft.CameraRotation = v, 180, false));
 
-        Row(toggle, Loc.T("settings.mirror"), Loc.T("settings.like.a.mirror.as.most.video"),
+        Row(cameraCard, Loc.T("settings.mirror"), Loc.T("settings.like.a.mirror.as.most.video"),
             Switch(draft.CameraMirror, v => draft.CameraMirror = v));
 
         // Cameras don't start where the game does; this is how we line them up.
-        Row(toggle, Loc.T("settings.sync"), Loc.T("settings.if.your.mouth.moves.after.you"),
+        Row(cameraCard, Loc.T("settings.sync"), Loc.T("settings.if.your.mouth.moves.after.you"),
             SliderRow(-500, 500, draft.CameraDelayMs, v => draft.CameraDelayMs = (int)Math.Round(v / 10) * 10,
                 v => v == 0 ? Loc.T("settings.in.step") : $"{v:+0;-0} ms"));
 
-        Row(toggle, Loc.T("settings.put.it.into.saved.clips"), Loc.T("settings.off.the.camera.is.added.when"),
+        Row(cameraCard, Loc.T("settings.put.it.into.saved.clips"), Loc.T("settings.off.the.camera.is.added.when"),
             Switch(draft.CameraBurnIn, v => draft.CameraBurnIn = v));
 
         // Fill both after they're in the page.
@@ -249,8 +249,7 @@ public sealed partial class SettingsView
                 Place();
             }
         };
-        Action? endDrag = () => { grab = null; sizing = false; };
-        canvas.MouseLeftButtonUp += (_, e) => { canvas.ReleaseMouseCapture(); endDrag?.Invoke(); };
+        canvas.MouseLeftButtonUp += (_, e) => { canvas.ReleaseMouseCapture(); grab = null; sizing = false; };
 
         // Nudge with the arrow keys; Shift for finer steps.
         canvas.KeyDown += (_, e) =>

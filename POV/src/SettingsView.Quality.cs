@@ -122,10 +122,10 @@ public sealed partial class SettingsView
             int nominalHz = PcInfo.NominalHz(facts.RefreshHz);
             if (draft.Fps > nominalHz)
             {
-                var Refresh = Ui.Text(Loc.F("settings.this.screen.refreshes.0.times.a", nominalHz), 13, "TextMuted", wrap: false);
-                Refresh.TextWrapping = TextWrapping.Wrap;
-                Refresh.Margin = new Thickness(0, -8, 0, 16);
-                encoding.Children.Add(Refresh);
+                var refreshNote = Ui.Text(Loc.F("settings.this.screen.refreshes.0.times.a", nominalHz), 13, "TextMuted", wrap: false);
+                refreshNote.TextWrapping = TextWrapping.Wrap;
+                refreshNote.Margin = new Thickness(0, -8, 0, 16);
+                encoding.Children.Add(refreshNote);
             }
         }
 

@@ -31,11 +31,11 @@ public sealed partial class SettingsView
             Dropdown(ClipLengths, draft.BufferSeconds, v => draft.BufferSeconds = v, 160, rerender: true));
 
         // Multiplier passed to the size estimates: 4 with separate audio tracks, 1 without.
-        int perSecond = draft.SeparateAudioTracks ? 4 : 1;
+        int tracks = draft.SeparateAudioTracks ? 4 : 1;
         // Both estimates are sized for KeepSeconds, the longest clip, not for BufferSeconds, so a
         // longer hotkey clip raises the space shown.
-        long diskNeed = ReplayStore.FileBytes(keep, draft.EffectiveBitrateMbps, perSecond);
-        long ramNeed = ReplayStore.RamEstimate(keep, draft.EffectiveBitrateMbps, perSecond);
+        long diskNeed = ReplayStore.FileBytes(keep, draft.EffectiveBitrateMbps, tracks);
+        long ramNeed = ReplayStore.RamEstimate(keep, draft.EffectiveBitrateMbps, tracks);
         // Only fixed drives are offered in the drive list or passed to the storage choice.
         var fixedDrives = ReplayStore.Drives(draft.ClipsFolder)
             .Where(d => d.Fixed)
@@ -46,7 +46,7 @@ public sealed partial class SettingsView
             file => ReplayStore.ExistingFile(file));
 
         int fitsInRam = ReplayStore.SecondsThatFitInRam(
-            draft.EffectiveBitrateMbps, perSecond, PcInfo.TotalMemoryBytes);
+            draft.EffectiveBitrateMbps, tracks, PcInfo.TotalMemoryBytes);
         // TrimEnd turns a root like "D:\" into "D:" for display. The memory figure is capped at
         // choice.RamCap. When the kept length exceeds what fits, the note names at least 15
         // seconds: a fit of 8 seconds still reads as 15.
@@ -103,7 +103,7 @@ public sealed partial class SettingsView
                 Switch(draft.FreshAfterAutoClips, v => draft.FreshAfterAutoClips = v, peer: true));
         }
 
-        var recordingSettingsens = Card(page, Loc.T("settings.recording.mode"));
+        var modeCard = Card(page, Loc.T("settings.recording.mode"));
 
         (string Key, string Title, string Description)[] options =
         [
@@ -138,7 +138,7 @@ public sealed partial class SettingsView
             modeChoices.Children.Add(option);
         }
 
-        recordingSettingsens.Children.Add(modeChoices);
+        modeCard.Children.Add(modeChoices);
 
         var gameSwitching = Card(page, Loc.T("settings.game.switching"));
 

@@ -10,7 +10,7 @@ namespace POV;
 
 public sealed partial class SettingsView : UserControl
 {
-    private TextBlock Proof(ContentControl holder, Updater updates)
+    private TextBlock UpdateControls(ContentControl holder, Updater updates)
     {
         var status = Ui.BodyText("");
         void Show()

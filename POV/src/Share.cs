@@ -129,5 +129,5 @@ public static class Share
 
   // X's compose page takes `text` as a query string.
   public static string XIntent(string caption)
-      => ShareTarget.X.UploadPage.Replace("{caption}", Uri.EscapeDataString(caption.Length > 280 ? caption[..280] : caption));
+      => ShareTarget.X.UploadPage.Replace("{caption}", Uri.EscapeDataString(caption.Length > ShareTarget.X.CaptionLimit ? caption[..ShareTarget.X.CaptionLimit] : caption));
 }

@@ -185,8 +185,7 @@ public static class ShareApis
         HttpResponseMessage init = await SendAsync(http, "x", () =>
             new HttpRequestMessage(HttpMethod.Post, Base.X + "/2/media/upload/initialize")
             { Content = JsonContent.Create(new { media_type = "video/mp4", total_bytes = size, media_category = "amplify_video" }) }, cancel);
-        JsonElement media0 = await JsonAsync(init, cancel);
-        string media = media0.GetProperty("data").GetProperty("id").GetString()!;
+        string media = (await JsonAsync(init, cancel)).GetProperty("data").GetProperty("id").GetString()!;
 
         // Uploads go up in pieces of five megabytes each.
         await using (var stream = File.OpenRead(file))

@@ -32,11 +32,11 @@ public static partial class SharePrep
     var whole = r.From <= 0.05 && r.To >= info.Duration - 0.05;   // a remux keeps the whole clip
     var size = new FileInfo(r.Path).Length;
     var codec = await WindowsCodecs.ProbeAsync(ffmpeg, r.Path);
-    var hasTheSpeed = info.Fps <= r.MaxFps + 0.5;
+    var fpsFits = info.Fps <= r.MaxFps + 0.5;
 
     // The source is handed back untouched only when every condition holds. A camera overlay alone
     // forces a render.
-    if (whole && !r.Vertical && size <= r.MaxBytes && codec == "h264" && !info.HasCamera && hasTheSpeed)
+    if (whole && !r.Vertical && size <= r.MaxBytes && codec == "h264" && !info.HasCamera && fpsFits)
       return r.Path;   // already exactly what was asked for
 
     var (camera, on) = CameraShare.Layout?.Invoke() ?? (new EditCamera(), false);
@@ -71,7 +71,7 @@ public static partial class SharePrep
     // TargetMB of 10.
     project.Export.Quality = r.MaxBytes is > 0 and < long.MaxValue ? "size" : "1080";
     if (project.Export.Quality == "size") project.Export.TargetMB = r.MaxBytes / 1_000_000.0;
-    // This uses the same 0.5 fps slack as hasTheSpeed, so a source the early return accepted is
+    // This uses the same 0.5 fps slack as fpsFits, so a source the early return accepted is
     // never re-timed here.
     if (info.Fps > r.MaxFps + 0.5) project.Export.Fps = r.MaxFps;
 

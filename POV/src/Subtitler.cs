@@ -69,7 +69,7 @@ public static class Subtitler
         finally { try { dir.Delete(true); } catch (IOException) { } }
     }
 
-    private static async Task<(bool exited, string stderr)> RunWhisperAsync(string ffmpeg, string dir, string clip, int track, double from, double to, string language, bool translate, bool gpu, IProgress<double>? progress, CancellationToken cancel)
+    private static async Task<(bool ok, string stderr)> RunWhisperAsync(string ffmpeg, string dir, string clip, int track, double from, double to, string language, bool translate, bool gpu, IProgress<double>? progress, CancellationToken cancel)
     {
         Process? p = null;
         // Keeping this at least 1 avoids a zero divisor in progress for an empty span.

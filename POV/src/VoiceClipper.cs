@@ -12,10 +12,10 @@ namespace POV;
 public sealed class VoiceClipper : IDisposable
 {
     /// <summary>
-    /// Text must equal what the recognizer returns, in lowercase and without punctuation. Found is
+    /// Text must equal what the recognizer returns, in lowercase and without punctuation. Shown is
     /// only how the phrase is shown.
     /// </summary>
-    static readonly (string Text, string Found)[] Triggers =
+    static readonly (string Text, string Shown)[] Triggers =
         [("clip that", "Clip that"),
          ("clip it", "Clip it"),
          ("save that", "Save that"),
@@ -27,7 +27,7 @@ public sealed class VoiceClipper : IDisposable
     /// phrase.
     /// </summary>
     static readonly string Grammar = JsonSerializer.Serialize(Phrases.Append("[unk]"));
-    public static string[] DisplayPhrases { get; } = [.. Triggers.Select(t => t.Found).Distinct()];
+    public static string[] DisplayPhrases { get; } = [.. Triggers.Select(t => t.Shown).Distinct()];
 
     // the recognizer is rebuilt between sentences, at most this often: each rebuild pays for
     // re-reading the grammar
@@ -56,7 +56,7 @@ public sealed class VoiceClipper : IDisposable
 
     public static bool ModelInstalled => File.Exists(Path.Combine(ModelDir, "am", "final.mdl"));
     // the model is downloaded and unpacked here once
-    public static string ModelDir { get; } = Path.Combine(Settings.AppDataDir, "vosk-model-small-en-us-0.15");
+    public static string ModelDir { get; } = Path.Combine(Settings.AppDataDir, ModelName);
     const string ModelName = "vosk-model-small-en-us-0.15";
     const string ModelUrl = "https://alphacephei.com/vosk/models/" + ModelName + ".zip";
 

@@ -211,10 +211,9 @@ public static class UsageCount
         // runs are never counted.
         if (!settings.AnonymousUsageCount || version == "dev") return;
         // the server keeps a day as UTC's idea, so checking in on "today" must mean UTC's too
-        var now = DateTime.UtcNow;
         // Invariant formatting keeps the stored day the same string whatever the user's culture or
         // calendar.
-        var today = now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+        var today = DateTime.UtcNow.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
         try
         {
             if (File.Exists(LastFile) &&
