@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using POV.Playback;
-using T = System.Threading;
 using TPL = System.Threading.Tasks;
 
 namespace POV;
