@@ -230,46 +230,6 @@ public class ShareClientTests
         finally { PhoneRemote.Apply(false); PhoneRemote.Lifetime = PhoneRemote.Session; }
     }
 
-    [Fact]
-    public async Task The_phone_remote_connects_again_after_its_connection_is_dropped()
-    {
-        // A WebSocket listener that counts the PC's connections and holds each one open.
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var address = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-        probe.Stop();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add(address + "/");
-        listener.Start();
-        var accepted = new SemaphoreSlim(0);
-        _ = Task.Run(async () =>
-        {
-            while (listener.IsListening)
-            {
-                try
-                {
-                    var ws = (await (await listener.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
-                    accepted.Release();
-                    _ = ws.ReceiveAsync(new byte[1024], default).ContinueWith(_ => ws.Dispose());
-                }
-                catch { return; }
-            }
-        });
-        ShareClient.Base = address;
-        try
-        {
-            PhoneRemote.Apply(true);
-            Assert.True(await accepted.WaitAsync(TimeSpan.FromSeconds(10)));
-            // Connected, and then a moment for its receive to be waiting.
-            for (var i = 0; i < 100 && !PhoneRemote.Connected; i++) await Task.Delay(50);
-            await Task.Delay(300);
-            PhoneRemote.Reconnect();
-            // The dropped connection is followed by a new one after the 1 to 2 s wait.
-            Assert.True(await accepted.WaitAsync(TimeSpan.FromSeconds(10)), "the remote stayed disconnected");
-        }
-        finally { PhoneRemote.Apply(false); }
-    }
-
     sealed class SyncProgress(Action<double> report) : IProgress<double>
     {
         public void Report(double value) { lock (this) report(value); }

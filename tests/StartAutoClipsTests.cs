@@ -38,6 +38,14 @@ public class StartAutoClipsTests
             var text = Encoding.UTF8.GetString(buffer, 0, got.Count);
             Assert.Contains("\"type\":\"state\"", text);
             Assert.Contains(what, text);
+
+            // A dropped connection is followed by a new one after the 1 to 2 s wait. The moment's
+            // pause lets the remote's receive be waiting when the drop comes.
+            for (var i = 0; i < 100 && !PhoneRemote.Connected; i++) await Task.Delay(50);
+            await Task.Delay(300);
+            PhoneRemote.Reconnect();
+            var again = await listener.GetContextAsync().WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal("/ws/pc", again.Request.Url!.AbsolutePath);
         }
         finally { PhoneRemote.Apply(false); }
     }
