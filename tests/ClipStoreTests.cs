@@ -147,6 +147,21 @@ public class ClipStoreTests
         Assert.Equal(("Valorant", ClipKind.Clip, (string?)null), found[other]);
     }
 
+    [Fact]
+    public void A_renamed_clip_keeps_its_seen_and_camera_marks()
+    {
+        var clip = Touch(Path.Combine(NewFolder(), "Apex", "Apex 2026-01-02 10-11-12.mp4"));
+        var entry = new ClipEntry(new FileInfo(clip), "Apex", ClipKind.Clip);
+        SeenClips.Add(clip);
+        CameraClips.Add(clip);
+        // As the viewer and the editor do: the file moves, then the entry follows it.
+        var target = Path.Combine(Path.GetDirectoryName(clip)!, "Best shot.mp4");
+        File.Move(clip, target);
+        entry.Renamed(target);
+        Assert.True(SeenClips.Contains(target));
+        Assert.True(CameraClips.Contains(target));
+    }
+
     [Theory]
     [InlineData(0L, "0 B")]
     [InlineData(812L, "812 B")]

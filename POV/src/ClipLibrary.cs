@@ -150,6 +150,8 @@ public sealed class ClipEntry : INotifyPropertyChanged
         // back under the new one below.
         if (wasFavorite)
             Favorites.Set(FilePath, false);
+        // Seen and camera marks are keyed by path too, and move with the file.
+        bool wasSeen = SeenClips.Contains(FilePath), hadCamera = CameraClips.Contains(FilePath);
         Albums.Moved(FilePath, newPath);
         People.Moved(FilePath, newPath);
         ProfileClips.Moved(FilePath, newPath);
@@ -160,6 +162,11 @@ public sealed class ClipEntry : INotifyPropertyChanged
         fileName = Path.GetFileNameWithoutExtension(newPath);
         if (wasFavorite)
             Favorites.Set(FilePath, true);
+        // Each store drops the old path, gone from disk by now, when it adds the new one.
+        if (wasSeen)
+            SeenClips.Add(FilePath);
+        if (hadCamera)
+            CameraClips.Add(FilePath);
         // Every property that depends on the path or name is notified.
         foreach (var p in new[] { nameof(Title), nameof(DisplayTitle), nameof(TitleBrush), nameof(FilePath), nameof(IsFavorite) })
             Changed(p);

@@ -227,12 +227,12 @@ public sealed partial class SettingsView : UserControl
         // the boxes above, so this doesn't need to come back with a result.
         _ = Fill(forever: false);
 
-        // New connections happen on other threads; this page catches up itself. Unsubscribed when you leave.
+        // New connections happen on other threads; this page catches up itself. Unsubscribed when its card leaves.
         void PhoneChanged() => _ = Dispatcher.InvokeAsync(() => Refresh(), System.Windows.Threading.DispatcherPriority.DataBind);
         PhoneRemote.Changed += PhoneChanged;
-        // Without this, a page that has been left would keep receiving dispatcher calls on every
-        // change.
-        Unloaded += (_, _) => PhoneRemote.Changed -= PhoneChanged;
+        // Without this, a card that a rebuild replaced, or a page that has been left, would keep
+        // receiving dispatcher calls on every change.
+        card.Unloaded += (_, _) => PhoneRemote.Changed -= PhoneChanged;
 
         var tick = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         // Each Render builds a new card, so the timer stops itself, and drops its PhoneChanged,

@@ -209,8 +209,7 @@ public sealed class ClipPlayer : Grid
         endedRaised = false;
         if (!EngineAvailable || !uri.IsFile) { UseFallback(uri); return; }
         var opening = new PlayerEngine(uri.LocalPath, Decode,
-            CameraStream ? null : AudioOutFactory(), Log)
-            { Camera = CameraStream };
+            CameraStream ? null : AudioOutFactory(), Log, CameraStream);
         engine = opening;
         try { await opening.Opened; }
         catch (Exception ex)

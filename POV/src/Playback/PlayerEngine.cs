@@ -41,7 +41,7 @@ public sealed class PlayerEngine : IDisposable
     /// </summary>
     int audioShare = 1;
 
-    public bool Camera { get; init; }                                 // the live camera preview
+    public bool Camera { get; }                                       // the live camera preview
     public double Duration { get; private set; }
     public int Width { get; private set; }
     public int Height { get; private set; }
@@ -55,9 +55,11 @@ public sealed class PlayerEngine : IDisposable
     public Task Opened => opened.Task;
     public Task Closed => closed.Task;
 
-    public PlayerEngine(string path, string decode, IAudioOut audioOut, Action<string> log)
+    public PlayerEngine(string path, string decode, IAudioOut audioOut, Action<string> log, bool camera = false)
     {
         this.path = path;
+        // Set here, before the video thread starts and reads it.
+        Camera = camera;
         this.decode = decode;
         this.audioOut = audioOut;
         this.log = log;
